@@ -15,7 +15,6 @@ using System.Net.Sockets;
 using Aspose.Cells;
 using System.Windows.Forms;
 using System.Drawing.Printing;
-using DevExpress.XtraLayout;
 
 namespace CompanyServer
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Adf.Core.Entity;
-using LSP.LIBService;
 using System.Net.Sockets;
 using CYQ.Data;
 using CYQ.Data.Cache;

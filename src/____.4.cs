@@ -8,12 +8,6 @@ using CYQ.Data.Table;
 using Aspose.Cells;
 using System.Web;
 using CYQ.Data;
-using Adf;
-using Adf.Data;
-using Adf.Utility;
-using DevExpress.Data;
-using DevExpress.XtraEditors.DXErrorProvider;
-using DevExpress.XtraSplashScreen;
 using Newtonsoft.Json;
 using System.Linq;
 using System.ServiceModel;
@@ -242,7 +236,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                 string resultOrder002 = string.Empty;
                                 try
                                 {
-                                    resultOrder002 = this.HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                    resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
 
 
                                     rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
@@ -448,7 +442,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                         string resultOrder002 = string.Empty;
                                         try
                                         {
-                                            resultOrder002 = this.HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
 
 
                                             rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
@@ -552,7 +546,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                         string resultOrder002 = string.Empty;
                                         try
                                         {
-                                            resultOrder002 = this.HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
 
 
                                             rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);

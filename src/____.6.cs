@@ -1,13 +1,11 @@
-using Adf.Core.Config;
 using Adf.Core.Db;
+using Adf.ServerBiz;
 using Adf.Core.Entity;
 using Adf.Core.Util;
 using Aspose.Cells.Rendering;
 using CYQ.Data;
 using CYQ.Data.Cache;
 using CYQ.Data.Table;
-using DevExpress.XtraEditors;
-using DevExpress.XtraEditors.Controls;
 using System;
 using System.Timers;
 using System.Web;

@@ -1,0 +1,19 @@
+#!/usr/bin/env bash
+# Builds and starts 上海直报 with the stand-ins it needs: the local database (made from
+# src/schema.sql and src/settings.sql when missing), the JK database stand-in and the SMS /
+# chat-room stand-in server (records in records/). Runs under xvfb-run when there is no display.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build src/CompanyServer.csproj -nologo -v q
+bin=src/bin/Debug/net48
+[ -f "$bin/yqzb.db" ] || cat src/schema.sql src/settings.sql | sqlite3 "$bin/yqzb.db"
+[ -f "$bin/jk.db" ] || sqlite3 "$bin/jk.db" < stubs/jk/jk_schema.sql
+python3 stubs/sms_room_server.py 18080 "$PWD/records" &
+server=$!
+trap 'kill $server' EXIT
+export MONO_IOMAP=all
+if [ -z "${DISPLAY:-}" ]; then
+  xvfb-run -a mono "$bin/CompanyServer.exe" "$@"
+else
+  mono "$bin/CompanyServer.exe" "$@"
+fi
