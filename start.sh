@@ -6,8 +6,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build src/CompanyServer.csproj -nologo -v q
 bin=src/bin/Debug/net48
-[ -f "$bin/yqzb.db" ] || cat src/schema.sql src/settings.sql | sqlite3 "$bin/yqzb.db"
-[ -f "$bin/jk.db" ] || sqlite3 "$bin/jk.db" < stubs/jk/jk_schema.sql
+[ -f "$bin/yqzb.db" ] || cat src/schema.sql src/settings.sql | sqlite3 -cmd "PRAGMA journal_mode=WAL" "$bin/yqzb.db"
+[ -f "$bin/jk.db" ] || sqlite3 -cmd "PRAGMA journal_mode=WAL" "$bin/jk.db" < stubs/jk/jk_schema.sql
 python3 stubs/sms_room_server.py 18080 "$PWD/records" &
 server=$!
 trap 'kill $server' EXIT

@@ -50,12 +50,12 @@ namespace CYQ.Data
             {
                 conn = ConfigurationManager.ConnectionStrings[conn]?.ConnectionString ?? throw new ArgumentException("No connection string named " + conn);
             }
-            var builder = new SqliteConnectionStringBuilder(conn.Replace("|DataDirectory|", AppDomain.CurrentDomain.BaseDirectory));
+            var builder = new SqliteConnectionStringBuilder(conn.Replace("|DataDirectory|", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/"));
             builder.FailIfMissing = true;
             var connection = new SqliteConnection(builder.ConnectionString);
             connection.Open();
             SqlServerDialect.Register();
-            using (var command = new SqliteCommand("PRAGMA busy_timeout=10000; PRAGMA journal_mode=WAL;", connection))
+            using (var command = new SqliteCommand("PRAGMA busy_timeout=10000", connection))
             {
                 command.ExecuteNonQuery();
             }
