@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./install.sh
-dotnet build tests/CompanyServer.Tests -nologo -v q -p:NoWarn=NU1603
+dotnet build tests/CompanyServer.Tests -nologo -v q
 cd tests/CompanyServer.Tests/bin/Debug/net48
 export MONO_IOMAP=all
 run=(mono xunit.console.exe CompanyServer.Tests.dll -noshadow -xml results.xml)

@@ -202,11 +202,11 @@ having COUNT(1)=3";
                                             maction.Set("Remark", item2.Get<string>("Remark", ""));//备注
                                             maction.Set("AbsenceNumber", item2.Get<string>("AbsenceNumber", ""));//缺勤人数
                                             maction.Set("Disease", item2.Get<string>("Disease", ""));//疾病
-                                            maction.Set("OrthrDisease", item2.Get<string>("OrthrDisease", ""));//其他疾病
+                                            maction.Set("OrthrDisease", item2.Get<string>("OtherDisease", ""));//其他疾病
                                             maction.Set("Symptom", item2.Get<string>("Symptom", ""));//症状
-                                            maction.Set("OrtherSymptom", item2.Get<string>("OrtherSymptom", ""));//其他症状
+                                            maction.Set("OrtherSymptom", item2.Get<string>("OtherSymptom", ""));//其他症状
                                             maction.Set("Hurt", item2.Get<string>("Hurt", ""));//伤害
-                                            maction.Set("OrtherHurt", item2.Get<string>("OrtherHurt", ""));//其他伤害
+                                            maction.Set("OrtherHurt", item2.Get<string>("OtherHurt", ""));//其他伤害
                                             maction.Set("Degree", item2.Get<string>("Degree", ""));//程度
                                             maction.Set("ReprotCode", item2.Get<string>("ReprotCode", ""));//上报编码
                                             maction.Set("CreateDate", item2.Get<string>("CreateDate", ""));//创建日期
@@ -337,11 +337,11 @@ having COUNT(1)=2";
                                             maction.Set("Remark", item2.Get<string>("Remark", ""));//备注
                                             maction.Set("AbsenceNumber", item2.Get<string>("AbsenceNumber", ""));//缺勤人数
                                             maction.Set("Disease", item2.Get<string>("Disease", ""));//疾病
-                                            maction.Set("OrthrDisease", item2.Get<string>("OrthrDisease", ""));//其他疾病
+                                            maction.Set("OrthrDisease", item2.Get<string>("OtherDisease", ""));//其他疾病
                                             maction.Set("Symptom", item2.Get<string>("Symptom", ""));//症状
-                                            maction.Set("OrtherSymptom", item2.Get<string>("OrtherSymptom", ""));//其他症状
+                                            maction.Set("OrtherSymptom", item2.Get<string>("OtherSymptom", ""));//其他症状
                                             maction.Set("Hurt", item2.Get<string>("Hurt", ""));//伤害
-                                            maction.Set("OrtherHurt", item2.Get<string>("OrtherHurt", ""));//其他伤害
+                                            maction.Set("OrtherHurt", item2.Get<string>("OtherHurt", ""));//其他伤害
                                             maction.Set("Degree", item2.Get<string>("Degree", ""));//程度
                                             maction.Set("ReprotCode", item2.Get<string>("ReprotCode", ""));//上报编码
                                             maction.Set("CreateDate", item2.Get<string>("CreateDate", ""));//创建日期
@@ -423,6 +423,8 @@ having COUNT(1)=3";
                                         maction.Set("StandardTypeName", StandardTypeName);
 
                                         maction.Set("SchoolCode", SchoolCode);
+                                        maction.Set("Grade", Grade);
+                                        maction.Set("Class", Class);
                                         maction.Set("SchoolNumber", schoolitem.Get<string>("SchoolNumber", ""));
                                         maction.Set("SchoolName", schoolitem.Get<string>("SchoolName", ""));
                                         maction.Set("CityName", schoolitem.Get<string>("CityName", ""));
@@ -481,11 +483,11 @@ having COUNT(1)=3";
                                             maction.Set("Remark", item2.Get<string>("Remark", ""));//备注
                                             maction.Set("AbsenceNumber", item2.Get<string>("AbsenceNumber", ""));//缺勤人数
                                             maction.Set("Disease", item2.Get<string>("Disease", ""));//疾病
-                                            maction.Set("OrthrDisease", item2.Get<string>("OrthrDisease", ""));//其他疾病
+                                            maction.Set("OrthrDisease", item2.Get<string>("OtherDisease", ""));//其他疾病
                                             maction.Set("Symptom", item2.Get<string>("Symptom", ""));//症状
-                                            maction.Set("OrtherSymptom", item2.Get<string>("OrtherSymptom", ""));//其他症状
+                                            maction.Set("OrtherSymptom", item2.Get<string>("OtherSymptom", ""));//其他症状
                                             maction.Set("Hurt", item2.Get<string>("Hurt", ""));//伤害
-                                            maction.Set("OrtherHurt", item2.Get<string>("OrtherHurt", ""));//其他伤害
+                                            maction.Set("OrtherHurt", item2.Get<string>("OtherHurt", ""));//其他伤害
                                             maction.Set("Degree", item2.Get<string>("Degree", ""));//程度
                                             maction.Set("ReprotCode", item2.Get<string>("ReprotCode", ""));//上报编码
                                             maction.Set("CreateDate", item2.Get<string>("CreateDate", ""));//创建日期
@@ -559,6 +561,8 @@ having COUNT(1)=2";
                                         maction.Set("StandardTypeName", StandardTypeName);
 
                                         maction.Set("SchoolCode", SchoolCode);
+                                        maction.Set("Grade", Grade);
+                                        maction.Set("Class", Class);
                                         maction.Set("SchoolNumber", schoolitem.Get<string>("SchoolNumber", ""));
                                         maction.Set("SchoolName", schoolitem.Get<string>("SchoolName", ""));
                                         maction.Set("CityName", schoolitem.Get<string>("CityName", ""));
@@ -613,11 +617,11 @@ having COUNT(1)=2";
                                             maction.Set("Remark", item2.Get<string>("Remark", ""));//备注
                                             maction.Set("AbsenceNumber", item2.Get<string>("AbsenceNumber", ""));//缺勤人数
                                             maction.Set("Disease", item2.Get<string>("Disease", ""));//疾病
-                                            maction.Set("OrthrDisease", item2.Get<string>("OrthrDisease", ""));//其他疾病
+                                            maction.Set("OrthrDisease", item2.Get<string>("OtherDisease", ""));//其他疾病
                                             maction.Set("Symptom", item2.Get<string>("Symptom", ""));//症状
-                                            maction.Set("OrtherSymptom", item2.Get<string>("OrtherSymptom", ""));//其他症状
+                                            maction.Set("OrtherSymptom", item2.Get<string>("OtherSymptom", ""));//其他症状
                                             maction.Set("Hurt", item2.Get<string>("Hurt", ""));//伤害
-                                            maction.Set("OrtherHurt", item2.Get<string>("OrtherHurt", ""));//其他伤害
+                                            maction.Set("OrtherHurt", item2.Get<string>("OtherHurt", ""));//其他伤害
                                             maction.Set("Degree", item2.Get<string>("Degree", ""));//程度
                                             maction.Set("ReprotCode", item2.Get<string>("ReprotCode", ""));//上报编码
                                             maction.Set("CreateDate", item2.Get<string>("CreateDate", ""));//创建日期

@@ -98,6 +98,17 @@ namespace CompanyServer.Tests
                 "CommunityName", county + "c", "Contacts", "联系人", "ContactsPhone", phone, "LContactsPhone", leaderPhone);
         }
 
+        /// <summary>A 新发 absence of a student with one detail row per disease code.</summary>
+        public static void Absence(string code, string school, DateTime date, string grade, string cls, params string[] diseaseCodes)
+        {
+            Insert("report_student_absence", "AbsenceCode", code, "SchoolCode", school, "AbsenceDate", date.ToString("yyyy-MM-dd"), "Grade", grade, "Class", cls,
+                "StudentName", "学生" + code, "Casenature", "新发", "OtherDisease", "其他" + code, "CreateDate", date);
+            foreach (string disease in diseaseCodes)
+            {
+                Insert("report_absencedetail", "AbsenceCode", code, "DiseaseCode", disease);
+            }
+        }
+
         private static T Run<T>(string db, string sql, object[] args, Func<SqliteCommand, T> body)
         {
             using (var connection = new SqliteConnection("Data Source=" + Path.Combine(Folder, db)))
@@ -124,7 +135,15 @@ namespace CompanyServer.Tests
                     var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        object value;
+                        try
+                        {
+                            value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                        }
+                        catch (FormatException)
+                        {
+                            value = reader.GetString(i);
+                        }
                         row[reader.GetName(i)] = value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     rows.Add(row);

@@ -17,17 +17,89 @@ namespace CompanyServer.Tests
         {
             Env.Insert("report_timingsend", "timingsendcode", "t1", "sendmessage", "日报内容", "sendphone", "13900000001", "sendstatus", 0,
                 "sendappointmenttime", DateTime.Now, "remindertime", DateTime.Now.AddMinutes(-2));
+            Env.Insert("report_timingsend", "timingsendcode", "t2", "sendmessage", "稍后", "sendphone", "13900000002", "sendstatus", 0,
+                "sendappointmenttime", DateTime.Now.AddMinutes(2), "remindertime", DateTime.Now);
             using (var window = Env.Window())
             {
                 Env.Pass(window);
                 Env.Pass(window);
             }
-            Assert.Equal(new[] { ("13900000001", "\n日报内容"), ("13800000000", "短信发送成功") }, Env.Texts());
+            // t2 is in its reminder minute: the notice goes to mrsprphone on each pass of that minute.
+            Assert.Equal(new[] { ("13800000000", "短信即将在2分钟后发送"), ("13900000001", "\n日报内容"), ("13800000000", "短信发送成功"), ("13800000000", "短信即将在2分钟后发送") }
+                .OrderBy(t => t), Env.Texts().OrderBy(t => t));
             var message = Env.Rows("select * from Report_PhoneMessage").Single();
             Assert.Equal("0", message["code"]);
             Assert.Equal("日报内容", message["message"]);
             Assert.Equal("13900000001", Env.Rows("select * from Report_PhoneMessage_detail where MessageCode=@p0", message["MessageCode"]).Single()["PhoneNumber"]);
-            Assert.Equal(1, Env.Count("select sendstatus from report_timingsend"));
+            Assert.Equal(new[] { "1", "0" }, Env.Rows("select sendstatus from report_timingsend order by timingsendcode").Select(r => r["sendstatus"]));
+        }
+
+        /// <summary>A 校级 rule of two codes and a 班级 rule of three, each needing 2 students within 3 days.</summary>
+        private static void Outbreak()
+        {
+            Env.Insert("report_standard", "StandardCode", "A", "StandardName", "校级发热", "StandardType", "校级", "DiseaseCode", "D1", "DiseaseCode2", "S1",
+                "StandardDay", 3, "StandardPeoples", 2);
+            Env.Insert("report_standard", "StandardCode", "B", "StandardName", "班级腹泻", "StandardType", "班级", "DiseaseCode", "D2", "DiseaseCode2", "S2", "DiseaseCode3", "S3",
+                "StandardDay", 3, "StandardPeoples", 2);
+            foreach (string school in new[] { "s1", "s2", "s3", "s4" })
+            {
+                Env.School(school, "黄浦区", "小学", "1390000000" + school.Substring(1), "1370000000" + school.Substring(1));
+            }
+            DateTime today = DateTime.Today.AddHours(8);
+            Env.Absence("a1", "s1", today, "一年级", "1", "D1", "S1");
+            Env.Absence("a2", "s1", today.AddDays(-2), "二年级", "1", "D1", "S1");
+            Env.Absence("a3", "s1", today, "二年级", "2", "D1");                 // one code only
+            Env.Absence("b1", "s2", today, "一年级", "1", "D2", "S2", "S3");
+            Env.Absence("b2", "s2", today.AddDays(-1), "一年级", "1", "D2", "S2", "S3");
+            Env.Absence("b3", "s2", today, "一年级", "2", "D2", "S2", "S3");      // alone in its class
+            Env.Absence("c1", "s3", today, "一年级", "1", "D1", "S1");           // too few
+            Env.Absence("d1", "s4", today.AddDays(-1), "一年级", "1", "D1", "S1"); // none today
+            Env.Absence("d2", "s4", today.AddDays(-2), "一年级", "1", "D1", "S1");
+            Env.Absence("e1", "s4", today.AddDays(-3), "一年级", "1", "D1", "S1"); // outside the window
+            Env.Insert("adf_user", "usercode", "hpzxx", "username", "黄浦区中小学", "CountyName", "黄浦区", "fzcellphone1", "13600000001", "fzcellphone2", "123");
+            Env.Insert("adf_userrole", "UserCode", "hpzxx", "RoleCode", "qujk");
+        }
+
+        [Fact]
+        public void OutbreakSignalsAreRaisedOncePerSchoolOrClassAndDay()
+        {
+            Outbreak();
+            using (var window = Env.Window())
+            {
+                Env.Pass(window);
+                Env.Pass(window);
+            }
+            var signals = Env.Rows("select * from Report_Seedling order by StandardCode");
+            Assert.Equal(new[] { "A s1   2", "B s2 一年级 1 2" }, signals.Select(s => s["StandardCode"] + " " + s["SchoolCode"] + " " + s["Grade"] + " " + s["Class"] + " " + s["DiseaseNumber"]));
+            Assert.Equal("s1学校", signals[0]["SchoolName"]);
+            var cases = Env.Rows("select * from report_seedlingcases where SeedlingCode=@p0 order by AbsenceCode", signals[0]["SeedlingCode"]);
+            Assert.Equal(new[] { "a1", "a2" }, cases.Select(c => c["AbsenceCode"]));
+            Assert.Equal("其他a1", cases[0]["OrthrDisease"]);
+            Assert.Equal(new[] { "b1", "b2" }, Env.Rows("select AbsenceCode from report_seedlingcases where SeedlingCode=@p0 order by AbsenceCode", signals[1]["SeedlingCode"]).Select(c => c["AbsenceCode"]));
+        }
+
+        [Fact]
+        public void EachNewSignalIsTextedOnce()
+        {
+            Outbreak();
+            Env.Exec("update adf_datadic set dicvalue='13500000001' where diccode='curphone'");
+            Env.Insert("Report_Seedling", "SeedlingCode", "old", "SchoolCode", "s3", "SchoolName", "s3学校", "SeedlingClaim", "校级发热", "CreateDate", DateTime.Now.AddDays(-31));
+            using (var window = Env.Window())
+            {
+                Env.Pass(window);
+                Env.Pass(window);
+            }
+            string date = DateTime.Now.ToString("yyyy-MM-dd");
+            // 校级 drops the caller's numbers; 发热 adds the county's officials; then the school's leader and contact.
+            Assert.Equal(new[] { "13600000001", "13700000001", "13900000001" }, Env.Texts().Where(t => t.Content == "s1学校于" + date + "出现校级发热苗头，请及时处置。").Select(t => t.Phone));
+            // A claim with neither 校级/区级 nor 市级/区级/发热 keeps the caller's numbers and adds no officials.
+            Assert.Equal(new[] { "13500000001", "13700000002", "13900000002" }, Env.Texts().Where(t => t.Content == "s2学校于" + date + "出现班级腹泻苗头，请及时处置。").Select(t => t.Phone));
+            Assert.Equal(6, Env.Texts().Count);
+            var details = Env.Rows("select * from Report_QPhoneMessage_detail order by SchoolCode");
+            Assert.Equal(new[] { "s1", "s2" }, details.Select(d => d["SchoolCode"]));
+            Assert.Equal("13600000001,13700000001,13900000001", details[0]["QPhoneNumber"]);
+            var message = Env.Rows("select * from Report_PhoneMessage where MessageCode=@p0", details[0]["MessageCode"]).Single();
+            Assert.Equal(new[] { "1", "0" }, new[] { message["lettertype"], message["code"] });
         }
     }
 }
