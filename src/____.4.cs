@@ -338,7 +338,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                             // This text starts with "and" because the query already has "where
                             // 1=1". The s001 alias fragment matches the grade filter used for
                             // schools.
-                            wherNew = "  and a000.SchoolCode in(select schoolcode from report_student where (" + condtionGrate + ")  group by schoolcode)";
+                            wherNew = "  and s001.SchoolCode in(select schoolcode from report_student where (" + condtionGrate + ")  group by schoolcode)";
                         }
 
                         string schooltypewhere = string.Empty;
@@ -350,14 +350,14 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
 
                         // The grade and school-type filters are applied inside the inner query,
                         // before the grouping by CountyName. num is therefore the number of
-                        // filtered schools per district.
+                        // filtered schools per district that have not checked in.
                         string sql = @"  select CountyName,count(1)num from ( 
 select Contacts,ContactsPhone,SchoolLeaders,LContactsPhone,CityName,SchoolTypeName,CommunityName,CountyName,CommunityName2,SchoolCode,SchoolName,(case when isSigin>0 then '已午检打卡' else '未午检打卡' end)isSiginStr from (
 select a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName as CommunityName2,a.SchoolCode,a.SchoolName,(COUNT(c.SignInCode)+COUNT(d.SchoolCode))as'isSigin' 
 from report_school a 
 inner join report_community b on a.CommunityName=b.CommunityCode
 left join (select * from Report_NoonSignIn where CONVERT(varchar(100),CreateDate,23)='" + date1 + @"') c on a.SchoolCode=c.SchoolCode
-left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 where 1=1 " + wherNew + "" + schooltypewhere + " )m group by CountyName";
+left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 where 1=1 " + wherNew + "" + schooltypewhere + " )m where isSiginStr='未午检打卡' group by CountyName";
 
 
 
@@ -365,7 +365,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
 
 
                         sysAccount.ResetTable(sql);
-                        MDataTable dtdatar = sysAccount.Select(" isSiginStr='未午检打卡' ");
+                        MDataTable dtdatar = sysAccount.Select();
                         if (dtdatar.Rows.Count > 0)
                         {
                             // phonesb is declared outside the district loop, so numbers build up

@@ -197,7 +197,7 @@ from report_school a inner join report_community b on a.CommunityName=b.Communit
         private static void AddRow(MDataTable table, params object[] values)
         {
             MDataRow row = new MDataRow(table.Columns);
-            for (int i = 0; i < values.Length; i++)
+            for (int i = 0; i < table.Columns.Count; i++)
             {
                 row.Set(table.Columns[i], Convert.ToString(values[i]));
             }

@@ -15,6 +15,7 @@ import http.server
 import json
 import os
 import sys
+import threading
 import time
 import uuid
 from urllib.parse import parse_qs, urlsplit
@@ -79,6 +80,14 @@ class Handler(http.server.BaseHTTPRequestHandler):
         pass
 
 
+def exit_with_parent(parent):
+    """Stops the server when the program that started it is gone."""
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == "__main__":
     os.makedirs(RECORDS, exist_ok=True)
+    threading.Thread(target=exit_with_parent, args=(os.getppid(),), daemon=True).start()
     http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()

@@ -52,9 +52,9 @@ namespace CYQ.Data
             }
             var builder = new SqliteConnectionStringBuilder(conn.Replace("|DataDirectory|", AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/"));
             builder.FailIfMissing = true;
+            SqlServerDialect.Register();
             var connection = new SqliteConnection(builder.ConnectionString);
             connection.Open();
-            SqlServerDialect.Register();
             using (var command = new SqliteCommand("PRAGMA busy_timeout=10000", connection))
             {
                 command.ExecuteNonQuery();

@@ -22,7 +22,7 @@ namespace CYQ.Data
             sql = Regex.Replace(sql, @"\b(datediff|dateadd)\s*\(\s*(\w+)\s*,", "$1('$2',", Options);
             sql = Regex.Replace(sql, @"\bconvert\s*\(\s*(varchar\s*\(\s*\d+\s*\)|varchar|datetime|date)\s*,", "convert('$1',", Options);
             // (select x from ... FOR XML PATH('')) concatenates x over the rows.
-            sql = Regex.Replace(sql, @"\(\s*select\s+(.+?)\s+from\s+(.+?)\s*for\s+xml\s+path\s*\(\s*''\s*\)\s*\)", "(select group_concat($1,'') from $2)", Options);
+            sql = Regex.Replace(sql, @"\(\s*select\s+((?:(?!\bselect\b).)+?)\s+from\s+((?:(?!\bselect\b).)+?)\s*for\s+xml\s+path\s*\(\s*''\s*\)\s*\)", "(select group_concat($1,'') from $2)", Options);
             return sql;
         }
 

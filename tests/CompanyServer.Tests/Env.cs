@@ -52,7 +52,7 @@ namespace CompanyServer.Tests
             {
                 return;
             }
-            server = Process.Start(new ProcessStartInfo("python3", "sms_room_server.py 18081 \"" + Records + "\"") { UseShellExecute = false, WorkingDirectory = Folder });
+            server = Process.Start(new ProcessStartInfo("python3", "sms_room_server.py 18081 \"" + Records + "\"") { UseShellExecute = false, WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true });
             AppDomain.CurrentDomain.DomainUnload += (s, e) => server.Kill();
             for (int i = 0; i < 100; i++)
             {
