@@ -491,7 +491,8 @@ namespace CompanyServer
                                                     string condition = " studentcode=" + DbService.SetQuotesValue(item2.Get<string>("studentcode", ""), true);
                                                     // The student is looked up again by studentcode, so
                                                     // the totals come from that student's own school and
-                                                    // gender.
+                                                    // gender. The school row written below holds only
+                                                    // those totals.
                                                     MDataRow mDataRow7 = DbService.GetOne("report_student", condition, "", false);
                                                     if (mDataRow7 == null)
                                                     {
@@ -502,7 +503,7 @@ namespace CompanyServer
                                                         string schoolcode = mDataRow7.Get<string>("schoolcode", "");
                                                         string gender = mDataRow7.Get<string>("gender", "");
                                                         string sql = "select count(*) as studentpeoples from report_student where schoolcode=" + DbService.SetQuotesValue(schoolcode, true);
-                                                        MDataRow mDataRow5 = DbService.GetOne("report_school", "", "", false);
+                                                        MDataRow mDataRow5 = new MDataRow(DBTool.GetColumns("report_school"));
                                                         // Totals after the removal are the current count
                                                         // minus 1. If the result would be negative, the
                                                         // student is only logged and kept.

@@ -13,7 +13,7 @@ CREATE TABLE report_school (SchoolCode nvarchar(100), SchoolId nvarchar(100), Sc
   studentpeoples int, femalenumber int, malenumber int, GradeNumber int, ClassNumber int, ModifyDate datetime);
 CREATE TABLE report_schoolclass (SchoolClassCode nvarchar(100), SchoolCode nvarchar(100), SchoolClassName nvarchar(100), FemaleNumber int, MaleNumber int);
 CREATE TABLE report_student (studentcode nvarchar(100), schoolcode nvarchar(100), studentName nvarchar(100), idcard nvarchar(50), grade nvarchar(50), class nvarchar(50), gender nvarchar(10),
-  age int, IsValid int, createdate datetime, createusercode nvarchar(100), modifydate datetime);
+  age int, IsValid int DEFAULT 1, createdate datetime, createusercode nvarchar(100), modifydate datetime);
 CREATE TABLE report_yqzb_other (YQZBStudentCode nvarchar(100), OtherUserId nvarchar(100));
 CREATE TABLE report_student_absence (AbsenceCode nvarchar(100), SchoolCode nvarchar(100), AbsenceDate date, Grade nvarchar(50), Class nvarchar(50), OtherGrade nvarchar(50), Gender nvarchar(10),
   StudentName nvarchar(100), IdCard nvarchar(50), Age int, Casenature nvarchar(20), CaseStatus nvarchar(20), Remark nvarchar(1000), AbsenceNumber nvarchar(20), Disease nvarchar(1000),

@@ -22,7 +22,15 @@ namespace CYQ.Data
             sql = Regex.Replace(sql, @"\b(datediff|dateadd)\s*\(\s*(\w+)\s*,", "$1('$2',", Options);
             sql = Regex.Replace(sql, @"\bconvert\s*\(\s*(varchar\s*\(\s*\d+\s*\)|varchar|datetime|date)\s*,", "convert('$1',", Options);
             // (select x from ... FOR XML PATH('')) concatenates x over the rows.
-            sql = Regex.Replace(sql, @"\(\s*select\s+((?:(?!\bselect\b).)+?)\s+from\s+((?:(?!\bselect\b).)+?)\s*for\s+xml\s+path\s*\(\s*''\s*\)\s*\)", "(select group_concat($1,'') from $2)", Options);
+            Match forXml;
+            while ((forXml = Regex.Match(sql, @"\s*for\s+xml\s+path\s*\(\s*''\s*\)\s*\)", RegexOptions.IgnoreCase)).Success)
+            {
+                int select = sql.LastIndexOf("select", forXml.Index, StringComparison.OrdinalIgnoreCase);
+                int open = sql.LastIndexOf('(', select);
+                Match from = Regex.Match(sql.Substring(select, forXml.Index - select), @"\sfrom\s", RegexOptions.IgnoreCase);
+                string rows = sql.Substring(select + from.Index, forXml.Index - select - from.Index);
+                sql = sql.Substring(0, open) + "(select group_concat(" + sql.Substring(select + 6, from.Index - 6) + ",'')" + rows + ")" + sql.Substring(forXml.Index + forXml.Length);
+            }
             return sql;
         }
 

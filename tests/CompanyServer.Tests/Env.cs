@@ -144,7 +144,7 @@ namespace CompanyServer.Tests
                         {
                             value = reader.GetString(i);
                         }
-                        row[reader.GetName(i)] = value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                        row[reader.GetName(i)] = value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     rows.Add(row);
                 }
