@@ -106,6 +106,12 @@ namespace Aspose.Cells.Rendering
                         }
                     }
                 }
+                foreach (CellRangeAddress region in merged.Where(m => m.FirstRow < rows.Count && m.FirstColumn < rows[m.FirstRow].Length))
+                {
+                    int last = Math.Min(region.LastColumn, columns - 1);
+                    int missing = (int)measure.MeasureString(rows[region.FirstRow][region.FirstColumn], font).Width + 2 * Padding - widths.Skip(region.FirstColumn).Take(last - region.FirstColumn + 1).Sum();
+                    widths[last] += Math.Max(missing, 0);
+                }
                 int rowHeight = font.Height + 2 * Padding;
                 int left = Pixels(worksheet.PageSetup.LeftMargin), top = Pixels(worksheet.PageSetup.TopMargin);
                 int width = left + Math.Max(widths.Sum(), 1) + Pixels(worksheet.PageSetup.RightMargin) + 1;

@@ -102,4 +102,33 @@ namespace CompanyServer.Tests
             Assert.Equal(new[] { "1", "0" }, new[] { message["lettertype"], message["code"] });
         }
     }
+
+    /// <summary>The SQL Server forms of the program's SQL, run on SQLite through the stand-in.</summary>
+    public class SqlServerFormsTests
+    {
+        [Fact]
+        public void NotTimelyListComputesStatusesAndPages()
+        {
+            Env.Reset();
+            DateTime deadline = DateTime.Today.AddHours(9);
+            Env.School("s1", "黄浦区", "小学", "13900000001", "");
+            Env.School("s2", "黄浦区", "小学", "13900000002", "");
+            Env.School("s3", "徐汇区", "小学", "13900000003", "");
+            Env.School("s4", "徐汇区", "小学", "13900000004", "");
+            // On the deadline counts as on time, one second later as late; an emergency counts by its date.
+            Env.Insert("report_noabsence", "NoAbsenceId", "n1", "SchoolCode", "s1", "TianBiaoDate", Env.Today, "WuRenLeiXing", "无人缺课", "CreateDate", deadline);
+            Env.Insert("report_suspension", "SuspensionId", "p2", "SchoolCode", "s2", "SuspnDate", Env.Today, "IsClasses", "停课", "CreateDate", deadline.AddSeconds(1));
+            Env.Insert("report_emergency", "EmergencyId", "e3", "SchoolCode", "s3", "CreateDate", deadline.AddHours(-1));
+            Env.Insert("report_emergency", "EmergencyId", "e4", "SchoolCode", "s4", "CreateDate", deadline.AddDays(-1));
+            using (var window = Env.Window())
+            {
+                int count = 0, pages = 0;
+                var all = window.GetNotTimelyList(Env.Field<string>(window, "con"), Env.Today, "", "", 1, 10, "", ref count, ref pages);
+                Assert.Equal(new[] { "s3 已报", "s4 未报", "s1 已报", "s2 未及时报告" }, all.Rows.Select(r => r.Get<string>("SchoolCode") + " " + r.Get<string>("ReportStatus")));
+                var page = window.GetNotTimelyList(Env.Field<string>(window, "con"), Env.Today, "黄浦", "", 2, 1, "", ref count, ref pages);
+                Assert.Equal(new[] { "s2" }, page.Rows.Select(r => r.Get<string>("SchoolCode")));
+                Assert.Equal(new[] { 2, 2 }, new[] { count, pages });
+            }
+        }
+    }
 }
