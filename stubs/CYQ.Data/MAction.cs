@@ -14,7 +14,6 @@ namespace CYQ.Data
     public enum InsertOp
     {
         None,
-        Fill,
         ID
     }
 
@@ -40,9 +39,6 @@ namespace CYQ.Data
 
         /// <summary>The row being built for Insert and Update.</summary>
         public MDataRow Data { get; private set; }
-
-        /// <summary>The last error, if any.</summary>
-        public string DebugInfo { get; private set; } = "";
 
         internal static SqliteConnection Open(string conn)
         {
@@ -104,7 +100,7 @@ namespace CYQ.Data
             {
                 sql += " limit " + pageSize + " offset " + (Math.Max(pageIndex, 1) - 1) * pageSize;
             }
-            var table = new MDataTable(source);
+            var table = new MDataTable();
             using (SqliteCommand command = Command(sql, parameters))
             using (SqliteDataReader reader = command.ExecuteReader())
             {
@@ -206,8 +202,7 @@ namespace CYQ.Data
             }
             catch (SqliteException ex)
             {
-                DebugInfo = ex.Message + " : " + sql;
-                Console.Error.WriteLine("CYQ.Data: " + DebugInfo);
+                Console.Error.WriteLine("CYQ.Data: " + ex.Message + " : " + sql);
                 return 0;
             }
         }

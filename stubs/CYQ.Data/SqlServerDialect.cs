@@ -13,14 +13,14 @@ namespace CYQ.Data
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private static bool registered;
 
-        public static string ToSqlite(string sql)
+        internal static string ToSqlite(string sql)
         {
             sql = StripCommentsAndConcat(sql);
             sql = Regex.Replace(sql, @"\bdbo\.", "", Options);
             sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", Options);
             // The unit of DATEDIFF / DATEADD and the type of CONVERT become text arguments.
             sql = Regex.Replace(sql, @"\b(datediff|dateadd)\s*\(\s*(\w+)\s*,", "$1('$2',", Options);
-            sql = Regex.Replace(sql, @"\bconvert\s*\(\s*(varchar\s*\(\s*\d+\s*\)|varchar|datetime|date)\s*,", "convert('$1',", Options);
+            sql = Regex.Replace(sql, @"\bconvert\s*\(\s*(varchar\s*\(\s*\d+\s*\)|datetime)\s*,", "convert('$1',", Options);
             // (select x from ... FOR XML PATH('')) concatenates x over the rows.
             Match forXml;
             while ((forXml = Regex.Match(sql, @"\s*for\s+xml\s+path\s*\(\s*''\s*\)\s*\)", RegexOptions.IgnoreCase)).Success)
@@ -111,7 +111,7 @@ namespace CYQ.Data
             public override object Invoke(object[] args) => Text(DateTime.Now);
         }
 
-        /// <summary>DATEDIFF(unit, a, b): the unit boundaries crossed from a to b.</summary>
+        /// <summary>DATEDIFF(unit, a, b): the second (SECOND) or day (DAY, dd) boundaries crossed from a to b.</summary>
         [SqliteFunction(Name = "datediff", Arguments = 3, FuncType = FunctionType.Scalar)]
         private class DateDiff : SqliteFunction
         {
@@ -122,23 +122,15 @@ namespace CYQ.Data
                 {
                     return null;
                 }
-                switch (args[0].ToString().ToLowerInvariant())
+                if (args[0].ToString().Equals("second", StringComparison.OrdinalIgnoreCase))
                 {
-                    case "second":
-                    case "ss":
-                        return (long)(to.Value.AddTicks(-to.Value.Ticks % TimeSpan.TicksPerSecond) - from.Value.AddTicks(-from.Value.Ticks % TimeSpan.TicksPerSecond)).TotalSeconds;
-                    case "minute":
-                    case "mi":
-                        return (long)(to.Value.AddSeconds(-to.Value.Second) - from.Value.AddSeconds(-from.Value.Second)).TotalMinutes;
-                    case "hour":
-                    case "hh":
-                        return (long)(to.Value.Date.AddHours(to.Value.Hour) - from.Value.Date.AddHours(from.Value.Hour)).TotalHours;
-                    default:
-                        return (long)(to.Value.Date - from.Value.Date).TotalDays;
+                    return (long)(to.Value.AddTicks(-to.Value.Ticks % TimeSpan.TicksPerSecond) - from.Value.AddTicks(-from.Value.Ticks % TimeSpan.TicksPerSecond)).TotalSeconds;
                 }
+                return (long)(to.Value.Date - from.Value.Date).TotalDays;
             }
         }
 
+        /// <summary>DATEADD(day, n, d).</summary>
         [SqliteFunction(Name = "dateadd", Arguments = 3, FuncType = FunctionType.Scalar)]
         private class DateAdd : SqliteFunction
         {
@@ -149,22 +141,7 @@ namespace CYQ.Data
                 {
                     return null;
                 }
-                double n = Convert.ToDouble(args[1], CultureInfo.InvariantCulture);
-                switch (args[0].ToString().ToLowerInvariant())
-                {
-                    case "second":
-                        return Text(date.Value.AddSeconds(n));
-                    case "minute":
-                        return Text(date.Value.AddMinutes(n));
-                    case "hour":
-                        return Text(date.Value.AddHours(n));
-                    case "month":
-                        return Text(date.Value.AddMonths((int)n));
-                    case "year":
-                        return Text(date.Value.AddYears((int)n));
-                    default:
-                        return Text(date.Value.AddDays(n));
-                }
+                return Text(date.Value.AddDays(Convert.ToDouble(args[1], CultureInfo.InvariantCulture)));
             }
         }
 
@@ -178,10 +155,10 @@ namespace CYQ.Data
             {
                 return null;
             }
-            if (type.StartsWith("date"))
+            if (type == "datetime")
             {
                 DateTime? date = ToDate(value);
-                return date == null ? null : type == "date" ? date.Value.ToString("yyyy-MM-dd") : Text(date.Value);
+                return date == null ? null : Text(date.Value);
             }
             string text = Convert.ToString(value, CultureInfo.InvariantCulture);
             if (args.Length > 2 && ToDate(value) is DateTime styled)

@@ -19,7 +19,7 @@ namespace CYQ.Data.Table
         public object Value { get; set; }
 
         /// <summary>True when the cell holds a value (not unset, not NULL).</summary>
-        public bool HasValue => Value != null && !(Value is DBNull);
+        internal bool HasValue => Value != null && !(Value is DBNull);
 
         public override string ToString() => MDataRow.ConvertTo(Value, typeof(string)) as string ?? "";
     }
@@ -41,11 +41,11 @@ namespace CYQ.Data.Table
             }
         }
 
-        public IEnumerable<MDataCell> Cells => cells;
+        internal IEnumerable<MDataCell> Cells => cells;
 
         public MDataCell this[string name] => Find(name) ?? new MDataCell { ColumnName = name };
 
-        public MDataCell Find(string name) => cells.FirstOrDefault(c => string.Equals(c.ColumnName, name, StringComparison.OrdinalIgnoreCase));
+        internal MDataCell Find(string name) => cells.FirstOrDefault(c => string.Equals(c.ColumnName, name, StringComparison.OrdinalIgnoreCase));
 
         public MDataRow Set(string name, object value)
         {
@@ -141,17 +141,6 @@ namespace CYQ.Data.Table
 
     public class MDataTable
     {
-        public MDataTable()
-        {
-        }
-
-        public MDataTable(string tableName)
-        {
-            TableName = tableName;
-        }
-
-        public string TableName { get; set; }
-
         public MDataColumn Columns { get; } = new MDataColumn();
 
         public List<MDataRow> Rows { get; } = new List<MDataRow>();
