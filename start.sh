@@ -8,7 +8,7 @@ dotnet build src/CompanyServer.csproj -nologo -v q
 bin=src/bin/Debug/net48
 [ -f "$bin/yqzb.db" ] || cat src/schema.sql src/settings.sql | sqlite3 -cmd "PRAGMA journal_mode=WAL" "$bin/yqzb.db"
 [ -f "$bin/jk.db" ] || sqlite3 -cmd "PRAGMA journal_mode=WAL" "$bin/jk.db" < stubs/jk/jk_schema.sql
-python3 stubs/sms_room_server.py 18080 "$PWD/records" &
+python3 stubs/sms_room_server.py 18080 "$PWD/records" $$ &
 server=$!
 trap 'kill $server' EXIT
 export MONO_IOMAP=all

@@ -64,7 +64,7 @@ namespace CompanyServer
                         var schools = inCounty(reports, county).Where(unreported).ToList();
                         var signs = inCounty(signIns, county).Where(unchecked_).ToList();
                         AddRow(table, county, schools.Count(o => !kindergarten(o)), schools.Count(kindergarten), signs.Count(o => !kindergarten(o)), signs.Count(kindergarten),
-                            inCounty(reports, county).Select(o => o.Get<string>("CityName", "")).FirstOrDefault(), county, county);
+                            inCounty(signIns, county).Select(o => o.Get<string>("CityName", "")).FirstOrDefault(), county, county);
                     }
                     return table;
                 case 8:

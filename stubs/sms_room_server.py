@@ -7,7 +7,7 @@ the absolute URL of the real server. It records every text (one line per number 
 sms.jsonl) and every uploaded file (under rooms/<room>/, listed in rooms.jsonl) in the records
 folder, and answers as the real servers do: JSON with a code and, for texts, a new batchId.
 
-usage: sms_room_server.py PORT RECORDS_FOLDER
+usage: sms_room_server.py PORT RECORDS_FOLDER [PID: stop when that process is gone]
 """
 import email.parser
 import email.policy
@@ -80,14 +80,18 @@ class Handler(http.server.BaseHTTPRequestHandler):
         pass
 
 
-def exit_with_parent(parent):
+def exit_with(pid):
     """Stops the server when the program that started it is gone."""
-    while os.getppid() == parent:
+    while True:
+        try:
+            os.kill(pid, 0)
+        except OSError:
+            os._exit(0)
         time.sleep(1)
-    os._exit(0)
 
 
 if __name__ == "__main__":
     os.makedirs(RECORDS, exist_ok=True)
-    threading.Thread(target=exit_with_parent, args=(os.getppid(),), daemon=True).start()
+    if len(sys.argv) > 3:
+        threading.Thread(target=exit_with, args=(int(sys.argv[3]),), daemon=True).start()
     http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()

@@ -52,19 +52,34 @@ namespace CompanyServer.Tests
             {
                 return;
             }
-            server = Process.Start(new ProcessStartInfo("python3", "sms_room_server.py 18081 \"" + Records + "\"") { UseShellExecute = false, WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true });
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => server.Kill();
-            for (int i = 0; i < 100; i++)
+            // A server of an earlier run stops within a second of that run's end.
+            for (int i = 0; i < 50 && Listening(); i++)
             {
-                try
-                {
-                    new TcpClient("127.0.0.1", 18081).Close();
-                    return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
+                Thread.Sleep(100);
+            }
+            var start = new ProcessStartInfo("python3", "sms_room_server.py 18081 \"" + Records + "\" " + Process.GetCurrentProcess().Id)
+            {
+                UseShellExecute = false, WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            // The server keeps the real clock when the tests run under faketime.
+            start.EnvironmentVariables.Remove("LD_PRELOAD");
+            server = Process.Start(start);
+            for (int i = 0; i < 100 && !Listening(); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        private static bool Listening()
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", 18081).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
             }
         }
 

@@ -57,5 +57,29 @@ namespace CompanyServer.Tests
             Assert.Equal(2, workbook.NumberOfSheets);
             Assert.Equal("校级发热", workbook.GetSheetAt(1).GetRow(1).GetCell(2).StringCellValue);
         }
+    
+        [Fact]
+        public void DayListsCountSchoolsAndSignalsPerCounty()
+        {
+            Env.School("s1", "黄浦区", "小学", "13900000001", "");
+            Env.School("s2", "黄浦区", "幼儿园", "13900000002", "");
+            Env.School("s3", "徐汇区", "小学", "13900000003", "");
+            Env.Insert("Report_NoonSignIn", "SignInCode", "q1", "SchoolCode", "s1", "CreateDate", DateTime.Now);
+            Env.Insert("report_noabsence", "NoAbsenceId", "n2", "SchoolCode", "s2", "TianBiaoDate", Env.Today, "WuRenLeiXing", "无人缺课", "CreateDate", DateTime.Today);
+            Env.Insert("Report_Seedling", "SeedlingCode", "m1", "CountyName", "黄浦区", "SeedlingClaim", "校级发热", "ResultStatues", "1", "CreateDate", DateTime.Now.AddDays(-3));
+            Env.Insert("Report_Seedling", "SeedlingCode", "m2", "CountyName", "黄浦区", "SeedlingClaim", "班级发热", "ResultStatues", "0", "CreateDate", DateTime.Now);
+            Env.Insert("Report_Seedling", "SeedlingCode", "m3", "CountyName", "黄浦区", "SeedlingClaim", "班级腹泻", "ResultStatues", "0", "CreateDate", DateTime.Now);
+            using (var window = Env.Window())
+            {
+                string con = Env.Field<string>(window, "con");
+                Func<int, string[]> rows = type => window.GetDayList(con, type).Rows.Select(r => string.Join(" ", window.GetDayList(con, type).Columns.Select(c => r.Get<string>(c)))).ToArray();
+                Assert.Equal(new[] { "徐汇区 1 0 1", "黄浦区 2 1 1" }, rows(8));
+                Assert.Equal(new[] { "徐汇区 1 0 0 1", "黄浦区 2 1 0 1" }, rows(9));
+                Assert.Equal(new[] { "徐汇区 1 0 1 0 上海市 徐汇区 徐汇区", "黄浦区 1 0 0 1 上海市 黄浦区 黄浦区" }, rows(13));
+                Assert.Equal(new[] { "黄浦区 2 1 1" }, rows(10));
+                Assert.Single(rows(6));
+                Assert.Empty(rows(2));
+            }
+        }
     }
 }
