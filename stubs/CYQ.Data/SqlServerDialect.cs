@@ -147,7 +147,7 @@ namespace CYQ.Data
 
         /// <summary>CONVERT(type, x [, style]): datetime gives the date as text; varchar(N) cuts to N,
         /// a date styled 20/120 as yyyy-MM-dd HH:mm:ss and 23 as yyyy-MM-dd.</summary>
-        internal static object Convert3(object[] args)
+        internal static object ConvertValue(object[] args)
         {
             string type = args[0].ToString().ToLowerInvariant();
             object value = args[1];
@@ -172,13 +172,13 @@ namespace CYQ.Data
         [SqliteFunction(Name = "convert", Arguments = 2, FuncType = FunctionType.Scalar)]
         private class ConvertTo : SqliteFunction
         {
-            public override object Invoke(object[] args) => Convert3(args);
+            public override object Invoke(object[] args) => ConvertValue(args);
         }
 
         [SqliteFunction(Name = "convert", Arguments = 3, FuncType = FunctionType.Scalar)]
         private class ConvertStyled : SqliteFunction
         {
-            public override object Invoke(object[] args) => Convert3(args);
+            public override object Invoke(object[] args) => ConvertValue(args);
         }
 
         /// <summary>STUFF(text, start, length, insert): replaces length characters from start (1-based).</summary>

@@ -99,17 +99,13 @@ namespace CYQ.Data.Table
                 return null;
             }
             Type target = Nullable.GetUnderlyingType(type) ?? type;
-            if (target.IsInstanceOfType(value) && target != typeof(object))
+            if (target.IsInstanceOfType(value))
             {
                 return value;
             }
             if (target == typeof(string))
             {
                 return value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-            if (target == typeof(object))
-            {
-                return value;
             }
             string text = Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
             try
