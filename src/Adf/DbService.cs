@@ -18,8 +18,7 @@ namespace Adf.Core.Db
         {
             using (MAction action = new MAction(tableOrSql))
             {
-                string filter = string.IsNullOrWhiteSpace(where) ? "1=1" : where;
-                return action.Select(1, top, filter + (string.IsNullOrWhiteSpace(orderBy) ? "" : " order by " + orderBy), out int count);
+                return action.Select(1, top, where + (string.IsNullOrWhiteSpace(orderBy) ? "" : " order by " + orderBy), out int count);
             }
         }
 

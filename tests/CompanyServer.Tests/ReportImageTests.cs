@@ -72,7 +72,11 @@ namespace CompanyServer.Tests
             using (var window = Env.Window())
             {
                 string con = Env.Field<string>(window, "con");
-                Func<int, string[]> rows = type => window.GetDayList(con, type).Rows.Select(r => string.Join(" ", window.GetDayList(con, type).Columns.Select(c => r.Get<string>(c)))).ToArray();
+                Func<int, string[]> rows = type =>
+                {
+                    var table = window.GetDayList(con, type);
+                    return table.Rows.Select(r => string.Join(" ", table.Columns.Select(c => r.Get<string>(c)))).ToArray();
+                };
                 Assert.Equal(new[] { "徐汇区 1 0 1", "黄浦区 2 1 1" }, rows(8));
                 Assert.Equal(new[] { "徐汇区 1 0 0 1", "黄浦区 2 1 0 1" }, rows(9));
                 Assert.Equal(new[] { "徐汇区 1 0 1 0 上海市 徐汇区 徐汇区", "黄浦区 1 0 0 1 上海市 黄浦区 黄浦区" }, rows(13));
