@@ -125,7 +125,8 @@ namespace CompanyServer
 
         /// <summary>
         /// The timer stays off while the worker runs, so passes never overlap; RunWorkerCompleted
-        /// turns it back on. A pass starts only after nextDatetime has passed.
+        /// turns it back on while the passes are meant to run (the button says 停止). A pass starts
+        /// only after nextDatetime has passed.
         /// </summary>
         private void timer1_Tick(object sender, EventArgs e)
         {
@@ -606,8 +607,8 @@ namespace CompanyServer
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // This also runs when DoWork threw, such as when a dictionary row is missing, so the
-            // loop keeps going.
-            timer1.Enabled = true;
+            // loop keeps going, unless 停止 was pressed while the pass ran.
+            timer1.Enabled = 开启.Text == "停止";
             // The next due time moves forward from the previous due time, not from now. With a 60
             // second interval started at 10:00:00, passes fall due at 10:01:00, 10:02:00 and so
             // on. If a pass overruns, nextDatetime is still in the past and the next tick starts

@@ -70,6 +70,9 @@ namespace CompanyServer.Tests
             }
         }
 
+        /// <summary>Pauses (SIGSTOP) or resumes the stand-in server: a request to a paused server waits for its answer.</summary>
+        public static void PauseServer(bool pause) => Process.Start("kill", (pause ? "-STOP " : "-CONT ") + server.Id).WaitForExit();
+
         private static bool Listening()
         {
             try
