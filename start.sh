@@ -4,6 +4,10 @@
 # chat-room stand-in server (records in records/). Runs under xvfb-run when there is no display.
 set -euo pipefail
 cd "$(dirname "$0")"
+# Under faketime only the program takes the fake clock (its monotonic clock stays real, as in the tests):
+# the build, the stand-in server and Xvfb keep the real one.
+fake=${LD_PRELOAD:-}
+unset LD_PRELOAD
 dotnet build src/CompanyServer.csproj -nologo -v q
 bin=src/bin/Debug/net48
 [ -f "$bin/yqzb.db" ] || cat src/schema.sql src/settings.sql | sqlite3 -cmd "PRAGMA journal_mode=WAL" "$bin/yqzb.db"
@@ -12,8 +16,9 @@ python3 stubs/sms_room_server.py 18080 "$PWD/records" $$ &
 server=$!
 trap 'kill $server' EXIT
 export MONO_IOMAP=all
+program=(env ${fake:+LD_PRELOAD="$fake" DONT_FAKE_MONOTONIC=1} mono "$bin/CompanyServer.exe" "$@")
 if [ -z "${DISPLAY:-}" ]; then
-  xvfb-run -a mono "$bin/CompanyServer.exe" "$@"
+  xvfb-run -a "${program[@]}"
 else
-  mono "$bin/CompanyServer.exe" "$@"
+  "${program[@]}"
 fi
