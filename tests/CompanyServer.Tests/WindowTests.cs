@@ -86,6 +86,7 @@ namespace CompanyServer.Tests
                 Assert.Contains(Env.Texts(), t => t.Phone == "13900000002");
                 Assert.False(Env.Field<System.Windows.Forms.Timer>(window, "timer1").Enabled);
                 Events(() => !worker.IsBusy, 60);
+                Assert.False(worker.IsBusy);
                 Assert.Equal(due.AddSeconds(2), Env.Field<DateTime>(window, "nextDatetime"));
             }
         }
