@@ -167,12 +167,12 @@ having COUNT(1)=3";
                                         string casessql = $@"select b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode,COUNT(1)alcount 
 from report_absencedetail a inner join Report_Student_Absence b on a.AbsenceCode=b.AbsenceCode
 where  (a.DiseaseCode='{SqlText(DiseaseCode)}' or a.DiseaseCode='{SqlText(DiseaseCode2)}' or a.DiseaseCode='{SqlText(DiseaseCode3)}') 
-and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay} and SchoolCode='{SqlText(SchoolCode)}' and Casenature='新发' --在这区间内最近的几天
+and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay}-1 and SchoolCode='{SqlText(SchoolCode)}' and Casenature='新发' --在这区间内最近的几天
 group by b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode
 having COUNT(1)=3";
-                                        // This window uses <= StandardDay, without the -1. With
-                                        // StandardDay 3 it takes DATEDIFF 0 to 3, which is today
-                                        // and three earlier days. The inner join and the same
+                                        // This window is the counted one, <= StandardDay-1. With
+                                        // StandardDay 3 it takes DATEDIFF 0 to 2, which is today
+                                        // and two earlier days. The inner join and the same
                                         // HAVING count select the absence records that carry all
                                         // three codes, and these become the linked cases.
                                         maction.ResetTable(casessql);
@@ -310,11 +310,11 @@ having COUNT(1)=2";
                                         string casessql = $@"select b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode,COUNT(1)alcount 
 from report_absencedetail a inner join Report_Student_Absence b on a.AbsenceCode=b.AbsenceCode
 where  (a.DiseaseCode='{SqlText(DiseaseCode)}' or a.DiseaseCode='{SqlText(DiseaseCode2)}' or a.DiseaseCode='{SqlText(DiseaseCode3)}') 
-and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay} and SchoolCode='{SqlText(SchoolCode)}' and Casenature='新发' --在这区间内最近的几天
+and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay}-1 and SchoolCode='{SqlText(SchoolCode)}' and Casenature='新发' --在这区间内最近的几天
 group by b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode
 having COUNT(1)=2";
-                                        // This window is <= StandardDay. With 3 it takes DATEDIFF
-                                        // 0 to 3, and each linked record carries exactly two
+                                        // This window is <= StandardDay-1. With 3 it takes DATEDIFF
+                                        // 0 to 2, and each linked record carries exactly two
                                         // matching codes.
                                         maction.ResetTable(casessql);
                                         var result2 = maction.Select() ?? new CYQ.Data.Table.MDataTable();
@@ -456,12 +456,12 @@ having COUNT(1)=3";
                                         string casessql = $@"select b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode,COUNT(1)alcount 
 from report_absencedetail a inner join Report_Student_Absence b on a.AbsenceCode=b.AbsenceCode
 where  (a.DiseaseCode='{SqlText(DiseaseCode)}' or a.DiseaseCode='{SqlText(DiseaseCode2)}' or a.DiseaseCode='{SqlText(DiseaseCode3)}') 
-and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay} and Casenature='新发' and SchoolCode='{SqlText(SchoolCode)}'and Grade='{SqlText(Grade)}' and Class='{SqlText(Class)}' --在这区间内最近的几天
+and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay}-1 and Casenature='新发' and SchoolCode='{SqlText(SchoolCode)}'and Grade='{SqlText(Grade)}' and Class='{SqlText(Class)}' --在这区间内最近的几天
 group by b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode
 having COUNT(1)=3";
                                         // The linked cases are limited to this grade and class.
-                                        // The window is <= StandardDay, which for 3 means DATEDIFF
-                                        // 0 to 3.
+                                        // The window is <= StandardDay-1, which for 3 means
+                                        // DATEDIFF 0 to 2.
                                         maction.ResetTable(casessql);
                                         var result2 = maction.Select() ?? new CYQ.Data.Table.MDataTable();
                                         foreach (var item2 in result2.Rows)
@@ -591,11 +591,11 @@ having COUNT(1)=2";
                                         string casessql = $@"select b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode,COUNT(1)alcount 
 from report_absencedetail a inner join Report_Student_Absence b on a.AbsenceCode=b.AbsenceCode
 where  (a.DiseaseCode='{SqlText(DiseaseCode)}' or a.DiseaseCode='{SqlText(DiseaseCode2)}' or a.DiseaseCode='{SqlText(DiseaseCode3)}') 
-and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay} and Casenature='新发' and SchoolCode='{SqlText(SchoolCode)}'and Grade='{SqlText(Grade)}' and Class='{SqlText(Class)}' --在这区间内最近的几天
+and DATEDIFF(DAY,AbsenceDate,GETDATE())<={StandardDay}-1 and Casenature='新发' and SchoolCode='{SqlText(SchoolCode)}'and Grade='{SqlText(Grade)}' and Class='{SqlText(Class)}' --在这区间内最近的几天
 group by b.AbsenceCode,SchoolCode,AbsenceDate,Grade,Class,OtherGrade,Gender,StudentName,Age,Casenature,CaseStatus,Remark,AbsenceNumber,Disease,OtherDisease,Symptom,OtherSymptom,Hurt,OtherHurt,Degree,ReprotCode,CreateDate,CreateUserCode,ModifyDate,ModifyUserCode
 having COUNT(1)=2";
                                         // The linked two-code cases come from this class only,
-                                        // over DATEDIFF 0 to StandardDay.
+                                        // over DATEDIFF 0 to StandardDay-1.
                                         maction.ResetTable(casessql);
                                         var result2 = maction.Select() ?? new CYQ.Data.Table.MDataTable();
                                         foreach (var item2 in result2.Rows)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace CompanyServer
 {
@@ -7,6 +8,19 @@ namespace CompanyServer
     {
         public int code { get; set; }
         public string batchId { get; set; }
+
+        /// <summary>The reply read as JSON; null when it is empty or not JSON (such as an error page).</summary>
+        public static Root Parse(string reply)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<Root>(reply);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
     }
 }
 

@@ -231,10 +231,10 @@ namespace CompanyServer
                                 {
                                     using (MAction yqzbMAction = new MAction("report_school", yqzbConn))
                                     {
-                                        // If no local school matches, an empty row is used. Its
-                                        // SchoolCode is then "", so the class and student steps
-                                        // below run against an empty school code.
-                                        MDataRow mDataRow2 = DbService.GetOne(string.Format(SyncDataHelper.BasicSqlForYQZB, " AND report_school.SchoolId='" + EscapeSql(row["SchoolID"]) + "'"), "", "", false) ?? new MDataRow();
+                                        // An org with no local school is passed over, so no
+                                        // class or student is written under an empty school code.
+                                        MDataRow mDataRow2 = DbService.GetOne(string.Format(SyncDataHelper.BasicSqlForYQZB, " AND report_school.SchoolId='" + EscapeSql(row["SchoolID"]) + "'"), "", "", false);
+                                        if (mDataRow2 == null) continue;
                                         try
                                         {
                                             // Name = city + county (the defaults apply when the
@@ -333,10 +333,11 @@ namespace CompanyServer
                                         {
                                             yqzbMAction.ResetTable("report_student");
                                             yqzbMAction.BeginTransation();
-                                            MDataRow jkChildInfosRow = listUpdate.FirstOrDefault((MDataRow o) => o.Get<string>("ChildID", "") == mDatas.Get<string>("OtherUserId", "") && o.Get<string>("SchoolID", "") == o.Get<string>("SchoolID", ""));
+                                            MDataRow jkChildInfosRow = listUpdate.FirstOrDefault((MDataRow o) => o.Get<string>("ChildID", "") == mDatas.Get<string>("OtherUserId", "") && o.Get<string>("SchoolID", "") == mDatas.Get<string>("SchoolID", ""));
                                             if (jkChildInfosRow == null)
                                             {
                                                 LogHelper.WriteLog("OtherUserId:" + mDatas.Get<string>("OtherUserId", "") + "|schoolcode:" + mDataRow2.Get<string>("SchoolCode", "") + "|SchoolID:" + row["SchoolID"], logpath);
+                                                yqzbMAction.EndTransation();
                                             }
                                             else
                                             {
@@ -349,15 +350,13 @@ namespace CompanyServer
                                                 yqzbMAction.Set("gender", jkChildInfosRow.Get<string>("Gender", ""));
                                                 yqzbMAction.Set("createdate", jkChildInfosRow.Get<string>("CreateTime", ""));
                                                 string birthday = jkChildInfosRow.Get<string>("Birthday", "");
-                                                if (!string.IsNullOrEmpty(birthday))
+                                                if (DateTime.TryParse(birthday, out DateTime dateTime))
                                                 {
                                                     // Age = year difference, plus 1 when the current
                                                     // month is at or past the birth month. Born 2019-03
                                                     // and run in 2024-05 gives 5 + 1 = 6. Run in
-                                                    // 2024-02, it gives 5. Convert.ToDateTime throws on
-                                                    // an unparsable date, and that exception is not
-                                                    // caught here.
-                                                    DateTime dateTime = Convert.ToDateTime(birthday);
+                                                    // 2024-02, it gives 5. An empty or unparsable
+                                                    // birthday leaves the age as it is.
                                                     int num = DateTime.Now.Year - dateTime.Year;
                                                     int num2 = DateTime.Now.Month - dateTime.Month;
                                                     if (num2 >= 0)
@@ -397,9 +396,8 @@ namespace CompanyServer
                                             yqzbMAction.Set("createusercode", "admin");
                                             yqzbMAction.Set("modifydate", mDatas.Get<string>("UpdateTime", ""));
                                             string birthday = mDatas.Get<string>("Birthday", "");
-                                            if (!string.IsNullOrEmpty(birthday))
+                                            if (DateTime.TryParse(birthday, out DateTime dateTime))
                                             {
-                                                DateTime dateTime = Convert.ToDateTime(birthday);
                                                 int num3 = DateTime.Now.Year - dateTime.Year;
                                                 int num4 = DateTime.Now.Month - dateTime.Month;
                                                 if (num4 >= 0)
@@ -439,9 +437,8 @@ namespace CompanyServer
                                             {
                                                 yqzbMAction.BeginTransation();
                                                 // The student insert, the school total update and
-                                                // the link insert run in one transaction. If the
-                                                // insert returns false, EndTransation is never
-                                                // reached.
+                                                // the link insert run in one transaction, which is
+                                                // ended whether or not the insert succeeds.
                                                 if (yqzbMAction.Insert(InsertOp.None))
                                                 {
                                                     yqzbMAction.ResetTable("report_school");
@@ -461,8 +458,8 @@ namespace CompanyServer
                                                         LogHelper.WriteLog("新增学生ID关联表错误:" + studentcode + "|" + mDatas.Get<string>("ChildID", ""), logpath);
                                                         yqzbMAction.RollBack();
                                                     }
-                                                    yqzbMAction.EndTransation();
                                                 }
+                                                yqzbMAction.EndTransation();
                                             }
                                             catch (Exception)
                                             {

@@ -32,7 +32,7 @@ namespace CompanyServer
             // removes the log of texts already sent.
             ExeMsgInfo eModel = new ExeMsgInfo();
             // Filings stamped after this moment fall into the third status rather than '已报'.
-            string nowts = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction mAction = new MAction("Report_PhoneMessage", conn))
             {
@@ -189,7 +189,7 @@ namespace CompanyServer
                         if (!string.IsNullOrEmpty(schoolphones))
                         {
                             schoolphones = schoolphones.TrimEnd(',');
-                            phonestr = phonestr.TrimEnd(',');
+                            phonestr = phonestr.TrimEnd(',', '|');
                             #region 云南深圳平台
                             // The message is encoded once with the machine's default code page and
                             // reused for every batch. The bytes sent therefore depend on that code
@@ -217,10 +217,9 @@ namespace CompanyServer
                                     // If HttpGet2 threw, postResult is still empty and
                                     // deserializes to null. If the reply itself was empty, the
                                     // property access above threw after a null result. Both cases
-                                    // store code 400 and an empty batchId. A reply body that is
-                                    // not JSON makes this call throw, and that exception leaves
-                                    // through the outer catch and rolls back the whole run.
-                                    returnValue2 = JsonConvert.DeserializeObject<Root>(postResult);
+                                    // store code 400 and an empty batchId, and so does a reply
+                                    // body that is not JSON.
+                                    returnValue2 = Root.Parse(postResult);
                                     if (returnValue2 == null)
                                     {
                                         mAction.Set("batchId", "");
@@ -265,7 +264,7 @@ namespace CompanyServer
             // Same flow as DoCLetterAllSent, but it texts each school's supervising leader and has
             // its own daily guard and title suffix.
             ExeMsgInfo eModel = new ExeMsgInfo();
-            string nowts = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction mAction = new MAction("Report_PhoneMessage", conn))
             {
@@ -384,7 +383,7 @@ namespace CompanyServer
                         if (!string.IsNullOrEmpty(schoolphones))
                         {
                             schoolphones = schoolphones.TrimEnd(',');
-                            phonestr = phonestr.TrimEnd(',');
+                            phonestr = phonestr.TrimEnd(',', '|');
                             #region 云南深圳平台
                             string code = System.Web.HttpUtility.UrlEncode(message2, System.Text.Encoding.Default);
                             for (int si = 0; si < phonestr.Split('|').Length; si++)
@@ -404,9 +403,8 @@ namespace CompanyServer
                                 }
                                 catch (Exception ex)
                                 {
-                                    // An empty or null reply stores code 400. A reply that is not
-                                    // JSON throws here and rolls back the run.
-                                    returnValue2 = JsonConvert.DeserializeObject<Root>(postResult);
+                                    // An empty, null or non-JSON reply stores code 400.
+                                    returnValue2 = Root.Parse(postResult);
                                     if (returnValue2 == null)
                                     {
                                         mAction.Set("batchId", "");
@@ -450,7 +448,7 @@ namespace CompanyServer
             // A second contact reminder with its own title suffix. Because of that suffix it can
             // run on the same day as DoCLetterAllSent.
             ExeMsgInfo eModel = new ExeMsgInfo();
-            string nowts = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction mAction = new MAction("Report_PhoneMessage", conn))
             {
@@ -563,7 +561,7 @@ namespace CompanyServer
                         if (!string.IsNullOrEmpty(schoolphones))
                         {
                             schoolphones = schoolphones.TrimEnd(',');
-                            phonestr = phonestr.TrimEnd(',');
+                            phonestr = phonestr.TrimEnd(',', '|');
                             #region 云南深圳平台
                             // The raw message is encoded with the default code page and reused for
                             // every batch.
@@ -586,9 +584,8 @@ namespace CompanyServer
                                 }
                                 catch (Exception ex)
                                 {
-                                    // An empty or null reply stores code 400. A reply that is not
-                                    // JSON throws here and rolls back the run.
-                                    returnValue2 = JsonConvert.DeserializeObject<Root>(postResult);
+                                    // An empty, null or non-JSON reply stores code 400.
+                                    returnValue2 = Root.Parse(postResult);
                                     if (returnValue2 == null)
                                     {
                                         mAction.Set("batchId", "");

@@ -30,7 +30,7 @@ namespace CompanyServer
             ExeMsgInfo retData = new ExeMsgInfo();
             // Cut-off time for the "reported" test in the query below. A school counts as '已报'
             // only if its earliest record of the day was created at or before this moment.
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
@@ -185,7 +185,7 @@ namespace CompanyServer
                     if (!string.IsNullOrEmpty(phonenumberArr))
                     {
                         phonenumberArr = phonenumberArr.TrimEnd(',');
-                        RequestPhone = RequestPhone.TrimEnd(',');
+                        RequestPhone = RequestPhone.TrimEnd(',', '|');
                         // Encoding.Default is the server's ANSI code page, so the bytes sent for
                         // the message depend on the machine's regional settings.
                         string postdatajson1 = HttpUtility.UrlEncode(messageReque, System.Text.Encoding.Default);
@@ -206,10 +206,9 @@ namespace CompanyServer
                             }
                             catch (Exception ex)
                             {
-                                // An empty reply deserializes to null, which is logged as batchId
-                                // "" with code 400. A reply that is not JSON throws again here and
-                                // reaches the outer catch, which rolls back the whole run.
-                                root = JsonConvert.DeserializeObject<Root>(strTef);
+                                // An empty reply, or one that is not JSON, reads as null, which is
+                                // logged as batchId "" with code 400.
+                                root = Root.Parse(strTef);
                                 if (root == null)
                                 {
                                     action.Set("batchId", "");
@@ -250,7 +249,7 @@ namespace CompanyServer
         public void DoCLetterAreaLeaderSent(string conn, string message, string schooltypenamex)
         {
             ExeMsgInfo retData = new ExeMsgInfo();
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
@@ -295,10 +294,11 @@ namespace CompanyServer
                     // Same reported test as the school-leader query, grouped by CountyName.
                     // Because of the inner '未报' filter, num is the count of unreported schools per
                     // county. The school-type filter is placed inside the text here and not passed
-                    // to Select.
-                    string isCountyCode = "  select CountyName,count(1)num\r\nfrom(\r\nselect * from (\r\nselect   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\ndbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\na000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\nCASE   WHEN datediff(SECOND,a003.CreateDate,'" + tiem + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\nfrom  report_school  a000   inner join report_community \r\non report_community.CommunityCode=a000.CommunityName\r\nleft join  (\r\nselect max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\nselect  OkCode,SchoolCode,CreateDate from (select   \r\nCOUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + tiem1 + "'   \r\nand WuRenLeiXing='无人缺课'  group by SchoolCode\r\nunion all \r\nselect   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\nwhere AbsenceDate='" + tiem1 + "'    group by SchoolCode\r\nunion all \r\nselect    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\nwhere SuspnDate='" + tiem1 + "'  and IsClasses='停课'  group by SchoolCode\r\nunion all \r\nselect    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\nwhere  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + tiem1 + "'  group by SchoolCode) a002  \r\n)s001 group by SchoolCode \r\n) a003  on  a003.SchoolCode=a000.SchoolCode " + datawherestr + "\r\n)s where reportstatus='未报' " + isContactsPhone2 + "  \r\n)m group by CountyName ";
+                    // to Select. @swhere takes the first pass's 幼儿园 / 托育点 filter and the second
+                    // pass's filter of the other schools, so no school is counted twice.
+                    string isCountyCode = "  select CountyName,count(1)num\r\nfrom(\r\nselect * from (\r\nselect   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\ndbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\na000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\nCASE   WHEN datediff(SECOND,a003.CreateDate,'" + tiem + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\nfrom  report_school  a000   inner join report_community \r\non report_community.CommunityCode=a000.CommunityName\r\nleft join  (\r\nselect max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\nselect  OkCode,SchoolCode,CreateDate from (select   \r\nCOUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + tiem1 + "'   \r\nand WuRenLeiXing='无人缺课'  group by SchoolCode\r\nunion all \r\nselect   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\nwhere AbsenceDate='" + tiem1 + "'    group by SchoolCode\r\nunion all \r\nselect    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\nwhere SuspnDate='" + tiem1 + "'  and IsClasses='停课'  group by SchoolCode\r\nunion all \r\nselect    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\nwhere  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + tiem1 + "'  group by SchoolCode) a002  \r\n)s001 group by SchoolCode \r\n) a003  on  a003.SchoolCode=a000.SchoolCode " + datawherestr + "\r\n)s where reportstatus='未报' " + isContactsPhone2 + " @swhere \r\n)m group by CountyName ";
                     string messageReque = message;                   
-                    action.ResetTable(isCountyCode);
+                    action.ResetTable(isCountyCode.Replace("@swhere", " and SchoolTypeName in ('幼儿园','托育点') "));
                     MDataTable rejs = action.Select();
                     if (rejs.Rows.Count > 0)
                     {                                           
@@ -370,10 +370,8 @@ namespace CompanyServer
                                     }
                                     catch (Exception ex)
                                     {
-                                        // An empty reply is logged as code 400. A non-JSON reply
-                                        // throws to the outer catch and rolls back every county
-                                        // already written in this run.
-                                        root = JsonConvert.DeserializeObject<Root>(strTef);
+                                        // An empty or non-JSON reply is logged as code 400.
+                                        root = Root.Parse(strTef);
                                         if (root == null)
                                         {
                                             action.Set("batchId", "");
@@ -456,7 +454,7 @@ namespace CompanyServer
                                     }
                                     catch (Exception ex)
                                     {
-                                        root = JsonConvert.DeserializeObject<Root>(strTef);
+                                        root = Root.Parse(strTef);
                                         if (root == null)
                                         {
                                             action.Set("batchId", "");
@@ -496,7 +494,7 @@ namespace CompanyServer
         public void DoCLetterAllSentK(string conn, string message, string schooltypenamex)
         {
             ExeMsgInfo retData = new ExeMsgInfo();
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
@@ -615,7 +613,7 @@ namespace CompanyServer
                     if (!string.IsNullOrEmpty(phonenumberArr))
                     {
                         phonenumberArr = phonenumberArr.TrimEnd(',');
-                        RequestPhone = RequestPhone.TrimEnd(',');
+                        RequestPhone = RequestPhone.TrimEnd(',', '|');
                         string postdatajson1 = HttpUtility.UrlEncode(messageReque, System.Text.Encoding.Default);
                         // Only the reply to the last '|' group stays in batchId and code.
                         for (int i = 0; i < RequestPhone.Split('|').Length; i++)
@@ -632,9 +630,8 @@ namespace CompanyServer
                             }
                             catch (Exception ex)
                             {
-                                // An empty reply is logged as code 400. A non-JSON reply throws to
-                                // the outer catch, which rolls back the run.
-                                root = JsonConvert.DeserializeObject<Root>(strTef);
+                                // An empty or non-JSON reply is logged as code 400.
+                                root = Root.Parse(strTef);
                                 if (root == null)
                                 {
                                     action.Set("batchId", "");

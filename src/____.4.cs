@@ -217,10 +217,9 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                         if (!string.IsNullOrEmpty(allsendphone))
                         {
                             allsendphone = allsendphone.TrimEnd(',');
-                            // Only the last trailing comma is removed. A '|' at the very end, when
-                            // the count is an exact multiple of 100, is kept, and the split then
-                            // yields an empty last batch.
-                            feicishu = feicishu.TrimEnd(',');
+                            // A trailing ',' or '|' (when the count is an exact multiple of 100)
+                            // is removed, so the split yields no empty last batch.
+                            feicishu = feicishu.TrimEnd(',', '|');
                             // The content is URL-encoded with the system's default ANSI code page,
                             // so the gateway receives the Chinese text in that encoding.
                             string time00 = HttpUtility.UrlEncode(contents, Encoding.Default);
@@ -249,7 +248,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                     // In the catch block the response is parsed again. If it is
                                     // empty or unparsable the result is null, and the header gets
                                     // batchId "" and code 400.
-                                    rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
+                                    rootobj = Root.Parse(resultOrder002);
                                     if (rootobj == null)
                                     {
                                         sysAccount.Set("batchId", "");
@@ -350,32 +349,32 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
 
                         // The grade and school-type filters are applied inside the inner query,
                         // before the grouping by CountyName. num is therefore the number of
-                        // filtered schools per district that have not checked in.
+                        // filtered schools per district that have not checked in. @swhere takes
+                        // the first pass's 幼儿园 / 托育点 filter and the second pass's filter of the
+                        // other schools, so no school is counted twice.
                         string sql = @"  select CountyName,count(1)num from ( 
 select Contacts,ContactsPhone,SchoolLeaders,LContactsPhone,CityName,SchoolTypeName,CommunityName,CountyName,CommunityName2,SchoolCode,SchoolName,(case when isSigin>0 then '已午检打卡' else '未午检打卡' end)isSiginStr from (
 select a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName as CommunityName2,a.SchoolCode,a.SchoolName,(COUNT(c.SignInCode)+COUNT(d.SchoolCode))as'isSigin' 
 from report_school a 
 inner join report_community b on a.CommunityName=b.CommunityCode
 left join (select * from Report_NoonSignIn where CONVERT(varchar(100),CreateDate,23)='" + date1 + @"') c on a.SchoolCode=c.SchoolCode
-left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 where 1=1 " + wherNew + "" + schooltypewhere + " )m where isSiginStr='未午检打卡' group by CountyName";
+left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 where 1=1 " + wherNew + "" + schooltypewhere + " @swhere )m where isSiginStr='未午检打卡' group by CountyName";
 
 
 
                         string contents = message;
 
 
-                        sysAccount.ResetTable(sql);
+                        sysAccount.ResetTable(sql.Replace("@swhere", " and SchoolTypeName in ('幼儿园','托育点') "));
                         MDataTable dtdatar = sysAccount.Select();
                         if (dtdatar.Rows.Count > 0)
                         {
-                            // phonesb is declared outside the district loop, so numbers build up
-                            // across districts. Each later district's message also goes to the
-                            // earlier districts' numbers.
-                            string phonesb = string.Empty;
                             foreach (MDataRow drsb in dtdatar.Rows)
                             {
                                 if (drsb.Get<int>("num", 0) > 0)
                                 {
+                                    // Each district's numbers are collected afresh.
+                                    string phonesb = string.Empty;
                                     string communitycode = drsb.Get<string>("CountyName", "");
                                     // The district name is quoted and its quotes doubled. The LIKE
                                     // '%ty' limits recipients to usercodes ending in "ty".
@@ -452,7 +451,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                         }
                                         catch (Exception exs)
                                         {
-                                            rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
+                                            rootobj = Root.Parse(resultOrder002);
                                             if (rootobj == null)
                                             {
                                                 sysAccount.Set("batchId", "");
@@ -476,9 +475,8 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                             }
                         }
 
-                        // The second pass repeats the district send over the query produced by
-                        // this Replace. Both passes use the same title suffix and the same phone
-                        // accumulation.
+                        // The second pass repeats the district send for the schools that are not
+                        // 幼儿园 or 托育点. Both passes use the same title suffix.
                         string xingjisql = sql.Replace("@swhere", " and SchoolTypeName not in ('幼儿园','托育点') ");
 
 
@@ -486,11 +484,11 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                         MDataTable dtdatar22 = sysAccount.Select();
                         if (dtdatar22.Rows.Count > 0)
                         {
-                            string phonesb = string.Empty;
                             foreach (MDataRow drsb in dtdatar22.Rows)
                             {
                                 if (drsb.Get<int>("num", 0) > 0)
                                 {
+                                    string phonesb = string.Empty;
                                     string communitycode = drsb.Get<string>("CountyName", "");
                                     string sqlt = "select * from (select a.* from adf_user a inner join adf_userrole b on a.usercode=b.UserCode where b.RoleCode ='qujk' or b.RoleCode='xianqu')v where CountyName='" + communitycode.Replace("'", "''") + "' and usercode like'%ty'";
                                     sysAccount.ResetTable(sqlt);
@@ -556,7 +554,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                         }
                                         catch (Exception exs)
                                         {
-                                            rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
+                                            rootobj = Root.Parse(resultOrder002);
                                             if (rootobj == null)
                                             {
                                                 sysAccount.Set("batchId", "");

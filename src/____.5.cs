@@ -75,7 +75,9 @@ namespace CompanyServer
                             action.ResetTable("report_school");
                             string whereSql = " schoolcode ='" + dataRow.Get<string>("SchoolCode", "").Replace("'", "''") + "'";
                             MDataTable communityDataTable = action.Select(whereSql) ?? new MDataTable();
-                            // Only the first matching report_school row is used.
+                            // Only the first matching report_school row is used. A seedling whose
+                            // school has no row is passed over, and stays unsent.
+                            if (communityDataTable.Rows.Count == 0) continue;
                             string schoolTypeName = communityDataTable.Rows[0].Get<string>("SchoolTypeName", "");
                             string countyName = communityDataTable.Rows[0].Get<string>("CountyName", "");
                             string sendPhone = string.Empty;
@@ -195,10 +197,10 @@ namespace CompanyServer
                             }
                             catch (Exception ex)
                             {
-                                // If HttpGet2 threw, resultjson is still empty. Json.NET returns
-                                // null for it, so the row is stored with code 400 and an empty
-                                // batchId.
-                                rt = Newtonsoft.Json.JsonConvert.DeserializeObject<Root>(resultjson);
+                                // If HttpGet2 threw, resultjson is still empty and reads as null,
+                                // as a reply that is not JSON does, so the row is stored with code
+                                // 400 and an empty batchId.
+                                rt = Root.Parse(resultjson);
                                 if (rt == null)
                                 {
                                     action.Set("batchId", "");
@@ -347,7 +349,7 @@ namespace CompanyServer
                                 }
                                 catch (Exception ex)
                                 {
-                                    rt = Newtonsoft.Json.JsonConvert.DeserializeObject<Root>(resultjson);
+                                    rt = Root.Parse(resultjson);
                                     if (rt == null)
                                     {
                                         action.Set("batchId", "");
@@ -467,7 +469,7 @@ namespace CompanyServer
                                 }
                                 catch (Exception ex)
                                 {
-                                    rt = Newtonsoft.Json.JsonConvert.DeserializeObject<Root>(resultjson);
+                                    rt = Root.Parse(resultjson);
                                     if (rt == null)
                                     {
                                         action.Set("batchId", "");
@@ -588,7 +590,7 @@ namespace CompanyServer
                                 }
                                 catch (Exception e)
                                 {
-                                    rt = Newtonsoft.Json.JsonConvert.DeserializeObject<Root>(resultjson);
+                                    rt = Root.Parse(resultjson);
                                     if (rt == null)
                                     {
                                         action.Set("batchId", "");
@@ -636,12 +638,11 @@ namespace CompanyServer
             // patterns run.
             if (input.Length < 11) return false;
             // Taken together the four patterns accept any 11-digit string that starts with 1,
-            // because the last one amounts to ^1\d{10}$. The second pattern has no end anchor, so
-            // a longer string also passes when its first 11 characters match it: "13012345678"
-            // followed by any text is accepted, while "12012345678x" is not.
+            // because the last one amounts to ^1\d{10}$. Every pattern is anchored at both ends,
+            // so "13012345678" followed by any text is rejected.
             string pattern = @"^1[35789][01379]\d{8}$";
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(pattern);
-            string patternyd1 = @"^1[34578][01256]\d{8}";
+            string patternyd1 = @"^1[34578][01256]\d{8}$";
             System.Text.RegularExpressions.Regex regexyd1 = new System.Text.RegularExpressions.Regex(patternyd1);
             string patternyd2 = @"^(1[0123456789]\d{8}|1[345678][012356789]\d{8})$";
             System.Text.RegularExpressions.Regex regexyd2 = new System.Text.RegularExpressions.Regex(patternyd2);
@@ -689,10 +690,11 @@ namespace CompanyServer
                 action.Set("SchoolCodeArr", "");
                 action.Set("lettertype", 0);
                 Root CurReport = new Root();
-                // SendPhoneMessage turns request failures into a code-400 JSON reply, so a failed
-                // send is still recorded.
+                // SendPhoneMessage turns request failures into a code-400 JSON reply, and a reply
+                // that is empty or not JSON is stored the same way, so a failed send is still
+                // recorded.
                 string resultjson = SendPhoneMessage(messageContent, receivePhone);
-                CurReport = Newtonsoft.Json.JsonConvert.DeserializeObject<Root>(resultjson);
+                CurReport = Root.Parse(resultjson) ?? new Root() { code = 400, batchId = "" };
 
                 action.Set("batchId", CurReport.batchId);
                 action.Set("code", CurReport.code);

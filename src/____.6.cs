@@ -84,9 +84,9 @@ namespace CompanyServer
                         catch (Exception ex)
                         {
                             // If the send threw before returning, pushMessage is still empty and
-                            // deserializes to null. The row is then saved with code 400 and an
-                            // empty batchId.
-                            rt = JsonConvert.DeserializeObject<Root>(pushMessage);
+                            // reads as null, as a reply that is not JSON does. The row is then
+                            // saved with code 400 and an empty batchId.
+                            rt = Root.Parse(pushMessage);
                             if (rt == null)
                             {
                                 phone_action.Set("batchId", "");
@@ -157,7 +157,7 @@ namespace CompanyServer
                     sheet.PageSetup.BottomMargin = 0;
                     sheet.PageSetup.TopMargin = 0;
                     var imgOptions = new ImageOrPrintOptions();
-                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                     // OnePagePerSheet renders the whole sheet as one page, which is why ToImage is
                     // called only with page index 0.
                     imgOptions.OnePagePerSheet = true;
@@ -205,7 +205,7 @@ namespace CompanyServer
                     sheet.PageSetup.BottomMargin = 0;
                     sheet.PageSetup.TopMargin = 0;
                     var imgOptions = new ImageOrPrintOptions();
-                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                     imgOptions.OnePagePerSheet = true;
                     imgOptions.PrintingPage = PrintingPageType.IgnoreBlank;
                     var sheetRender = new SheetRender(sheet, imgOptions);
@@ -242,7 +242,7 @@ namespace CompanyServer
                     sheet.PageSetup.BottomMargin = 0;
                     sheet.PageSetup.TopMargin = 0;
                     var imgOptions = new ImageOrPrintOptions();
-                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                     imgOptions.OnePagePerSheet = true;
                     imgOptions.PrintingPage = PrintingPageType.IgnoreBlank;
                     var sheetRender = new SheetRender(sheet, imgOptions);
@@ -280,7 +280,7 @@ namespace CompanyServer
                 sheet.PageSetup.BottomMargin = 0;
                 sheet.PageSetup.TopMargin = 0;
                 var imgOptions = new ImageOrPrintOptions();
-                imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                 imgOptions.OnePagePerSheet = true;
                 imgOptions.PrintingPage = PrintingPageType.IgnoreBlank;
                 var sheetRender = new SheetRender(sheet, imgOptions);
@@ -311,7 +311,7 @@ namespace CompanyServer
                 sheet.PageSetup.BottomMargin = 0;
                 sheet.PageSetup.TopMargin = 0;
                 var imgOptions = new ImageOrPrintOptions();
-                imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                 imgOptions.OnePagePerSheet = true;
                 imgOptions.PrintingPage = PrintingPageType.IgnoreBlank;
                 var sheetRender = new SheetRender(sheet, imgOptions);
@@ -349,7 +349,7 @@ namespace CompanyServer
                     sheet.PageSetup.BottomMargin = 0;
                     sheet.PageSetup.TopMargin = 0;
                     var imgOptions = new ImageOrPrintOptions();
-                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                    imgOptions.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                     imgOptions.OnePagePerSheet = true;
                     imgOptions.PrintingPage = PrintingPageType.IgnoreBlank;
                     var sheetRender = new SheetRender(sheet, imgOptions);
@@ -375,7 +375,7 @@ namespace CompanyServer
                     sheet1.PageSetup.BottomMargin = 0;
                     sheet1.PageSetup.TopMargin = 0;
                     var imgOptions1 = new ImageOrPrintOptions();
-                    imgOptions1.ImageFormat = System.Drawing.Imaging.ImageFormat.Emf;
+                    imgOptions1.ImageFormat = System.Drawing.Imaging.ImageFormat.Png;
                     imgOptions1.OnePagePerSheet = true;
                     imgOptions1.PrintingPage = PrintingPageType.IgnoreBlank;
                     var sheetRender1 = new SheetRender(sheet1, imgOptions1);
@@ -635,8 +635,8 @@ select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDat
 ) a003  on  a003.SchoolCode=a000.SchoolCode " + strwhere;
 
             // A value of "0" switches to the staff variant. It uses report_teacher_absence and
-            // '无人缺勤', counts suspensions without the '停课' filter, and drops the outer per-school
-            // max/min grouping. Any other value keeps the student query.
+            // '无人缺勤', and counts suspensions without the '停课' filter. Any other value keeps the
+            // student query.
             if (wurenleixing == "0")
             {
 
@@ -646,7 +646,9 @@ select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDat
    CASE   WHEN datediff(SECOND,a003.CreateDate,'@datetime " + time + @"')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus 
   from  report_school  a000   inner join report_community 
  on report_community.CommunityCode=a000.CommunityName
- left join  (select  OkCode,SchoolCode,CreateDate from (select   
+ left join  (
+select max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(
+select  OkCode,SchoolCode,CreateDate from (select   
  COUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='@datetime'   
 and WuRenLeiXing='无人缺勤'  group by SchoolCode
 union all 
@@ -657,7 +659,9 @@ select    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate
   where SuspnDate='@datetime'   group by SchoolCode
   union all 
 select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  
- where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='@datetime'  group by SchoolCode) a002  ) a003  on  a003.SchoolCode=a000.SchoolCode " + strwhere;
+ where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='@datetime'  group by SchoolCode) a002  
+)s001 group by SchoolCode
+) a003  on  a003.SchoolCode=a000.SchoolCode " + strwhere;
             }
             if (!string.IsNullOrEmpty(startdate))
             {

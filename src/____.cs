@@ -95,7 +95,7 @@ namespace CompanyServer
                     MessageBox.Show("请填写执行时间!", "友情提醒", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     执行时间.Focus();
                 }
-                else if (!Int32.TryParse(执行时间.Text, out 执行间隔))
+                else if (!Int32.TryParse(执行时间.Text, out 执行间隔) || 执行间隔 <= 0)
                 {
                     MessageBox.Show("执行时间请填写正整数!", "友情提醒", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     执行时间.Focus();

@@ -73,6 +73,54 @@ namespace CompanyServer.Tests
         /// <summary>Pauses (SIGSTOP) or resumes the stand-in server: a request to a paused server waits for its answer.</summary>
         public static void PauseServer(bool pause) => Process.Start("kill", (pause ? "-STOP " : "-CONT ") + server.Id).WaitForExit();
 
+        /// <summary>
+        /// Runs body while every request gets this page in place of a JSON reply, from a gateway of the
+        /// test's own on port 18082 (as an overloaded gateway answers); returns how many requests came.
+        /// </summary>
+        public static int WithErrorPage(string page, Action body)
+        {
+            int requests = 0;
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 18082);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = listener.AcceptTcpClient())
+                        using (NetworkStream stream = client.GetStream())
+                        {
+                            var reader = new StreamReader(stream);
+                            while (!string.IsNullOrEmpty(reader.ReadLine()))
+                            {
+                            }
+                            byte[] data = System.Text.Encoding.UTF8.GetBytes(page);
+                            byte[] head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n");
+                            stream.Write(head, 0, head.Length);
+                            stream.Write(data, 0, data.Length);
+                            Interlocked.Increment(ref requests);
+                        }
+                    }
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
+                {
+                    // The listener was stopped.
+                }
+            }) { IsBackground = true }.Start();
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:18082");
+            try
+            {
+                body();
+            }
+            finally
+            {
+                System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:18081");
+                listener.Stop();
+            }
+            return requests;
+        }
+
         private static bool Listening()
         {
             try

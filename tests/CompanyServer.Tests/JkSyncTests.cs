@@ -67,6 +67,27 @@ namespace CompanyServer.Tests
         }
 
         [Fact]
+        [Trait("At", "07:30:10")]
+        public void OrgsWithoutASchoolAndUnreadableBirthdaysDoNotStopTheSync()
+        {
+            Env.ExecJk("insert into JK_OrgInfo (OrgID, SchoolID, OrgName, AreaID, AreaName, IsDeleted) values ('O1', 'JK1', '第一幼儿园', 'A1', '本部', 0), ('O3', 'JK3', '无对应', 'A1', '本部', 0)");
+            Student("st1", "k1", "id1", "男", "c1");
+            Child("c1", "O1", "学生st1", "男", "在园");
+            Child("c2", "O1", "新同学", "女", "在园");
+            Child("c3", "O3", "别处的", "女", "在园");
+            Env.ExecJk("update JK_ChildInfo set Birthday='不详' where ChildID in ('c1', 'c2')");
+            using (var window = Env.Window())
+            {
+                Env.Pass(window);
+                Env.Pass(window);
+            }
+            // JK3 has no local school: its child is not added under an empty school code.
+            Assert.Equal(new[] { "c1 k1 ", "c2 k1 " }, Env.Rows("select s.*, o.OtherUserId from report_student s join report_yqzb_other o on o.YQZBStudentCode=s.studentcode order by o.OtherUserId")
+                .Select(s => s["OtherUserId"] + " " + s["schoolcode"] + " " + s["age"]));
+            Assert.Equal("0", Env.Rows("select GetDataStatus from report_JKService_Config").Single()["GetDataStatus"]);
+        }
+
+        [Fact]
         [Trait("At", "07:00:10")]
         public void YesterdaysAbsencesAreSentBack()
         {

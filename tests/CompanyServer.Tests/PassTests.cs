@@ -128,6 +128,12 @@ namespace CompanyServer.Tests
                 var page = window.GetNotTimelyList(Env.Field<string>(window, "con"), Env.Today, "黄浦", "", 2, 1, "", ref count, ref pages);
                 Assert.Equal(new[] { "s2" }, page.Rows.Select(r => r.Get<string>("SchoolCode")));
                 Assert.Equal(new[] { 2, 2 }, new[] { count, pages });
+                // The staff list ("0") has one row per school, however many of its tables hold a record of the day.
+                Env.Insert("report_noabsence", "NoAbsenceId", "n5", "SchoolCode", "s1", "TianBiaoDate", Env.Today, "WuRenLeiXing", "无人缺勤", "CreateDate", deadline);
+                Env.Insert("report_teacher_absence", "AbsenceCode", "t1", "SchoolCode", "s1", "AbsenceDate", Env.Today, "CreateDate", deadline.AddHours(1));
+                var staff = window.GetNotTimelyList(Env.Field<string>(window, "con"), Env.Today, "", "", 1, 10, "", ref count, ref pages, "0");
+                Assert.Equal(new[] { "s3 已报", "s4 未报", "s1 已报", "s2 未及时报告" }, staff.Rows.Select(r => r.Get<string>("SchoolCode") + " " + r.Get<string>("ReportStatus")));
+                Assert.Equal(4, count);
             }
         }
     }

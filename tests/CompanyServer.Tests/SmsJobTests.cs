@@ -138,15 +138,50 @@ namespace CompanyServer.Tests
             Env.Exec("update adf_datadic set dicvalue='一年级' where diccode='curgrade'");
             Env.Insert("report_student", "studentcode", "st1", "schoolcode", "s1", "grade", "一年级");
             Env.Insert("report_student", "studentcode", "st4", "schoolcode", "s4", "grade", "一年级");
+            Env.Insert("report_student", "studentcode", "st5", "schoolcode", "s5", "grade", "一年级");
+            Env.Insert("adf_user", "usercode", "xhty", "username", "徐汇区托幼", "CountyName", "徐汇区", "fzcellphone1", "13600000003");
+            Env.Insert("adf_userrole", "UserCode", "xhty", "RoleCode", "qujk");
             using (var window = Env.Window())
             {
                 window.DoCLetterAreaLeaderSent(Env.Field<string>(window, "con"), "区报告提醒", "");
                 window.DoCLetterAreaLeaderSentK(Env.Field<string>(window, "con"), "区打卡提醒", "");
             }
-            // Only s1 is in a current grade and unreported / not checked in; its county's "ty" user is texted.
-            Assert.Equal(new[] { "13600000002" }, To("区报告提醒").Distinct());
-            Assert.Equal(new[] { "13600000002" }, To("区打卡提醒").Distinct());
-            Assert.Equal(new[] { "黄浦区" }, Env.Rows("select SendCommunityCode from Report_PhoneMessage_detail").Select(r => r["SendCommunityCode"]).Distinct());
+            // Only s1 and s5 are in a current grade and unreported / not checked in: each county's "ty" user is texted once.
+            Assert.Equal(new[] { "13600000002", "13600000003" }, To("区报告提醒"));
+            Assert.Equal(new[] { "13600000002", "13600000003" }, To("区打卡提醒"));
+            Assert.Equal(new[] { "徐汇区", "黄浦区" }, Env.Rows("select SendCommunityCode from Report_PhoneMessage_detail").Select(r => r["SendCommunityCode"]).Distinct().OrderBy(c => c));
+            Assert.Equal(4, Env.Count("select count(*) from Report_PhoneMessage where title like '%(区领导人)'"));
+        }
+
+        [Fact]
+        public void AGatewayErrorPageIsStoredAsCode400AndTheRunKept()
+        {
+            Env.Insert("Report_Seedling", "SeedlingCode", "m1", "SchoolCode", "s1", "SchoolName", "s1学校", "SeedlingClaim", "班级腹泻", "CreateDate", DateTime.Now);
+            Env.Insert("Report_Seedling", "SeedlingCode", "m2", "SchoolCode", "gone", "SchoolName", "无此学校", "SeedlingClaim", "班级腹泻", "CreateDate", DateTime.Now);
+            Env.Insert("report_student_absence", "AbsenceCode", "a1", "SchoolCode", "s1", "AbsenceDate", DateTime.Today.AddDays(-4).ToString("yyyy-MM-dd"), "StudentName", "学生a1");
+            Env.Insert("Report_Student_Absence_Management", "AbsenceCode", "a1", "SchoolCode", "s1", "isBlackSchool", 0);
+            int requests;
+            using (var window = Env.Window())
+            {
+                string con = Env.Field<string>(window, "con");
+                requests = Env.WithErrorPage("<html><body>502 Bad Gateway</body></html>", () =>
+                {
+                    window.DoSentAllDayReport(con, "13800000000", "日报");
+                    window.DoQLetterAllSent(con, "13500000001", "{学校名称}苗头");
+                    window.DoCLetterAllLeaderSentK(con, "打卡提醒", "");
+                    window.DoClosedLoopTSent(con, "{学校}:{数量}:{名单}");
+                });
+                // The seedling whose school has no row is passed over; the alert of the other one is not sent again.
+                window.DoQLetterAllSent(con, "13500000001", "{学校名称}苗头");
+            }
+            Assert.True(requests >= 4);
+            Assert.Empty(Env.Texts());
+            var rows = Env.Rows("select title, code from Report_PhoneMessage");
+            foreach (string title in new[] { "短信日报", "预警自动群发<s1学校:班级腹泻>", "催报自动群发<打卡>(分管校级领导)", "提醒闭环(填报人员)" })
+            {
+                Assert.Equal("400", rows.Single(r => ((string)r["title"]).EndsWith(title))["code"]);
+            }
+            Assert.Equal(new[] { "m1" }, Env.Rows("select SeedlingCode from Report_QPhoneMessage_detail").Select(r => r["SeedlingCode"]));
         }
 
         [Fact]
