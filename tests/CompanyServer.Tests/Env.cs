@@ -108,6 +108,7 @@ namespace CompanyServer.Tests
                     // The listener was stopped.
                 }
             }) { IsBackground = true }.Start();
+            System.Net.IWebProxy previous = System.Net.WebRequest.DefaultWebProxy;
             System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:18082");
             try
             {
@@ -115,7 +116,7 @@ namespace CompanyServer.Tests
             }
             finally
             {
-                System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:18081");
+                System.Net.WebRequest.DefaultWebProxy = previous;
                 listener.Stop();
             }
             return requests;
