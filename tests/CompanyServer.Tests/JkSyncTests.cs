@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CompanyServer.Tests
 {
-    /// <summary>J12 and J13: the passes at 07:30 and 07:00 sync with the JK platform's database.</summary>
+    /// <summary>The passes at 07:30 and 07:00 sync with the JK platform's database.</summary>
     public class JkSyncTests
     {
         public JkSyncTests()

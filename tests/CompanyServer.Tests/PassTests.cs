@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CompanyServer.Tests
 {
-    /// <summary>J4–J6: what every pass of the window does.</summary>
+    /// <summary>Timed sends, outbreak signals and their alerts: what every pass of the window does.</summary>
     public class PassTests
     {
         public PassTests()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CompanyServer.Tests
 {
-    /// <summary>J14: report images (and for type 10 the workbook) posted to each chat room.</summary>
+    /// <summary>Report images (and for type 10 the workbook) posted to each chat room.</summary>
     public class ReportImageTests
     {
         public ReportImageTests()

@@ -5,7 +5,7 @@ using Xunit;
 namespace CompanyServer.Tests
 {
     /// <summary>
-    /// J7–J11. Tests with an "At" trait run one pass at that time of day: test.sh runs them under
+    /// Daily reports, reminders, district and closed-loop messages. Tests with an "At" trait run one pass at that time of day: test.sh runs them under
     /// faketime, today at that time.
     /// </summary>
     public class SmsJobTests
@@ -65,7 +65,7 @@ namespace CompanyServer.Tests
             Assert.Equal(new[] { "13800000001", report, "0" }, new[] { queued[0]["sendphone"], queued[0]["sendmessage"], queued[0]["sendstatus"] });
             Assert.Contains(Env.Texts(), t => t.Phone == "13800000000" && t.Content.Contains("CandleByTiming?timingsendcode=" + queued[0]["timingsendcode"]));
 
-            // J8: the reporters of the unreported schools, once a day; s5's number is not valid.
+            // The reporters of the unreported schools, once a day; s5's number is not valid.
             Assert.Equal(new[] { "13900000001", "13900000002" }, To(Day + "因病缺课缺勤日报尚未填报，请尽快填报。"));
             var reminder = Env.Rows("select * from Report_PhoneMessage where title like '%催报自动群发(填报人员)'").Single();
             Assert.Equal(new[] { "s1", "s2", "s5" }, reminder["SchoolCodeArr"].ToString().Split(',').OrderBy(c => c));
@@ -79,7 +79,7 @@ namespace CompanyServer.Tests
         {
             PassOn("开课");
             Assert.Equal(new[] { "13800000000" }, To("徐汇区未报1所；黄浦区未报2所；\n全市共5所学校，已报2所，未报3所。全市午检打卡2所，未打卡3所。"));
-            // J8 leaders, J9 reporters and leaders of the schools with neither a check-in nor a whole-school 停课.
+            // The report reminder to the leaders, and the check-in reminder to the reporters and leaders of the schools with neither a check-in nor a whole-school 停课.
             Assert.Equal(new[] { "13700000001", "13700000002" }, To(Day + "贵校因病缺课缺勤日报尚未填报，请督促填报。"));
             Assert.Equal(new[] { "13900000001", "13900000002" }, To(Day + "午检打卡尚未完成，请尽快打卡。"));
             Assert.Equal(new[] { "13700000001", "13700000002" }, To(Day + "贵校午检打卡尚未完成，请督促打卡。"));

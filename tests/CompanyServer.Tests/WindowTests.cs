@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CompanyServer.Tests
 {
-    /// <summary>J1–J3: the window as Program creates it.</summary>
+    /// <summary>Start, 测试连接 and 开启/停止: the window as Program creates it.</summary>
     public class WindowTests
     {
         public WindowTests()
