@@ -605,7 +605,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
             {
                 foreach (var item in data.Rows)
                 {
-                    var area = item.Get<string>("区", "").ToString();
+                    var area = item.Get<string>("区", "");
                     // The counts come back as strings. A non-numeric value makes Convert.ToInt32
                     // throw, and there is no catch in this method.
                     if (Convert.ToInt32(item.Get<string>("未报中小学", "0")) > 0 || Convert.ToInt32(item.Get<string>("未打卡中小学", "0")) > 0)

@@ -194,7 +194,7 @@ namespace CompanyServer
                         // stored.
                         for (int i = 0; i < RequestPhone.Split('|').Length; i++)
                         {
-                            string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i].ToString() + "&content=" + postdatajson1 + "&reqReport=true";                            
+                            string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i] + "&content=" + postdatajson1 + "&reqReport=true";                            
                             Root root = new Root();
                             string strTef = string.Empty;
                             try
@@ -618,7 +618,7 @@ namespace CompanyServer
                         // Only the reply to the last '|' group stays in batchId and code.
                         for (int i = 0; i < RequestPhone.Split('|').Length; i++)
                         {
-                            string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i].ToString() + "&content=" + postdatajson1 + "&reqReport=true";                            
+                            string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i] + "&content=" + postdatajson1 + "&reqReport=true";                            
                             Root root = new Root();
                             string strTef = string.Empty;
                             try

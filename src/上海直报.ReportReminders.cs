@@ -200,7 +200,7 @@ namespace CompanyServer
                             // the last batch's result.
                             for (int si = 0; si < phonestr.Split('|').Length; si++)
                             {
-                                string URL2 = "username=SMS_USERNAME" + "&password=SMS_PASSWORD" + "&destAddr=" + phonestr.Split('|')[si].ToString() +
+                                string URL2 = "username=SMS_USERNAME" + "&password=SMS_PASSWORD" + "&destAddr=" + phonestr.Split('|')[si] +
                                             "&content=" + code + "&reqReport=true";
                                 Root returnValue2 = new Root();
                                 string postResult = string.Empty;
@@ -568,7 +568,7 @@ namespace CompanyServer
                             string code = System.Web.HttpUtility.UrlEncode(message, System.Text.Encoding.Default);
                             for (int si = 0; si < phonestr.Split('|').Length; si++)
                             {
-                                string URL2 = "username=SMS_USERNAME" + "&password=SMS_PASSWORD" + "&destAddr=" + phonestr.Split('|')[si].ToString() +
+                                string URL2 = "username=SMS_USERNAME" + "&password=SMS_PASSWORD" + "&destAddr=" + phonestr.Split('|')[si] +
                                             "&content=" + code + "&reqReport=true";
                                 Root returnValue2 = new Root();
                                 string postResult = string.Empty;

@@ -318,12 +318,11 @@ namespace CompanyServer
                                     // 如果是最后一行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
                             //以防万一把最后一行加上
-                            string message = string.Empty;
-                            message = dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 1].Get<string>("message", "");
                             NoSendStr = NoSendStr + "\n" + message;
                             DoSentAllDayReport(con, sphone, NoSendStr, "因病数据报送群");
                         }
@@ -348,11 +347,10 @@ namespace CompanyServer
                                     // 如果是最后一行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
-                            string message = string.Empty;
-                            message = dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 1].Get<string>("message", "");
                             NoSendStr = NoSendStr + "\n" + message;
                             DoSentAllDayReport(con, sphone, NoSendStr, "因病数据报送群");
                         }
@@ -382,12 +380,10 @@ namespace CompanyServer
                                     // 如果是倒数第二行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
-                            string message = string.Empty;
-
-                            message = dt.Rows[rowCount - 2].Get<string>("message", "") + dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 2].Get<string>("message", "") + dt.Rows[rowCount - 1].Get<string>("message", "");
 
                             NoSendStr = NoSendStr + "\n" + message;
                             DoSentAllDayReport(con, sphone, NoSendStr, "因病数据报送群");
@@ -450,11 +446,10 @@ namespace CompanyServer
                                     // 如果是最后一行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
-                            string message = string.Empty;
-                            message = dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 1].Get<string>("message", "");
                             NoSendStr = NoSendStr + "\n" + message;
                             // On holidays the group name passed is empty, unlike on class days.
                             DoSentAllDayReport(con, sphone, NoSendStr, "");
@@ -481,11 +476,10 @@ namespace CompanyServer
                                     // 如果是最后一行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
-                            string message = string.Empty;
-                            message = dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 1].Get<string>("message", "");
                             NoSendStr = NoSendStr + "\n" + message;
                             DoSentAllDayReport(con, sphone, NoSendStr, "");
                         }
@@ -513,11 +507,10 @@ namespace CompanyServer
                                     // 如果是最后一行，则退出循环
                                     break;
                                 }
-                                NoSendStr += row.Get<string>("message", "").ToString();
+                                NoSendStr += row.Get<string>("message", "");
                                 ii++;
                             }
-                            string message = string.Empty;
-                            message = dt.Rows[rowCount - 1].Get<string>("message", "");
+                            string message = dt.Rows[rowCount - 1].Get<string>("message", "");
                             NoSendStr = NoSendStr + "\n" + message;
                             DoSentAllDayReport(con, sphone, NoSendStr, "");
                         }
@@ -550,7 +543,7 @@ namespace CompanyServer
                         List<string> phones = new List<string>();
                         foreach (MDataRow row in dt.Rows)
                         {
-                            string XQ = row.Get<string>("区", "").ToString();
+                            string XQ = row.Get<string>("区", "");
                             if (Convert.ToInt32(row.Get<string>("未报中小学", "0")) > 0)
                             {
                                 phones.Add(XQ + "中小学");
