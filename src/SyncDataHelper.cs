@@ -194,57 +194,57 @@ namespace CompanyServer
 		/// </summary>
 		public void GetJKBasicsAndUpdateYQZBBasic(string yqzbConn)
 		{
-			using (MAction maction = new MAction(SyncDataHelper.BasicSqlForJKOrg,jkGetConnection))
+			using (MAction jkAction = new MAction(SyncDataHelper.BasicSqlForJKOrg,jkGetConnection))
 			{
-			        MDataTable mDataTable = maction.Select();
+			        MDataTable jkOrgs = jkAction.Select();
                     // With no JK orgs there is nothing to sync, and the busy flag is left
                     // untouched.
-                    if (mDataTable != null && mDataTable.Rows.Count > 0)
+                    if (jkOrgs != null && jkOrgs.Rows.Count > 0)
                     {
                         // Without a config row, an empty row stands in and the flag reads as "0",
                         // so the run goes ahead.
-                        MDataRow mDataRow = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
+                        MDataRow config = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
                         // GetDataStatus works as a lock. "1" means another run is in progress, and
                         // this run does nothing.
-                        if (mDataRow != null && mDataRow.Get<string>("GetDataStatus", "0") == "0")
+                        if (config != null && config.Get<string>("GetDataStatus", "0") == "0")
                         {
                             MDataTable jkChildInfos = new MDataTable();
-                            using (MAction maction2 = new MAction("report_JKService_Config", yqzbConn))
+                            using (MAction configAction = new MAction("report_JKService_Config", yqzbConn))
                             {
                                 // The flag is set to 1 and committed before any work starts. If
                                 // this write fails, the run stops without syncing.
-                                mDataRow.Set("GetDataStatus", 1);
-                                maction2.BeginTransation();
-                                maction2.Data.LoadFrom(mDataRow);
-                                if (!maction2.Update(" Platform='JKPlatform' "))
+                                config.Set("GetDataStatus", 1);
+                                configAction.BeginTransation();
+                                configAction.Data.LoadFrom(config);
+                                if (!configAction.Update(" Platform='JKPlatform' "))
                                 {
                                     LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", logpath);
-                                    maction2.RollBack();
-                                    maction2.EndTransation();
+                                    configAction.RollBack();
+                                    configAction.EndTransation();
                                     return;
                                 }
-                                maction2.EndTransation();
+                                configAction.EndTransation();
 
                                 // Each JK org row maps to one local school through
                                 // report_school.SchoolId.
-                                foreach (MDataRow row in mDataTable.Rows)
+                                foreach (MDataRow row in jkOrgs.Rows)
                                 {
                                     using (MAction yqzbMAction = new MAction("report_school", yqzbConn))
                                     {
                                         // An org with no local school is passed over, so no
                                         // class or student is written under an empty school code.
-                                        MDataRow mDataRow2 = DbService.GetOne(string.Format(SyncDataHelper.BasicSqlForYQZB, " AND report_school.SchoolId='" + EscapeSql(row["SchoolID"]) + "'"), "", "", false);
-                                        if (mDataRow2 == null) continue;
+                                        MDataRow school = DbService.GetOne(string.Format(SyncDataHelper.BasicSqlForYQZB, " AND report_school.SchoolId='" + EscapeSql(row["SchoolID"]) + "'"), "", "", false);
+                                        if (school == null) continue;
                                         try
                                         {
                                             // Name = city + county (the defaults apply when the
                                             // row lacks them) + JK OrgName + AreaName. For example
                                             // "上海市" + "黄浦区" + an OrgName + an AreaName.
-                                            string camplateName = mDataRow2.Get<string>("CityName", "上海市") + mDataRow2.Get<string>("CountyName", "黄浦区");
-                                            mDataRow2.Set("SchoolName", camplateName + row["OrgName"] + row["AreaName"]);
-                                            mDataRow2.Set("ModifyDate", DateTime.Now);
+                                            string namePrefix = school.Get<string>("CityName", "上海市") + school.Get<string>("CountyName", "黄浦区");
+                                            school.Set("SchoolName", namePrefix + row["OrgName"] + row["AreaName"]);
+                                            school.Set("ModifyDate", DateTime.Now);
                                             yqzbMAction.BeginTransation();
-                                            yqzbMAction.Data.LoadFrom(mDataRow2);
+                                            yqzbMAction.Data.LoadFrom(school);
                                             // A failed school update is rolled back without a log
                                             // entry, and class sync still goes on.
                                             if (!yqzbMAction.Update(" SchoolId='" + EscapeSql(row["SchoolID"]) + "' "))
@@ -254,29 +254,29 @@ namespace CompanyServer
                                             yqzbMAction.EndTransation();
                                             // The JK action is reused with a new SQL text, on the
                                             // JK read connection.
-                                            maction.ResetTable(string.Format(SyncDataHelper.BasicClassInfoForJKSql, EscapeSql(row["SchoolID"])));
-                                            MDataTable mDataTable2 = maction.Select() ?? new MDataTable();
-                                            List<MDataRow> jkClassInfosRow = mDataTable2.Rows.ToList<MDataRow>();
-                                            MDataTable mDataTable3 = DbService.GetTable(string.Format(SyncDataHelper.BasicClassInfoForYQZBSql, EscapeSql(mDataRow2.Get<string>("SchoolCode", ""))), 0, "", "", false) ?? new MDataTable();
-                                            List<MDataRow> yqzbClassInfosRow = mDataTable3.Rows.ToList<MDataRow>();
+                                            jkAction.ResetTable(string.Format(SyncDataHelper.BasicClassInfoForJKSql, EscapeSql(row["SchoolID"])));
+                                            MDataTable jkClasses = jkAction.Select() ?? new MDataTable();
+                                            List<MDataRow> jkClassInfosRow = jkClasses.Rows.ToList<MDataRow>();
+                                            MDataTable yqzbClasses = DbService.GetTable(string.Format(SyncDataHelper.BasicClassInfoForYQZBSql, EscapeSql(school.Get<string>("SchoolCode", ""))), 0, "", "", false) ?? new MDataTable();
+                                            List<MDataRow> yqzbClassInfosRow = yqzbClasses.Rows.ToList<MDataRow>();
                                             // JK classes whose name already exists locally are
                                             // updated. Matching is by exact class name only.
-                                            IEnumerable<MDataRow> enumerable = from o in jkClassInfosRow
+                                            IEnumerable<MDataRow> classesToUpdate = from o in jkClassInfosRow
                                                                                where yqzbClassInfosRow.Any((MDataRow g) => g.Get<string>("SchoolClassName", "") == o.Get<string>("ClassName", ""))
                                                                                select o;
                                             yqzbMAction.ResetTable("report_schoolclass");
-                                            foreach (MDataRow mDataRow3 in enumerable)
+                                            foreach (MDataRow jkClass in classesToUpdate)
                                             {
                                                 yqzbMAction.BeginTransation();
-                                                yqzbMAction.Set("SchoolCode", mDataRow2.Get<string>("SchoolCode", ""));
-                                                yqzbMAction.Set("SchoolClassName", mDataRow3.Get<string>("ClassName", ""));
-                                                yqzbMAction.Set("FemaleNumber", mDataRow3.Get<string>("Girl", "0"));
-                                                yqzbMAction.Set("MaleNumber", mDataRow3.Get<string>("Boy", "0"));
+                                                yqzbMAction.Set("SchoolCode", school.Get<string>("SchoolCode", ""));
+                                                yqzbMAction.Set("SchoolClassName", jkClass.Get<string>("ClassName", ""));
+                                                yqzbMAction.Set("FemaleNumber", jkClass.Get<string>("Girl", "0"));
+                                                yqzbMAction.Set("MaleNumber", jkClass.Get<string>("Boy", "0"));
                                                 // Head counts are copied from JK Girl/Boy, with "0"
                                                 // when missing. Each class gets its own transaction.
-                                                if (!yqzbMAction.Update(" report_schoolclass.SchoolClassName='" + EscapeSql(mDataRow3.Get<string>("ClassName", "")) + "'  and  report_schoolclass.SchoolCode='" + EscapeSql(mDataRow2.Get<string>("SchoolCode", "")) + "' "))
+                                                if (!yqzbMAction.Update(" report_schoolclass.SchoolClassName='" + EscapeSql(jkClass.Get<string>("ClassName", "")) + "'  and  report_schoolclass.SchoolCode='" + EscapeSql(school.Get<string>("SchoolCode", "")) + "' "))
                                                 {
-                                                    LogHelper.WriteLog("更新学校班级数据:失败" + mDataRow2.Get<string>("SchoolCode", ""), logpath);
+                                                    LogHelper.WriteLog("更新学校班级数据:失败" + school.Get<string>("SchoolCode", ""), logpath);
                                                     yqzbMAction.RollBack();
                                                 }
                                                 yqzbMAction.EndTransation();
@@ -284,20 +284,20 @@ namespace CompanyServer
                                             // The rest of the JK classes are inserted with a new
                                             // GUID as the class code. Local classes missing from
                                             // JK are never removed.
-                                            IEnumerable<MDataRow> enumerable2 = from d in jkClassInfosRow
-                                                                                where !enumerable.Contains(d)
+                                            IEnumerable<MDataRow> classesToAdd = from d in jkClassInfosRow
+                                                                                where !classesToUpdate.Contains(d)
                                                                                 select d;
-                                            foreach (MDataRow mDataRow4 in enumerable2)
+                                            foreach (MDataRow jkClass in classesToAdd)
                                             {
                                                 yqzbMAction.BeginTransation();
                                                 yqzbMAction.Set("SchoolClassCode", Guid.NewGuid().ToString());
-                                                yqzbMAction.Set("SchoolCode", mDataRow2.Get<string>("SchoolCode", ""));
-                                                yqzbMAction.Set("SchoolClassName", mDataRow4.Get<string>("ClassName", ""));
-                                                yqzbMAction.Set("FemaleNumber", mDataRow4.Get<string>("Girl", "0"));
-                                                yqzbMAction.Set("MaleNumber", mDataRow4.Get<string>("Boy", "0"));
+                                                yqzbMAction.Set("SchoolCode", school.Get<string>("SchoolCode", ""));
+                                                yqzbMAction.Set("SchoolClassName", jkClass.Get<string>("ClassName", ""));
+                                                yqzbMAction.Set("FemaleNumber", jkClass.Get<string>("Girl", "0"));
+                                                yqzbMAction.Set("MaleNumber", jkClass.Get<string>("Boy", "0"));
                                                 if (!yqzbMAction.Insert(InsertOp.None))
                                                 {
-                                                    LogHelper.WriteLog("新增学校班级数据:失败" + mDataRow2.Get<string>("SchoolCode", ""), logpath);
+                                                    LogHelper.WriteLog("新增学校班级数据:失败" + school.Get<string>("SchoolCode", ""), logpath);
                                                     yqzbMAction.RollBack();
                                                 }
                                                 yqzbMAction.EndTransation();
@@ -310,11 +310,11 @@ namespace CompanyServer
                                         }
                                         // Only children that are not deleted and whose status is
                                         // "在园" count as present in JK.
-                                        maction.ResetTable(string.Format(SyncDataHelper.BasicSqlForJKChildren, EscapeSql(row["SchoolID"]), 0, "在园"));
-                                        jkChildInfos = maction.Select();
+                                        jkAction.ResetTable(string.Format(SyncDataHelper.BasicSqlForJKChildren, EscapeSql(row["SchoolID"]), 0, "在园"));
+                                        jkChildInfos = jkAction.Select();
                                         List<MDataRow> childList = jkChildInfos.Rows.ToList<MDataRow>();
-                                        MDataTable mDataTable4 = DbService.GetTable(string.Format(SyncDataHelper.BasicSqlForQQStudent, EscapeSql(mDataRow2.Get<string>("SchoolCode", ""))), 0, "", "", false) ?? new MDataTable();
-                                        List<MDataRow> QQChildrenList = mDataTable4.Rows.ToList<MDataRow>();
+                                        MDataTable linkedStudents = DbService.GetTable(string.Format(SyncDataHelper.BasicSqlForQQStudent, EscapeSql(school.Get<string>("SchoolCode", ""))), 0, "", "", false) ?? new MDataTable();
+                                        List<MDataRow> QQChildrenList = linkedStudents.Rows.ToList<MDataRow>();
 
                                         // A JK child is an update only when exactly one local
                                         // linked student has the same child id and SchoolID. Zero
@@ -336,7 +336,7 @@ namespace CompanyServer
                                             MDataRow jkChildInfosRow = listUpdate.FirstOrDefault((MDataRow o) => o.Get<string>("ChildID", "") == mDatas.Get<string>("OtherUserId", "") && o.Get<string>("SchoolID", "") == mDatas.Get<string>("SchoolID", ""));
                                             if (jkChildInfosRow == null)
                                             {
-                                                LogHelper.WriteLog("OtherUserId:" + mDatas.Get<string>("OtherUserId", "") + "|schoolcode:" + mDataRow2.Get<string>("SchoolCode", "") + "|SchoolID:" + row["SchoolID"], logpath);
+                                                LogHelper.WriteLog("OtherUserId:" + mDatas.Get<string>("OtherUserId", "") + "|schoolcode:" + school.Get<string>("SchoolCode", "") + "|SchoolID:" + row["SchoolID"], logpath);
                                                 yqzbMAction.EndTransation();
                                             }
                                             else
@@ -357,13 +357,13 @@ namespace CompanyServer
                                                     // and run in 2024-05 gives 5 + 1 = 6. Run in
                                                     // 2024-02, it gives 5. An empty or unparsable
                                                     // birthday leaves the age as it is.
-                                                    int num = DateTime.Now.Year - dateTime.Year;
-                                                    int num2 = DateTime.Now.Month - dateTime.Month;
-                                                    if (num2 >= 0)
+                                                    int age = DateTime.Now.Year - dateTime.Year;
+                                                    int months = DateTime.Now.Month - dateTime.Month;
+                                                    if (months >= 0)
                                                     {
-                                                        num++;
+                                                        age++;
                                                     }
-                                                    yqzbMAction.Set("age", num);
+                                                    yqzbMAction.Set("age", age);
                                                 }
                                                 yqzbMAction.Set("modifydate", jkChildInfosRow.Get<string>("UpdateTime", ""));
                                                 // The linked row is loaded into the action after the
@@ -377,7 +377,7 @@ namespace CompanyServer
                                                 yqzbMAction.EndTransation();
                                             }
                                         }
-                                        string yqzbSchoolCode = mDataRow2.Get<string>("schoolcode", "");
+                                        string yqzbSchoolCode = school.Get<string>("schoolcode", "");
                                         foreach (MDataRow mDatas in listAdd)
                                         {
                                             // Each new student gets a GUID studentcode. The same
@@ -386,7 +386,7 @@ namespace CompanyServer
                                             string studentcode = Guid.NewGuid().ToString();
                                             yqzbMAction.ResetTable("report_student");
                                             yqzbMAction.Set("studentcode", studentcode);
-                                            yqzbMAction.Set("schoolcode", mDataRow2.Get<string>("schoolcode", ""));
+                                            yqzbMAction.Set("schoolcode", school.Get<string>("schoolcode", ""));
                                             yqzbMAction.Set("studentName", mDatas.Get<string>("ChildName", ""));
                                             yqzbMAction.Set("idcard", mDatas.Get<string>("IDCode", ""));
                                             yqzbMAction.Set("grade", mDatas.Get<string>("Grade", ""));
@@ -398,41 +398,41 @@ namespace CompanyServer
                                             string birthday = mDatas.Get<string>("Birthday", "");
                                             if (DateTime.TryParse(birthday, out DateTime dateTime))
                                             {
-                                                int num3 = DateTime.Now.Year - dateTime.Year;
-                                                int num4 = DateTime.Now.Month - dateTime.Month;
-                                                if (num4 >= 0)
+                                                int age = DateTime.Now.Year - dateTime.Year;
+                                                int months = DateTime.Now.Month - dateTime.Month;
+                                                if (months >= 0)
                                                 {
-                                                    num3++;
+                                                    age++;
                                                 }
-                                                yqzbMAction.Set("age", num3);
+                                                yqzbMAction.Set("age", age);
                                             }
                                             string gender = mDatas.Get<string>("Gender", "");
                                             // School totals are counted before the insert, so 1 is
                                             // added for the new student. With 30 students already,
                                             // studentpeoples becomes 31.
                                             string sql = "select count(*) as studentpeoples from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true);
-                                            MDataRow mDataRow5 = new MDataRow(DBTool.GetColumns("report_school"));
+                                            MDataRow schoolTotals = new MDataRow(DBTool.GetColumns("report_school"));
                                             int value = DbService.GetOne(sql, "", "", false).Get<int>("studentpeoples", 0) + 1;
-                                            mDataRow5.Set("studentpeoples", value);
+                                            schoolTotals.Set("studentpeoples", value);
                                             // Same-gender count plus 1. The result is only written
                                             // for "女" or "男". Any other gender leaves both totals
                                             // unchanged.
                                             sql = "select count(*) as num from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true) + " and gender=" + DbService.SetQuotesValue(gender, true);
-                                            int num5 = DbService.GetOne(sql, "", "", false).Get<int>("num", 0) + 1;
+                                            int genderCount = DbService.GetOne(sql, "", "", false).Get<int>("num", 0) + 1;
                                             if (gender == "女")
                                             {
-                                                mDataRow5.Set("femalenumber", num5);
+                                                schoolTotals.Set("femalenumber", genderCount);
                                             }
                                             if (gender == "男")
                                             {
-                                                mDataRow5.Set("malenumber", num5);
+                                                schoolTotals.Set("malenumber", genderCount);
                                             }
                                             // Grade and class totals are counted from the rows
                                             // that exist before this student is inserted.
-                                            int num6 = DbService.GetTable("select grade from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true) + " group by grade", 0, "", "", false).Rows.Count;
-                                            mDataRow5.Set("GradeNumber", num6);
-                                            int num7 = DbService.GetTable("select class from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true) + " group by class", 0, "", "", false).Rows.Count;
-                                            mDataRow5.Set("ClassNumber", num7);
+                                            int gradeCount = DbService.GetTable("select grade from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true) + " group by grade", 0, "", "", false).Rows.Count;
+                                            schoolTotals.Set("GradeNumber", gradeCount);
+                                            int classCount = DbService.GetTable("select class from report_student where schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true) + " group by class", 0, "", "", false).Rows.Count;
+                                            schoolTotals.Set("ClassNumber", classCount);
                                             try
                                             {
                                                 yqzbMAction.BeginTransation();
@@ -443,7 +443,7 @@ namespace CompanyServer
                                                 {
                                                     yqzbMAction.ResetTable("report_school");
                                                     string sql2 = "schoolcode=" + DbService.SetQuotesValue(yqzbSchoolCode, true);
-                                                    yqzbMAction.Data.LoadFrom(mDataRow5);
+                                                    yqzbMAction.Data.LoadFrom(schoolTotals);
                                                     // The return value of the school total update is not
                                                     // checked.
                                                     yqzbMAction.Update(sql2);
@@ -472,35 +472,35 @@ namespace CompanyServer
                                         // and SchoolID. This covers children who left, were
                                         // deleted or whose status changed, and each of these is
                                         // removed.
-                                        List<MDataRow> list = (from o in QQChildrenList
+                                        List<MDataRow> studentsInJk = (from o in QQChildrenList
                                                                where childList.Any((MDataRow g) => g.Get<string>("ChildID", "") == o.Get<string>("OtherUserId", "") && g.Get<string>("SchoolID", "") == o.Get<string>("SchoolID", ""))
                                                                select o).ToList();
-                                        List<MDataRow> list2 = (from o in QQChildrenList
-                                                                where !list.Contains(o)
+                                        List<MDataRow> studentsGone = (from o in QQChildrenList
+                                                                where !studentsInJk.Contains(o)
                                                                 select o).ToList();
 
-                                        if (list2 != null && list2.Count() > 0)
+                                        if (studentsGone != null && studentsGone.Count() > 0)
                                         {
-                                            foreach (MDataRow item2 in list2)
+                                            foreach (MDataRow gone in studentsGone)
                                             {
                                                 try
                                                 {
-                                                    string condition = " studentcode=" + DbService.SetQuotesValue(item2.Get<string>("studentcode", ""), true);
+                                                    string condition = " studentcode=" + DbService.SetQuotesValue(gone.Get<string>("studentcode", ""), true);
                                                     // The student is looked up again by studentcode, so
                                                     // the totals come from that student's own school and
                                                     // gender. The school row written below holds only
                                                     // those totals.
-                                                    MDataRow mDataRow7 = DbService.GetOne("report_student", condition, "", false);
-                                                    if (mDataRow7 == null)
+                                                    MDataRow student = DbService.GetOne("report_student", condition, "", false);
+                                                    if (student == null)
                                                     {
                                                         LogHelper.WriteLog("更新基础信息失败:" + condition + " 不存在", logpath);
                                                     }
                                                     else
                                                     {
-                                                        string schoolcode = mDataRow7.Get<string>("schoolcode", "");
-                                                        string gender = mDataRow7.Get<string>("gender", "");
+                                                        string schoolcode = student.Get<string>("schoolcode", "");
+                                                        string gender = student.Get<string>("gender", "");
                                                         string sql = "select count(*) as studentpeoples from report_student where schoolcode=" + DbService.SetQuotesValue(schoolcode, true);
-                                                        MDataRow mDataRow5 = new MDataRow(DBTool.GetColumns("report_school"));
+                                                        MDataRow schoolTotals = new MDataRow(DBTool.GetColumns("report_school"));
                                                         // Totals after the removal are the current count
                                                         // minus 1. If the result would be negative, the
                                                         // student is only logged and kept.
@@ -511,10 +511,10 @@ namespace CompanyServer
                                                         }
                                                         else
                                                         {
-                                                            mDataRow5.Set("studentpeoples", value);
+                                                            schoolTotals.Set("studentpeoples", value);
                                                             sql = "select count(*) as num from report_student where schoolcode=" + DbService.SetQuotesValue(schoolcode, true) + " and gender=" + DbService.SetQuotesValue(gender, true);
-                                                            int num8 = DbService.GetOne(sql, "", "", false).Get<int>("num", 0) - 1;
-                                                            if (num8 < 0)
+                                                            int genderCount = DbService.GetOne(sql, "", "", false).Get<int>("num", 0) - 1;
+                                                            if (genderCount < 0)
                                                             {
                                                                 LogHelper.WriteLog(schoolcode + " |" + gender + "人员数量为空，无法继续删除", logpath);
                                                             }
@@ -522,11 +522,11 @@ namespace CompanyServer
                                                             {
                                                                 if (gender.Equals("女"))
                                                                 {
-                                                                    mDataRow5.Set("femalenumber", num8);
+                                                                    schoolTotals.Set("femalenumber", genderCount);
                                                                 }
                                                                 if (gender.Equals("男"))
                                                                 {
-                                                                    mDataRow5.Set("malenumber", num8);
+                                                                    schoolTotals.Set("malenumber", genderCount);
                                                                 }
                                                                 // The school total update, the student delete and
                                                                 // the link delete share one transaction. An
@@ -537,17 +537,17 @@ namespace CompanyServer
                                                                 {
                                                                     yqzbMAction.ResetTable("report_school");
                                                                     condition = "schoolcode=" + DbService.SetQuotesValue(schoolcode, true);
-                                                                    yqzbMAction.Data.LoadFrom(mDataRow5);
+                                                                    yqzbMAction.Data.LoadFrom(schoolTotals);
                                                                     yqzbMAction.Update(condition);
                                                                     yqzbMAction.ResetTable("report_student");
-                                                                    condition = " studentcode=" + DbService.SetQuotesValue(item2.Get<string>("studentcode", ""), true);
-                                                                    yqzbMAction.Data.LoadFrom(mDataRow5);
+                                                                    condition = " studentcode=" + DbService.SetQuotesValue(gone.Get<string>("studentcode", ""), true);
+                                                                    yqzbMAction.Data.LoadFrom(schoolTotals);
                                                                     // The student row is deleted first and the link row
                                                                     // after it, so a failed run leaves no link pointing
                                                                     // at a missing student.
                                                                     yqzbMAction.Delete(condition);
                                                                     yqzbMAction.ResetTable("report_yqzb_other");
-                                                                    string sql2 = " YQZBStudentCode=" + DbService.SetQuotesValue(item2.Get<string>("studentcode", ""), true);
+                                                                    string sql2 = " YQZBStudentCode=" + DbService.SetQuotesValue(gone.Get<string>("studentcode", ""), true);
                                                                     yqzbMAction.Delete(sql2);
                                                                     yqzbMAction.EndTransation();
                                                                 }
@@ -573,17 +573,17 @@ namespace CompanyServer
                                 // The busy flag is reset only at the end. An exception that
                                 // escapes earlier leaves it at 1, and later runs skip until it is
                                 // set back to 0.
-                                mDataRow.Set("GetDataStatus", 0);
-                                maction2.BeginTransation();
-                                maction2.Data.LoadFrom(mDataRow);
-                                if (!maction2.Update(" Platform='JKPlatform' "))
+                                config.Set("GetDataStatus", 0);
+                                configAction.BeginTransation();
+                                configAction.Data.LoadFrom(config);
+                                if (!configAction.Update(" Platform='JKPlatform' "))
                                 {
                                     LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", logpath);
-                                    maction2.RollBack();
-                                    maction2.EndTransation();
+                                    configAction.RollBack();
+                                    configAction.EndTransation();
                                     return;
                                 }
-                                maction2.EndTransation();
+                                configAction.EndTransation();
                             }
                         }
                     }
@@ -598,61 +598,60 @@ namespace CompanyServer
 			// Clears the CYQ.Data cache so the queries below read current rows and not cached
 			// ones.
 			this.cache.Clear();
-			string hyAbsenceSql = BasicSendJKAbsenceSql;
 			DateTime dateTime = DateTime.Now;
 			dateTime = dateTime.AddDays(-1.0);
 			// Run on the 10th, this pass picks up absences created on the 9th.
-			MDataTable mDataTable = DbService.GetTable(string.Format(hyAbsenceSql, dateTime.ToString("yyyy-MM-dd")), 0, "", "", false) ?? new MDataTable();
-			List<MDataRow> list = mDataTable.Rows.ToList<MDataRow>();
-			if (list != null && list.Count > 0)
+			MDataTable createdAbsences = DbService.GetTable(string.Format(BasicSendJKAbsenceSql, dateTime.ToString("yyyy-MM-dd")), 0, "", "", false) ?? new MDataTable();
+			List<MDataRow> absences = createdAbsences.Rows.ToList<MDataRow>();
+			if (absences != null && absences.Count > 0)
 			{
-				MDataRow mDataRow = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
+				MDataRow config = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
 				// SendDataStatus "1" means another send is in progress, and this pass is skipped.
 				// A missing config row reads as "0".
-				if (mDataRow != null && mDataRow.Get<string>("SendDataStatus", "0") == "0")
+				if (config != null && config.Get<string>("SendDataStatus", "0") == "0")
 				{
-					using (MAction mAction = new MAction("report_JKService_Config", yqzbConn))
+					using (MAction configAction = new MAction("report_JKService_Config", yqzbConn))
 					{
-						mDataRow.Set("SendDataStatus", 1);
-						mAction.BeginTransation();
-						mAction.Data.LoadFrom(mDataRow);
+						config.Set("SendDataStatus", 1);
+						configAction.BeginTransation();
+						configAction.Data.LoadFrom(config);
 						// If the flag cannot be set, the whole method returns and the second pass
 						// does not run either.
-						if (!mAction.Update(" Platform='JKPlatform' "))
+						if (!configAction.Update(" Platform='JKPlatform' "))
 						{
 							LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", SyncDataHelper.logpath);
-							mAction.RollBack();
-							mAction.EndTransation();
+							configAction.RollBack();
+							configAction.EndTransation();
 							return;
 						}
-						mAction.EndTransation();
+						configAction.EndTransation();
 						// One action on the JK write connection is reused for every row. Each
 						// insert is its own transaction.
-						using (MAction mAction2 = new MAction("TBQQ_ChildAbsence", jkSendConnection))
+						using (MAction jkAction = new MAction("TBQQ_ChildAbsence", jkSendConnection))
 						{
-							foreach (MDataRow mDataRow2 in list)
+							foreach (MDataRow absence in absences)
 							{
-								string absenceCode = mDataRow2.Get<string>("AbsenceCode", "");
-								mAction2.ResetTable("TBQQ_ChildAbsence");
-								mAction2.BeginTransation();
-								mAction2.Set("ChildID", mDataRow2.Get<string>("OtherUserId", ""));
-								mAction2.Set("ChildName", mDataRow2.Get<string>("StudentName", ""));
-								mAction2.Set("IDCode", mDataRow2.Get<string>("IdCard", ""));
-								mAction2.Set("AbsenceNumber", mDataRow2.Get<string>("AbsenceNumber", ""));
-								mAction2.Set("AbsenceDate", mDataRow2.Get<string>("AbsenceDate", ""));
-								mAction2.Set("Casenature", mDataRow2.Get<string>("Casenature", ""));
-								mAction2.Set("DisinfectionDate", mDataRow2.Get<string>("DisinfectionDate", ""));
-								if (mDataRow2.Get<string>("isOlations", "") == "1")
+								string absenceCode = absence.Get<string>("AbsenceCode", "");
+								jkAction.ResetTable("TBQQ_ChildAbsence");
+								jkAction.BeginTransation();
+								jkAction.Set("ChildID", absence.Get<string>("OtherUserId", ""));
+								jkAction.Set("ChildName", absence.Get<string>("StudentName", ""));
+								jkAction.Set("IDCode", absence.Get<string>("IdCard", ""));
+								jkAction.Set("AbsenceNumber", absence.Get<string>("AbsenceNumber", ""));
+								jkAction.Set("AbsenceDate", absence.Get<string>("AbsenceDate", ""));
+								jkAction.Set("Casenature", absence.Get<string>("Casenature", ""));
+								jkAction.Set("DisinfectionDate", absence.Get<string>("DisinfectionDate", ""));
+								if (absence.Get<string>("isOlations", "") == "1")
 								{
-									mAction2.Set("isOlations", "是");
+									jkAction.Set("isOlations", "是");
 								}
 								// isOlations is sent as "是" for "1" and as "" for anything else.
-								mAction2.Set("isOlations", (mDataRow2.Get<string>("isOlations", "") == "1") ? "是" : "");
-								mAction2.Set("Visitinghospital", mDataRow2.Get<string>("Visitinghospital", ""));
-								mAction2.Set("VisitingDate", mDataRow2.Get<string>("VisitingDate", ""));
-								mAction2.Set("Injuredlocation", mDataRow2.Get<string>("Injuredlocation", ""));
-								mAction2.Set("Remark", mDataRow2.Get<string>("Remark", ""));
-								mAction2.Set("DisposalContent", mDataRow2.Get<string>("DisposalContent", ""));
+								jkAction.Set("isOlations", (absence.Get<string>("isOlations", "") == "1") ? "是" : "");
+								jkAction.Set("Visitinghospital", absence.Get<string>("Visitinghospital", ""));
+								jkAction.Set("VisitingDate", absence.Get<string>("VisitingDate", ""));
+								jkAction.Set("Injuredlocation", absence.Get<string>("Injuredlocation", ""));
+								jkAction.Set("Remark", absence.Get<string>("Remark", ""));
+								jkAction.Set("DisposalContent", absence.Get<string>("DisposalContent", ""));
 									// Disease JSON is attached only when the absence has a code.
 									// Each column is filled only when that primary disease code is
 									// a key in the result.
@@ -661,154 +660,153 @@ namespace CompanyServer
 										Dictionary<string, object> schoolDiseaseInfos = GetSchoolDiseaseInfos(absenceCode);
 										if (schoolDiseaseInfos.ContainsKey("jbxx"))
 										{
-										    mAction2.Set("Disease", JsonConvert.SerializeObject(schoolDiseaseInfos["jbxx"]));
+										    jkAction.Set("Disease", JsonConvert.SerializeObject(schoolDiseaseInfos["jbxx"]));
 										}
 										if (schoolDiseaseInfos.ContainsKey("zzxx"))
 										{
-										    mAction2.Set("Symptom", JsonConvert.SerializeObject(schoolDiseaseInfos["zzxx"]));
+										    jkAction.Set("Symptom", JsonConvert.SerializeObject(schoolDiseaseInfos["zzxx"]));
 										}
 										if (schoolDiseaseInfos.ContainsKey("shxx"))
 										{
-										    mAction2.Set("Hurt", JsonConvert.SerializeObject(schoolDiseaseInfos["shxx"]));
+										    jkAction.Set("Hurt", JsonConvert.SerializeObject(schoolDiseaseInfos["shxx"]));
 										}
 										if (schoolDiseaseInfos.ContainsKey("shyy"))
 										{
-										    mAction2.Set("Reason", JsonConvert.SerializeObject(schoolDiseaseInfos["shyy"]));
+										    jkAction.Set("Reason", JsonConvert.SerializeObject(schoolDiseaseInfos["shyy"]));
 										}
 									}
-								 mAction2.Set("ParentName", mDataRow2.Get<string>("ParentName", ""));
-								mAction2.Set("ParentPhoneNumber", mDataRow2.Get<string>("ParentPhoneNumber", ""));
-								mAction2.Set("CreateTime", mDataRow2.Get<string>("CreateDate", ""));
-								mAction2.Set("UpdateTime", mDataRow2.Get<string>("ModifyDate", ""));
-								mAction2.Set("IsDeleted", 0);
+								 jkAction.Set("ParentName", absence.Get<string>("ParentName", ""));
+								jkAction.Set("ParentPhoneNumber", absence.Get<string>("ParentPhoneNumber", ""));
+								jkAction.Set("CreateTime", absence.Get<string>("CreateDate", ""));
+								jkAction.Set("UpdateTime", absence.Get<string>("ModifyDate", ""));
+								jkAction.Set("IsDeleted", 0);
 								// A failed insert is logged and rolled back, and the remaining
 								// rows are still sent.
-								if (!mAction2.Insert())
+								if (!jkAction.Insert())
 								{
-									LogHelper.WriteLog("回传缺勤数据插入失败:" + mDataRow2.Get<string>("AbsenceCode", ""), SyncDataHelper.logpath);
-									mAction2.RollBack();
+									LogHelper.WriteLog("回传缺勤数据插入失败:" + absence.Get<string>("AbsenceCode", ""), SyncDataHelper.logpath);
+									jkAction.RollBack();
 								}
-								mAction2.EndTransation();
+								jkAction.EndTransation();
 							}
 						}
 						// If this reset fails, the method returns and the second pass is skipped.
-						mDataRow.Set("SendDataStatus", 0);
-						mAction.BeginTransation();
-						mAction.Data.LoadFrom(mDataRow);
-						if (!mAction.Update(" Platform='JKPlatform' "))
+						config.Set("SendDataStatus", 0);
+						configAction.BeginTransation();
+						configAction.Data.LoadFrom(config);
+						if (!configAction.Update(" Platform='JKPlatform' "))
 						{
 							LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", SyncDataHelper.logpath);
-							mAction.RollBack();
-							mAction.EndTransation();
+							configAction.RollBack();
+							configAction.EndTransation();
 							return;
 						}
-						mAction.EndTransation();
+						configAction.EndTransation();
 					}
 				}
 			}
 			// Run on the 10th: ModifyDate is the 9th and AbsenceDate is the 8th or the 7th.
-			string recordMins12AbsenceSql = BasicSendJKAbsenceSqlTwoDayAgo;
 			dateTime = DateTime.Now;
 			dateTime = dateTime.AddDays(-1.0);
-			string d = dateTime.ToString("yyyy-MM-dd");
+			string yesterday = dateTime.ToString("yyyy-MM-dd");
 			dateTime = DateTime.Now;
 			dateTime = dateTime.AddDays(-2.0);
-			string d2 = dateTime.ToString("yyyy-MM-dd");
+			string twoDaysAgo = dateTime.ToString("yyyy-MM-dd");
 			dateTime = DateTime.Now;
 			dateTime = dateTime.AddDays(-3.0);
-			MDataTable mDataTable2 = DbService.GetTable(string.Format(recordMins12AbsenceSql, d, d2, dateTime.ToString("yyyy-MM-dd")), 0, "", "", false) ?? new MDataTable();
+			MDataTable modifiedAbsences = DbService.GetTable(string.Format(BasicSendJKAbsenceSqlTwoDayAgo, yesterday, twoDaysAgo, dateTime.ToString("yyyy-MM-dd")), 0, "", "", false) ?? new MDataTable();
 			// The new table cannot be null, so only the row count decides whether this pass runs.
-			if (mDataTable2 != null && mDataTable2.Rows.Count > 0)
+			if (modifiedAbsences != null && modifiedAbsences.Rows.Count > 0)
 			{
-				MDataRow mDataRow3 = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
-				if (mDataRow3 != null && mDataRow3.Get<string>("SendDataStatus", "0") == "0")
+				MDataRow config = DbService.GetOne("report_JKService_Config", " Platform='JKPlatform' ", "", false) ?? new MDataRow();
+				if (config != null && config.Get<string>("SendDataStatus", "0") == "0")
 				{
-					using (MAction mAction3 = new MAction("report_JKService_Config", yqzbConn))
+					using (MAction configAction = new MAction("report_JKService_Config", yqzbConn))
 					{
-						mDataRow3.Set("SendDataStatus", 1);
-						mAction3.BeginTransation();
-						mAction3.Data.LoadFrom(mDataRow3);
-						if (!mAction3.Update(" Platform='JKPlatform' "))
+						config.Set("SendDataStatus", 1);
+						configAction.BeginTransation();
+						configAction.Data.LoadFrom(config);
+						if (!configAction.Update(" Platform='JKPlatform' "))
 						{
 							LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", SyncDataHelper.logpath);
-							mAction3.RollBack();
-							mAction3.EndTransation();
+							configAction.RollBack();
+							configAction.EndTransation();
 							return;
 						}
-						mAction3.EndTransation();
-						using (MAction mAction4 = new MAction("TBQQ_ChildAbsence", jkSendConnection))
+						configAction.EndTransation();
+						using (MAction jkAction = new MAction("TBQQ_ChildAbsence", jkSendConnection))
 						{
-							foreach (MDataRow mDataRow4 in mDataTable2.Rows)
+							foreach (MDataRow absence in modifiedAbsences.Rows)
 							{
-								string absenceCode = mDataRow4.Get<string>("AbsenceCode", "");
-								mAction4.ResetTable("TBQQ_ChildAbsence");
-								mAction4.BeginTransation();
-								mAction4.Set("ChildID", mDataRow4.Get<string>("OtherUserId", ""));
-								mAction4.Set("ChildName", mDataRow4.Get<string>("StudentName", ""));
-								mAction4.Set("IDCode", mDataRow4.Get<string>("IdCard", ""));
-								mAction4.Set("AbsenceNumber", mDataRow4.Get<string>("AbsenceNumber", ""));
-								mAction4.Set("AbsenceDate", mDataRow4.Get<string>("AbsenceDate", ""));
-								mAction4.Set("Casenature", mDataRow4.Get<string>("Casenature", ""));
-								mAction4.Set("DisinfectionDate", mDataRow4.Get<string>("DisinfectionDate", ""));
-								mAction4.Set("isOlations", "");
-								if (mDataRow4.Get<string>("isOlations", "") == "1")
+								string absenceCode = absence.Get<string>("AbsenceCode", "");
+								jkAction.ResetTable("TBQQ_ChildAbsence");
+								jkAction.BeginTransation();
+								jkAction.Set("ChildID", absence.Get<string>("OtherUserId", ""));
+								jkAction.Set("ChildName", absence.Get<string>("StudentName", ""));
+								jkAction.Set("IDCode", absence.Get<string>("IdCard", ""));
+								jkAction.Set("AbsenceNumber", absence.Get<string>("AbsenceNumber", ""));
+								jkAction.Set("AbsenceDate", absence.Get<string>("AbsenceDate", ""));
+								jkAction.Set("Casenature", absence.Get<string>("Casenature", ""));
+								jkAction.Set("DisinfectionDate", absence.Get<string>("DisinfectionDate", ""));
+								jkAction.Set("isOlations", "");
+								if (absence.Get<string>("isOlations", "") == "1")
 								{
-									mAction4.Set("isOlations", "是");
+									jkAction.Set("isOlations", "是");
 								}
-								mAction4.Set("Visitinghospital", mDataRow4.Get<string>("Visitinghospital", ""));
-								mAction4.Set("VisitingDate", mDataRow4.Get<string>("VisitingDate", ""));
-								mAction4.Set("Injuredlocation", mDataRow4.Get<string>("Injuredlocation", ""));
-								mAction4.Set("Remark", mDataRow4.Get<string>("Remark", ""));
-								mAction4.Set("DisposalContent", mDataRow4.Get<string>("DisposalContent", ""));
+								jkAction.Set("Visitinghospital", absence.Get<string>("Visitinghospital", ""));
+								jkAction.Set("VisitingDate", absence.Get<string>("VisitingDate", ""));
+								jkAction.Set("Injuredlocation", absence.Get<string>("Injuredlocation", ""));
+								jkAction.Set("Remark", absence.Get<string>("Remark", ""));
+								jkAction.Set("DisposalContent", absence.Get<string>("DisposalContent", ""));
                                 if (!string.IsNullOrEmpty(absenceCode))
                                     {
                                         Dictionary<string, object> schoolDiseaseInfos = GetSchoolDiseaseInfos(absenceCode);
                                         if (schoolDiseaseInfos.ContainsKey("jbxx"))
                                         {
-                                            mAction4.Set("Disease", JsonConvert.SerializeObject(schoolDiseaseInfos["jbxx"]));
+                                            jkAction.Set("Disease", JsonConvert.SerializeObject(schoolDiseaseInfos["jbxx"]));
                                         }
                                         if (schoolDiseaseInfos.ContainsKey("zzxx"))
                                         {
-                                            mAction4.Set("Symptom", JsonConvert.SerializeObject(schoolDiseaseInfos["zzxx"]));
+                                            jkAction.Set("Symptom", JsonConvert.SerializeObject(schoolDiseaseInfos["zzxx"]));
                                         }
                                         if (schoolDiseaseInfos.ContainsKey("shxx"))
                                         {
-                                            mAction4.Set("Hurt", JsonConvert.SerializeObject(schoolDiseaseInfos["shxx"]));
+                                            jkAction.Set("Hurt", JsonConvert.SerializeObject(schoolDiseaseInfos["shxx"]));
                                         }
                                         if (schoolDiseaseInfos.ContainsKey("shyy"))
                                         {
-                                            mAction4.Set("Reason", JsonConvert.SerializeObject(schoolDiseaseInfos["shyy"]));
+                                            jkAction.Set("Reason", JsonConvert.SerializeObject(schoolDiseaseInfos["shyy"]));
                                         }
                                     }
-								mAction4.Set("ParentName", mDataRow4.Get<string>("ParentName", ""));
-								mAction4.Set("ParentPhoneNumber", mDataRow4.Get<string>("ParentPhoneNumber", ""));
-								mAction4.Set("CreateTime", mDataRow4.Get<string>("CreateDate", ""));
-								mAction4.Set("UpdateTime", mDataRow4.Get<string>("ModifyDate", ""));
-								mAction4.Set("IsDeleted", 0);
+								jkAction.Set("ParentName", absence.Get<string>("ParentName", ""));
+								jkAction.Set("ParentPhoneNumber", absence.Get<string>("ParentPhoneNumber", ""));
+								jkAction.Set("CreateTime", absence.Get<string>("CreateDate", ""));
+								jkAction.Set("UpdateTime", absence.Get<string>("ModifyDate", ""));
+								jkAction.Set("IsDeleted", 0);
 								// The JK row to update is found by child id and absence day. When
 								// AbsenceDate is missing, the current date is used.
-								if (!mAction4.Update(" ChildID='" + EscapeSql(mDataRow4.Get<string>("OtherUserId", "")) + "' and   CONVERT(VARCHAR(32),AbsenceDate,23)='" + Convert.ToDateTime(mDataRow4.Get<DateTime>("AbsenceDate", DateTime.Now)).ToString("yyyy-MM-dd") + "' "))
+								if (!jkAction.Update(" ChildID='" + EscapeSql(absence.Get<string>("OtherUserId", "")) + "' and   CONVERT(VARCHAR(32),AbsenceDate,23)='" + Convert.ToDateTime(absence.Get<DateTime>("AbsenceDate", DateTime.Now)).ToString("yyyy-MM-dd") + "' "))
 								{
-									LogHelper.WriteLog("回传缺勤数据更新失败:" + mDataRow4.Get<string>("AbsenceCode", ""), SyncDataHelper.logpath);
-									mAction4.RollBack();
+									LogHelper.WriteLog("回传缺勤数据更新失败:" + absence.Get<string>("AbsenceCode", ""), SyncDataHelper.logpath);
+									jkAction.RollBack();
 								}
-								mAction4.EndTransation();
+								jkAction.EndTransation();
 							}
 						}
 						// Last step of the method, so a failed reset is only logged and rolled
 						// back.
-						mDataRow3.Set("SendDataStatus", 0);
-						mAction3.BeginTransation();
-						mAction3.Data.LoadFrom(mDataRow3);
-						if (!mAction3.Update(" Platform='JKPlatform' "))
+						config.Set("SendDataStatus", 0);
+						configAction.BeginTransation();
+						configAction.Data.LoadFrom(config);
+						if (!configAction.Update(" Platform='JKPlatform' "))
 						{
 							LogHelper.WriteLog("更新同步配置jkServiceConfig:失败", SyncDataHelper.logpath);
-							mAction3.RollBack();
-							mAction3.EndTransation();
+							configAction.RollBack();
+							configAction.EndTransation();
 						}
 						else
 						{
-						    mAction3.EndTransation();
+						    configAction.EndTransation();
 						}
 					}
 				}
