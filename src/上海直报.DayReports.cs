@@ -131,9 +131,6 @@ namespace CompanyServer
         public ExeMsgInfo ReportInAll(MDataTable dtInfo, int typeindex = 0, string groupstr = "")
         {
             var startTime =  DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-            ExeMsgInfo retMsg = null;
-            string str2 = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-            String lastTime = string.Empty;
           
             if (typeindex == 1 || typeindex == 2)  //  晨检导出生成表格 并且发送图片
             {
@@ -142,11 +139,11 @@ namespace CompanyServer
                 string filepath = "";
                 // A page size of 99999 with page 1 puts the whole day into a single sheet. The
                 // "未报" filter keeps only schools with no report at all.
-                MDataTable dtDdd = GetNotTimelyList(con, Convert.ToDateTime(startTime).ToString("yyyy-MM-dd"), "",
+                MDataTable dtList = GetNotTimelyList(con, Convert.ToDateTime(startTime).ToString("yyyy-MM-dd"), "",
                     "", 1, 99999, "", ref recordCount, ref pageIndex, "1", "", "", "未报") ?? new MDataTable();
-                if (dtDdd.Rows.Count > 0)
+                if (dtList.Rows.Count > 0)
                 {
-                    ExcelHelper.ToSaveExcel2(dtDdd, "全市每日未及时上报因病缺课缺勤报告学校表导出.xlsx",
+                    ExcelHelper.ToSaveExcel2(dtList, "全市每日未及时上报因病缺课缺勤报告学校表导出.xlsx",
                         "晨报表", "", ref filepath);
                     var workbook = new Workbook(System.Windows.Forms.Application.StartupPath + "/upload/" + filepath);
                     var sheet = workbook.Worksheets[0];
@@ -170,11 +167,11 @@ namespace CompanyServer
                         // groupstr is a comma-separated list of room ids. The same image is posted
                         // to each room in turn, and each response is logged. An empty groupstr
                         // still writes the Excel file and the image but posts nothing.
-                        string[] s = groupstr.Split(new char[] { ',' });
-                        foreach (string str in s)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string rstsss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + str + "&type=jpg", imagePath, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "上报明细图片返回值：" + rstsss, System.Windows.Forms.Application.StartupPath + "/log");
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + room + "&type=jpg", imagePath, "");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "上报明细图片返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
 
                     }
@@ -192,11 +189,11 @@ namespace CompanyServer
                 string[] timeArr = { Convert.ToDateTime(startTime).ToString("yyyy-MM-dd") };
                 // A page size of 9999 fetches the whole day's '未午检打卡' list in one page for the
                 // image.
-                MDataTable dtDdd = GetCensusList(con, "未午检打卡", "", "", "", "", timeArr, "", 1,
+                MDataTable dtList = GetCensusList(con, "未午检打卡", "", "", "", "", timeArr, "", 1,
                     9999, "", ref recordCount, ref pageIndex, "", "");
-                if (dtDdd.Rows.Count > 0)
+                if (dtList.Rows.Count > 0)
                 {
-                    ExcelHelper.ToSaveExcel2(dtDdd, "午检打卡报表导出.xlsx",
+                    ExcelHelper.ToSaveExcel2(dtList, "午检打卡报表导出.xlsx",
                         "午检表", "", ref filepath);
                     var workbook = new Workbook(System.Windows.Forms.Application.StartupPath + "/upload/" + filepath);
                     var sheet = workbook.Worksheets[0];
@@ -213,11 +210,11 @@ namespace CompanyServer
                     sheetRender.ToImage(0, imagePath);
                     if (!string.IsNullOrEmpty(groupstr))
                     {
-                        string[] s = groupstr.Split(new char[] { ',' });
-                        foreach (string str in s)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string rstsss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + str + "&type=jpg", imagePath, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "午检明细图片返回值：" + rstsss, System.Windows.Forms.Application.StartupPath + "/log");
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + room + "&type=jpg", imagePath, "");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "午检明细图片返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
                     }
                 }
@@ -250,11 +247,11 @@ namespace CompanyServer
                     sheetRender.ToImage(0, imagePath);
                     if (!string.IsNullOrEmpty(groupstr))
                     {
-                        string[] s = groupstr.Split(new char[] { ',' });
-                        foreach (string str in s)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string rstsss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + str + "&type=jpg", imagePath, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "聚集发热返回值：" + rstsss, System.Windows.Forms.Application.StartupPath + "/log");
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" + room + "&type=jpg", imagePath, "");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "聚集发热返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
                     }
                 }
@@ -269,10 +266,10 @@ namespace CompanyServer
                 // The caption is built from startTime, which is taken to the minute when the
                 // method is entered. It shows the month, day and HH:mm at which the data was cut
                 // off.
-                string scholeTip = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
+                string caption = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
                     " 日截止 " + Convert.ToDateTime(startTime).ToString("HH:mm") + "全市因病缺课缺勤直报系统午检打卡情况";
                 ExcelHelper.ToSaveExcel(dtInfo, "午检打卡报表导出(日报).xlsx",
-                    "午检表", scholeTip, ref filepath);
+                    "午检表", caption, ref filepath);
                 var workbook = new Workbook(System.Windows.Forms.Application.StartupPath + "/upload/" + filepath);
                 var sheet = workbook.Worksheets[0];
                 sheet.PageSetup.LeftMargin = 0;
@@ -288,22 +285,22 @@ namespace CompanyServer
                 sheetRender.ToImage(0, imagePath);
                 if (!string.IsNullOrEmpty(groupstr))
                 {
-                    string[] sss = groupstr.Split(new char[] { ',' });
-                    foreach (string item in sss)
+                    string[] rooms = groupstr.Split(new char[] { ',' });
+                    foreach (string room in rooms)
                     {
-                        string rststr = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
-                            + item + "&type=jpg", imagePath, "");
-                        LogHelper.WriteLog(DateTime.Now.ToString() + "午检打卡报表返回值：" + rststr, System.Windows.Forms.Application.StartupPath + "/log");
+                        string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
+                            + room + "&type=jpg", imagePath, "");
+                        LogHelper.WriteLog(DateTime.Now.ToString() + "午检打卡报表返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                     }
                 }
             }
             else if(typeindex == 9)    // 上报打卡表格导出
             {
                 string filepath = "";
-                string scholeTip = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
+                string caption = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
                     " 日截止 " + Convert.ToDateTime(startTime).ToString("HH:mm") + "全市因病缺课缺勤直报系统上报情况";
                 ExcelHelper.ToSaveExcel(dtInfo, "上报统计表导出(日报).xlsx",
-                    "上报表", scholeTip, ref filepath);
+                    "上报表", caption, ref filepath);
                 var workbook = new Workbook(System.Windows.Forms.Application.StartupPath + "/upload/" + filepath);
                 var sheet = workbook.Worksheets[0];
                 sheet.PageSetup.LeftMargin = 0;
@@ -319,12 +316,12 @@ namespace CompanyServer
                 sheetRender.ToImage(0,imagePath);
                 if (!string.IsNullOrEmpty(groupstr))
                 {
-                    string[] sss = groupstr.Split(new char[] { ',' });
-                    foreach (string item in sss)
+                    string[] rooms = groupstr.Split(new char[] { ',' });
+                    foreach (string room in rooms)
                     {
-                        string std = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
-                            + item + "&type=jpg", imagePath, "");
-                        LogHelper.WriteLog(DateTime.Now.ToString() + "上报统计表返回值：" + std, System.Windows.Forms.Application.StartupPath + "/log");
+                        string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
+                            + room + "&type=jpg", imagePath, "");
+                        LogHelper.WriteLog(DateTime.Now.ToString() + "上报统计表返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                     }
                 }
             }
@@ -333,15 +330,15 @@ namespace CompanyServer
                 string filepath = "";
                 // Type 11 loads the detail rows. Nothing is produced unless there is at least one,
                 // even if dtInfo has rows.
-                MDataTable dtDdd = GetDayList(con, 11);  //  发热处置闭环情况
-                if (dtDdd.Rows.Count > 0)
+                MDataTable dtList = GetDayList(con, 11);  //  发热处置闭环情况
+                if (dtList.Rows.Count > 0)
                 {
-                    string scholeTip = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
+                    string caption = Convert.ToDateTime(startTime).Month + " 月" + Convert.ToDateTime(startTime).Day +
                     " 日截止 " + Convert.ToDateTime(startTime).ToString("HH:mm") + "全市因病缺课缺勤直报系统发热处置闭环情况";
                     // ToExcelmian receives both the summary table and the detail table. The code
                     // below reads worksheet 0 as the summary and worksheet 1 as the detail.
-                    ExcelHelper.ToExcelmian(dtInfo, dtDdd, "发热处置闭环情况导出(日报).xlsx",
-                        "闭环表", ref filepath, scholeTip);
+                    ExcelHelper.ToExcelmian(dtInfo, dtList, "发热处置闭环情况导出(日报).xlsx",
+                        "闭环表", ref filepath, caption);
                     var workbook = new Workbook(System.Windows.Forms.Application.StartupPath + "/upload/" + filepath);
                     var sheet = workbook.Worksheets[0];
                     sheet.PageSetup.LeftMargin = 0;
@@ -358,12 +355,12 @@ namespace CompanyServer
 
                     if (!string.IsNullOrEmpty(groupstr))
                     {
-                        string[] sdsdsd = groupstr.Split(new char[] { ',' });
-                        foreach (string item in sdsdsd)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string rssss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
-                                + item + "&type=jpg", imagePath, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + rssss, System.Windows.Forms.Application.StartupPath + "/log");
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
+                                + room + "&type=jpg", imagePath, "");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
                     }
 
@@ -383,12 +380,12 @@ namespace CompanyServer
                     sheetRender1.ToImage(0, imagePath1);
                     if (!string.IsNullOrEmpty(groupstr))
                     {
-                        string[] s = groupstr.Split(new char[] { ',' });
-                        foreach (string str in s)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string retss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
-                                + str + "&type=jpg", imagePath1, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + retss, System.Windows.Forms.Application.StartupPath + "/log");
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
+                                + room + "&type=jpg", imagePath1, "");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
                     }
 
@@ -396,13 +393,13 @@ namespace CompanyServer
                     // fileName.
                     if (!string.IsNullOrEmpty(groupstr))
                     {
-                        string[] s = groupstr.Split(new char[] { ',' });
-                        foreach (string str in s)
+                        string[] rooms = groupstr.Split(new char[] { ',' });
+                        foreach (string room in rooms)
                         {
-                            string rtss = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
-                                + str + "&type=xls&fileName=发热处置闭环情况(日报)" + DateTime.Now.ToString("yyyy-MM-dd:hh:mm"),
+                            string reply = ServerClass.HttpPostByFile("http://203.0.113.11:31999/room/send/file?room=" 
+                                + room + "&type=xls&fileName=发热处置闭环情况(日报)" + DateTime.Now.ToString("yyyy-MM-dd:hh:mm"),
                                 System.Windows.Forms.Application.StartupPath + "/upload/" + filepath, "");
-                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + rtss, System.Windows.Forms.Application.StartupPath + "/log");
+                            LogHelper.WriteLog(DateTime.Now.ToString() + "闭环表返回值：" + reply, System.Windows.Forms.Application.StartupPath + "/log");
                         }
                     }
                 }
