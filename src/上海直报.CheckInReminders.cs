@@ -65,17 +65,17 @@ namespace CompanyServer
                             // example, "一年级,二年级" gives "grade like '%一年级%' or grade like '%二年级%'".
                             // Quotes are doubled because the value is concatenated into SQL.
                             string[] arr = curgrade.Split(',');
-                            string condtionGrate = string.Empty;
+                            string gradestr = string.Empty;
                             int n = 0;
                             foreach (string item in arr)
                             {
                                 if (n == 0)
                                 {
-                                    condtionGrate = condtionGrate + "grade like '%" + item.Replace("'", "''") + "%'";
+                                    gradestr = gradestr + "grade like '%" + item.Replace("'", "''") + "%'";
                                 }
                                 else
                                 {
-                                    condtionGrate = condtionGrate + " or grade like '%" + item.Replace("'", "''") + "%'";
+                                    gradestr = gradestr + " or grade like '%" + item.Replace("'", "''") + "%'";
                                 }
                                 n++;
                             }
@@ -83,7 +83,7 @@ namespace CompanyServer
                             // Keeps only schools that have at least one student in a current
                             // grade. This text follows the derived table directly, so it must
                             // start with "where".
-                            wherNew = " where SchoolCode in(select schoolcode from report_student where (" + condtionGrate + ")  group by schoolcode)";
+                            wherNew = " where SchoolCode in(select schoolcode from report_student where (" + gradestr + ")  group by schoolcode)";
                         }
 
                         //获取当日未上报
@@ -156,7 +156,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                         // produces exactly one detail row.
                         MDataTable dt = sysAccount.Select(wherecondx) ?? new MDataTable();
 
-                        string feicishu = string.Empty;
+                        string phonestr = string.Empty;
                         int jj = 0;
                         // A detail row is inserted for every school, even when its phone fails
                         // CheckPhoneIsAble. Only phones that pass go into the send lists.
@@ -186,11 +186,11 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                 // those with unusable phones, so a batch can hold fewer than 100.
                                 if (jj % 100 == 0)
                                 {
-                                    feicishu += phonex + "|";
+                                    phonestr += phonex + "|";
                                 }
                                 else
                                 {
-                                    feicishu += phonex + ",";
+                                    phonestr += phonex + ",";
                                 }
                             }
 
@@ -219,23 +219,23 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                             allsendphone = allsendphone.TrimEnd(',');
                             // A trailing ',' or '|' (when the count is an exact multiple of 100)
                             // is removed, so the split yields no empty last batch.
-                            feicishu = feicishu.TrimEnd(',', '|');
+                            phonestr = phonestr.TrimEnd(',', '|');
                             // The content is URL-encoded with the system's default ANSI code page,
                             // so the gateway receives the Chinese text in that encoding.
-                            string time00 = HttpUtility.UrlEncode(contents, Encoding.Default);
+                            string urlEncodemessageContent = HttpUtility.UrlEncode(contents, Encoding.Default);
 
 
                             // One gateway request is sent per '|' batch. batchId and code are set
                             // again on each pass, so the header records only the last batch's
                             // result.
-                            for (int i = 0; i < feicishu.Split('|').Length; i++)
+                            for (int i = 0; i < phonestr.Split('|').Length; i++)
                             {
-                                string aaaa = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + feicishu.Split('|')[i] + @"&content=" + time00 + @"&reqReport=true";
+                                string parm = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + phonestr.Split('|')[i] + @"&content=" + urlEncodemessageContent + @"&reqReport=true";
                                 Root rootobj = new Root();
                                 string resultOrder002 = string.Empty;
                                 try
                                 {
-                                    resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                    resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", parm);
 
 
                                     rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
@@ -319,17 +319,17 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                         if (!string.IsNullOrEmpty(curgrade))
                         {
                             string[] arr = curgrade.Split(',');
-                            string condtionGrate = string.Empty;
+                            string gradestr = string.Empty;
                             int n = 0;
                             foreach (string item in arr)
                             {
                                 if (n == 0)
                                 {
-                                    condtionGrate = condtionGrate + "grade like '%" + item.Replace("'", "''") + "%'";
+                                    gradestr = gradestr + "grade like '%" + item.Replace("'", "''") + "%'";
                                 }
                                 else
                                 {
-                                    condtionGrate = condtionGrate + " or grade like '%" + item.Replace("'", "''") + "%'";
+                                    gradestr = gradestr + " or grade like '%" + item.Replace("'", "''") + "%'";
                                 }
                                 n++;
                             }
@@ -337,7 +337,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                             // This text starts with "and" because the query already has "where
                             // 1=1". The s001 alias fragment matches the grade filter used for
                             // schools.
-                            wherNew = "  and s001.SchoolCode in(select schoolcode from report_student where (" + condtionGrate + ")  group by schoolcode)";
+                            wherNew = "  and s001.SchoolCode in(select schoolcode from report_student where (" + gradestr + ")  group by schoolcode)";
                         }
 
                         string schooltypewhere = string.Empty;
@@ -433,15 +433,15 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                     if (!string.IsNullOrEmpty(allsendphone))
                                     {
                                         allsendphone = allsendphone.TrimEnd(',');
-                                        string time00 = HttpUtility.UrlEncode(contents, Encoding.Default);
+                                        string urlEncodemessageContent = HttpUtility.UrlEncode(contents, Encoding.Default);
                                         // All of the district's numbers go in one request, without
                                         // the 100-number batching used for school leaders.
-                                        string aaaa = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + allsendphone + @"&content=" + time00 + @"&reqReport=true";
+                                        string parm = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + allsendphone + @"&content=" + urlEncodemessageContent + @"&reqReport=true";
                                         Root rootobj = new Root();
                                         string resultOrder002 = string.Empty;
                                         try
                                         {
-                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", parm);
 
 
                                             rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);
@@ -538,13 +538,13 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                                     if (!string.IsNullOrEmpty(allsendphone))
                                     {
                                         allsendphone = allsendphone.TrimEnd(',');
-                                        string time00 = HttpUtility.UrlEncode(contents, Encoding.Default);
-                                        string aaaa = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + allsendphone + @"&content=" + time00 + @"&reqReport=true";
+                                        string urlEncodemessageContent = HttpUtility.UrlEncode(contents, Encoding.Default);
+                                        string parm = @"username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + allsendphone + @"&content=" + urlEncodemessageContent + @"&reqReport=true";
                                         Root rootobj = new Root();
                                         string resultOrder002 = string.Empty;
                                         try
                                         {
-                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", aaaa);
+                                            resultOrder002 = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", parm);
 
 
                                             rootobj = JsonConvert.DeserializeObject<Root>(resultOrder002);

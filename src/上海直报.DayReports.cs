@@ -588,17 +588,17 @@ namespace CompanyServer
                 // together. For example, "一年级,二年级" gives grade like '%一年级%' or grade like '%二年级%'.
                 // This keeps only schools that have at least one student matching either term.
                 string[] garderArr = gradesStr.Split(',');
-                string garderstr = string.Empty;
+                string gradestr = string.Empty;
                 int i = 0;
                 foreach (var item in garderArr)
                 {
                     if (i == 0)
-                        garderstr += "grade like '%" + item.Replace("'", "''") + "%'";
+                        gradestr += "grade like '%" + item.Replace("'", "''") + "%'";
                     else
-                        garderstr += " or grade like '%" + item.Replace("'", "''") + "%'";
+                        gradestr += " or grade like '%" + item.Replace("'", "''") + "%'";
                     i++;
                 }
-                strwhere = " where a000.SchoolCode in(select schoolcode from report_student where (" + garderstr + ")  group by schoolcode)";
+                strwhere = " where a000.SchoolCode in(select schoolcode from report_student where (" + gradestr + ")  group by schoolcode)";
             }
             // The ORDER BY must stay the last part appended to whereStr. Any filter added after
             // this line would follow the sort clause.

@@ -516,13 +516,13 @@ namespace CompanyServer
             {
                 cache.Clear();
                 MDataTable selectDataTable = action.Select(" sendstatus=0 ") ?? new MDataTable();
-                string testnumer = string.Empty;
+                string mrsprphone = string.Empty;
                 using (MAction actiont = new MAction("adf_datadic", conn))
                 {
-                    // testnumer is the dicvalue of the mrsprphone dictionary entry, or "" when
+                    // mrsprphone is the dicvalue of the mrsprphone dictionary entry, or "" when
                     // there is none.
                     MDataTable dicDataTable = actiont.Select(" diccode='mrsprphone' ");
-                    testnumer = ((dicDataTable != null && dicDataTable.Rows.Count > 0 ? dicDataTable.Rows[0] : null) ?? new MDataRow()).Get<string>("dicvalue", "");
+                    mrsprphone = ((dicDataTable != null && dicDataTable.Rows.Count > 0 ? dicDataTable.Rows[0] : null) ?? new MDataRow()).Get<string>("dicvalue", "");
                 }
                 foreach (var dataRow in selectDataTable.Rows)
                 {
@@ -542,7 +542,7 @@ namespace CompanyServer
                         // The notice text always says two minutes, whatever the actual gap between
                         // remindertime and sendappointmenttime.
                         string urlEncodemessageContent = HttpUtility.UrlEncode("短信即将在2分钟后发送", Encoding.Default);
-                        string parm = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + testnumer + "&content=" + urlEncodemessageContent + "&reqReport=true";
+                        string parm = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + mrsprphone + "&content=" + urlEncodemessageContent + "&reqReport=true";
                         // Nothing here catches a gateway failure. An exception ends the pass, and
                         // later rows wait for the next call.
                         HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", parm);
@@ -612,7 +612,7 @@ namespace CompanyServer
                         // This notice goes out even when phone is empty, and regardless of the
                         // gateway code.
                         string urlEncodemessageContent2 = HttpUtility.UrlEncode("短信发送成功", Encoding.Default);
-                        string parm2 = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + testnumer + "&content=" + urlEncodemessageContent2 + "&reqReport=true";
+                        string parm2 = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + mrsprphone + "&content=" + urlEncodemessageContent2 + "&reqReport=true";
                         HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", parm2);
                         action.ResetTable("report_timingsend");
                         // Only this update keeps the row from being picked again, and it is
