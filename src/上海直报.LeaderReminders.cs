@@ -30,12 +30,12 @@ namespace CompanyServer
             ExeMsgInfo retData = new ExeMsgInfo();
             // Cut-off time for the "reported" test in the query below. A school counts as '已报'
             // only if its earliest record of the day was created at or before this moment.
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
                 cache.Clear();
-                if (action.Exists("title like '%催报自动群发2(分管校级领导)' and CONVERT(varchar(100),CreateDate,23)='" + tiem1 + "'"))
+                if (action.Exists("title like '%催报自动群发2(分管校级领导)' and CONVERT(varchar(100),CreateDate,23)='" + nowtss + "'"))
                 {
                     return;
                 }
@@ -78,37 +78,37 @@ namespace CompanyServer
                     // entry. OkCode is the largest per-source count, and CreateDate is the
                     // earliest record. With no record, OkCode is null, and ISNULL turns it into 0,
                     // giving '未报'.
-                    string isContactsPhone = "   select   a000.SchoolCode," +
+                    string sql = "   select   a000.SchoolCode," +
                          "a000.CountyName,a000.CommunityName, a000.isDirectly, \r\n             dbo.report_community.CommunityName as CommunityNames," +
                          "a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\n" +
                         "             a000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'" +
-                         "  ELSE  \r\n              CASE   WHEN datediff(SECOND,a003.CreateDate,'" + tiem + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as" +
+                         "  ELSE  \r\n              CASE   WHEN datediff(SECOND,a003.CreateDate,'" + nowts + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as" +
                          "  ReportStatus \r\n             from  report_school  a000   inner join report_community \r\n" +
                          "            on report_community.CommunityCode=a000.CommunityName\r\n            " +
                          "left join  (\r\n            select max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\n           " +
                          " select  OkCode,SchoolCode,CreateDate from (select   \r\n            " +
                         "COUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001" +
-                         "   where TianBiaoDate='" + tiem1 + "'   \r\n            and WuRenLeiXing='无人缺课'  group by SchoolCode\r\n            " +
+                         "   where TianBiaoDate='" + nowtss + "'   \r\n            and WuRenLeiXing='无人缺课'  group by SchoolCode\r\n            " +
                         "union all \r\n            select   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from" +
-                        "  report_student_absence \r\n             where AbsenceDate='" + tiem1 + "'    group by SchoolCode\r\n" +
+                        "  report_student_absence \r\n             where AbsenceDate='" + nowtss + "'    group by SchoolCode\r\n" +
                         "            union all \r\n            select    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate " +
-                        " from  report_suspension \r\n             where SuspnDate='" + tiem1 + "'  and IsClasses='停课'  group by SchoolCode\r\n" +
+                        " from  report_suspension \r\n             where SuspnDate='" + nowtss + "'  and IsClasses='停课'  group by SchoolCode\r\n" +
                         "             union all \r\n            select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from" +
-                        "  report_emergency  \r\n            where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + tiem1 + "'  group by SchoolCode) a002  \r\n" +
+                        "  report_emergency  \r\n            where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + nowtss + "'  group by SchoolCode) a002  \r\n" +
                         "            )s001 group by SchoolCode \r\n            ) a003  on  a003.SchoolCode=a000.SchoolCode " + datawherestr;
-                    string isContactsPhone2 = string.Empty;
+                    string schooltypewhere = string.Empty;
                     if (!string.IsNullOrEmpty(schooltypenamex))
                     {
                         // Each comma in the school-type list becomes a quoted IN item. For
                         // example, "A,B" gives " and SchoolTypeName in('A','B')". Quotes are
                         // doubled first so a type name cannot end the literal.
-                        isContactsPhone2 = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                        schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                     }
                     string messageReque = message;
                     // The SQL text is used as the table source, so the filter passed to Select is
                     // applied to this query's result columns, including ReportStatus.
-                    action.ResetTable(isContactsPhone);
-                    MDataTable rejs = action.Select("reportstatus='未报'" + isContactsPhone2);                
+                    action.ResetTable(sql);
+                    MDataTable rejs = action.Select("reportstatus='未报'" + schooltypewhere);                
                     string messageCode = Guid.NewGuid().ToString();
                     string lSchoolCode = string.Empty;
                     string phonenumberArr = string.Empty;
@@ -196,11 +196,11 @@ namespace CompanyServer
                         {
                             string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i] + "&content=" + postdatajson1 + "&reqReport=true";                            
                             Root root = new Root();
-                            string strTef = string.Empty;
+                            string postResult = string.Empty;
                             try
                             {                             
-                                strTef = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                              
-                                root = JsonConvert.DeserializeObject<Root>(strTef);
+                                postResult = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                              
+                                root = JsonConvert.DeserializeObject<Root>(postResult);
                                 action.Set("batchId", root.batchId);
                                 action.Set("code", root.code);
                             }
@@ -208,7 +208,7 @@ namespace CompanyServer
                             {
                                 // An empty reply, or one that is not JSON, reads as null, which is
                                 // logged as batchId "" with code 400.
-                                root = Root.Parse(strTef);
+                                root = Root.Parse(postResult);
                                 if (root == null)
                                 {
                                     action.Set("batchId", "");
@@ -249,14 +249,14 @@ namespace CompanyServer
         public void DoCLetterAreaLeaderSent(string conn, string message, string schooltypenamex)
         {
             ExeMsgInfo retData = new ExeMsgInfo();
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
                 cache.Clear();
                 // Daily guard on the '(区领导人)' suffix. Both county passes below use the same title,
                 // so any header from today stops the whole method.
-                if (action.Exists("title like '%催报自动群发(区领导人)' and CONVERT(varchar(100),CreateDate,23)='" + tiem1 + "'"))
+                if (action.Exists("title like '%催报自动群发(区领导人)' and CONVERT(varchar(100),CreateDate,23)='" + nowtss + "'"))
                 {
                     return;
                 }
@@ -286,19 +286,19 @@ namespace CompanyServer
                         }
                         datawherestr = " where a000.SchoolCode in(select schoolcode from report_student where (" + attGradeWhere + ")  group by schoolcode)";
                     }
-                    string isContactsPhone2 = string.Empty;
+                    string schooltypewhere = string.Empty;
                     if (!string.IsNullOrEmpty(schooltypenamex))
                     {
-                        isContactsPhone2 = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                        schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                     }
                     // Same reported test as the school-leader query, grouped by CountyName.
                     // Because of the inner '未报' filter, num is the count of unreported schools per
                     // county. The school-type filter is placed inside the text here and not passed
                     // to Select. @swhere takes the first pass's 幼儿园 / 托育点 filter and the second
                     // pass's filter of the other schools, so no school is counted twice.
-                    string isCountyCode = "  select CountyName,count(1)num\r\nfrom(\r\nselect * from (\r\nselect   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\ndbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\na000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\nCASE   WHEN datediff(SECOND,a003.CreateDate,'" + tiem + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\nfrom  report_school  a000   inner join report_community \r\non report_community.CommunityCode=a000.CommunityName\r\nleft join  (\r\nselect max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\nselect  OkCode,SchoolCode,CreateDate from (select   \r\nCOUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + tiem1 + "'   \r\nand WuRenLeiXing='无人缺课'  group by SchoolCode\r\nunion all \r\nselect   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\nwhere AbsenceDate='" + tiem1 + "'    group by SchoolCode\r\nunion all \r\nselect    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\nwhere SuspnDate='" + tiem1 + "'  and IsClasses='停课'  group by SchoolCode\r\nunion all \r\nselect    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\nwhere  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + tiem1 + "'  group by SchoolCode) a002  \r\n)s001 group by SchoolCode \r\n) a003  on  a003.SchoolCode=a000.SchoolCode " + datawherestr + "\r\n)s where reportstatus='未报' " + isContactsPhone2 + " @swhere \r\n)m group by CountyName ";
+                    string countySql = "  select CountyName,count(1)num\r\nfrom(\r\nselect * from (\r\nselect   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\ndbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\na000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\nCASE   WHEN datediff(SECOND,a003.CreateDate,'" + nowts + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\nfrom  report_school  a000   inner join report_community \r\non report_community.CommunityCode=a000.CommunityName\r\nleft join  (\r\nselect max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\nselect  OkCode,SchoolCode,CreateDate from (select   \r\nCOUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + nowtss + "'   \r\nand WuRenLeiXing='无人缺课'  group by SchoolCode\r\nunion all \r\nselect   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\nwhere AbsenceDate='" + nowtss + "'    group by SchoolCode\r\nunion all \r\nselect    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\nwhere SuspnDate='" + nowtss + "'  and IsClasses='停课'  group by SchoolCode\r\nunion all \r\nselect    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\nwhere  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + nowtss + "'  group by SchoolCode) a002  \r\n)s001 group by SchoolCode \r\n) a003  on  a003.SchoolCode=a000.SchoolCode " + datawherestr + "\r\n)s where reportstatus='未报' " + schooltypewhere + " @swhere \r\n)m group by CountyName ";
                     string messageReque = message;                   
-                    action.ResetTable(isCountyCode.Replace("@swhere", " and SchoolTypeName in ('幼儿园','托育点') "));
+                    action.ResetTable(countySql.Replace("@swhere", " and SchoolTypeName in ('幼儿园','托育点') "));
                     MDataTable rejs = action.Select();
                     if (rejs.Rows.Count > 0)
                     {                                           
@@ -360,18 +360,18 @@ namespace CompanyServer
                                     string postdatajson1 = HttpUtility.UrlEncode(messageReque, System.Text.Encoding.Default);
                                     string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + phonenumberArr + "&content=" + postdatajson1 + "&reqReport=true";                                   
                                     Root root = new Root();
-                                    string strTef = string.Empty;
+                                    string postResult = string.Empty;
                                     try
                                     {                                        
-                                        strTef = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                                    
-                                        root = JsonConvert.DeserializeObject<Root>(strTef);
+                                        postResult = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                                    
+                                        root = JsonConvert.DeserializeObject<Root>(postResult);
                                         action.Set("batchId", root.batchId);
                                         action.Set("code", root.code);
                                     }
                                     catch (Exception ex)
                                     {
                                         // An empty or non-JSON reply is logged as code 400.
-                                        root = Root.Parse(strTef);
+                                        root = Root.Parse(postResult);
                                         if (root == null)
                                         {
                                             action.Set("batchId", "");
@@ -390,8 +390,7 @@ namespace CompanyServer
                             }
                         }
                     }
-                    string isCountyCode1 = isCountyCode.Replace("@swhere", " and SchoolTypeName not in ('幼儿园','托育点') ");
-                    action.ResetTable(isCountyCode1);
+                    action.ResetTable(countySql.Replace("@swhere", " and SchoolTypeName not in ('幼儿园','托育点') "));
                     MDataTable rejs1 = action.Select();
                     if (rejs1.Rows.Count > 0)
                     {                      
@@ -444,17 +443,17 @@ namespace CompanyServer
                                     string postdatajson1 = HttpUtility.UrlEncode(messageReque, System.Text.Encoding.Default);                             
                                     string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + phonenumberArr + "&content=" + postdatajson1 + "&reqReport=true";                                    
                                     Root root = new Root();
-                                    string strTef = string.Empty;
+                                    string postResult = string.Empty;
                                     try
                                     {                                     
-                                        strTef = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                                      
-                                        root = JsonConvert.DeserializeObject<Root>(strTef); 
+                                        postResult = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                                      
+                                        root = JsonConvert.DeserializeObject<Root>(postResult); 
                                         action.Set("batchId", root.batchId);
                                         action.Set("code", root.code);
                                     }
                                     catch (Exception ex)
                                     {
-                                        root = Root.Parse(strTef);
+                                        root = Root.Parse(postResult);
                                         if (root == null)
                                         {
                                             action.Set("batchId", "");
@@ -494,12 +493,12 @@ namespace CompanyServer
         public void DoCLetterAllSentK(string conn, string message, string schooltypenamex)
         {
             ExeMsgInfo retData = new ExeMsgInfo();
-            string tiem = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string tiem1 = DateTime.Now.ToString("yyyy-MM-dd");
+            string nowts = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            string nowtss = DateTime.Now.ToString("yyyy-MM-dd");
             using (MAction action = new MAction("Report_PhoneMessage", conn))
             {
                 cache.Clear();
-                if (action.Exists("title like '%催报自动群发<打卡>(填报人员)' and CONVERT(varchar(100),CreateDate,23)='" + tiem1 + "'"))
+                if (action.Exists("title like '%催报自动群发<打卡>(填报人员)' and CONVERT(varchar(100),CreateDate,23)='" + nowtss + "'"))
                 {
                     return;
                 }
@@ -533,17 +532,17 @@ namespace CompanyServer
                     // A school counts as checked in if it has any Report_NoonSignIn row created
                     // today or a whole-school ('全校') '停课' suspension for today. Only isSigin > 0
                     // matters. The join can multiply rows, so the exact count has no meaning.
-                    string isContactsPhone = "  select Contacts,ContactsPhone,SchoolLeaders,LContactsPhone,CityName,SchoolTypeName,CommunityName,CountyName,CommunityName2,SchoolCode,SchoolName,(case when isSigin>0 then '已午检打卡' else '未午检打卡' end)isSiginStr from (\r\nselect a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName as CommunityName2,a.SchoolCode,a.SchoolName,(COUNT(c.SignInCode)+COUNT(d.SchoolCode))as'isSigin' \r\nfrom report_school a \r\ninner join report_community b on a.CommunityName=b.CommunityCode\r\nleft join (select * from Report_NoonSignIn where CONVERT(varchar(100),CreateDate,23)='" + tiem1 + "') c on a.SchoolCode=c.SchoolCode\r\nleft join (select SchoolCode  from Report_Suspension where SuspnDate='" + tiem1 + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 " + datawherestr;
-                    string isContactsPhone2 = string.Empty;
+                    string sql = "  select Contacts,ContactsPhone,SchoolLeaders,LContactsPhone,CityName,SchoolTypeName,CommunityName,CountyName,CommunityName2,SchoolCode,SchoolName,(case when isSigin>0 then '已午检打卡' else '未午检打卡' end)isSiginStr from (\r\nselect a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName as CommunityName2,a.SchoolCode,a.SchoolName,(COUNT(c.SignInCode)+COUNT(d.SchoolCode))as'isSigin' \r\nfrom report_school a \r\ninner join report_community b on a.CommunityName=b.CommunityCode\r\nleft join (select * from Report_NoonSignIn where CONVERT(varchar(100),CreateDate,23)='" + nowtss + "') c on a.SchoolCode=c.SchoolCode\r\nleft join (select SchoolCode  from Report_Suspension where SuspnDate='" + nowtss + "' and IsClasses='停课' and SuspensionType='全校')d on a.SchoolCode=d.SchoolCode\r\ngroup by a.Contacts,a.ContactsPhone,a.SchoolLeaders,a.LContactsPhone,a.CityName,a.SchoolTypeName,a.CommunityName,a.CountyName,b.CommunityName,a.SchoolCode,a.SchoolName\r\n)s001 " + datawherestr;
+                    string schooltypewhere = string.Empty;
                     if (!string.IsNullOrEmpty(schooltypenamex))
                     {
-                        isContactsPhone2 = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                        schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                     }
                     string messageReque = message;                   
-                    action.ResetTable(isContactsPhone);
+                    action.ResetTable(sql);
                     // The school-type filter is added after the sign-in filter and runs against
                     // the query's result columns.
-                    MDataTable rejs = action.Select("isSiginStr='未午检打卡'" + isContactsPhone2);                   
+                    MDataTable rejs = action.Select("isSiginStr='未午检打卡'" + schooltypewhere);                   
                     string messageCode = Guid.NewGuid().ToString();
                     string lSchoolCode = string.Empty;
                     string phonenumberArr = string.Empty;
@@ -620,18 +619,18 @@ namespace CompanyServer
                         {
                             string postdatajson = "username=YOUR_SMS_USERNAME&password=YOUR_SMS_PASSWORD&destAddr=" + RequestPhone.Split('|')[i] + "&content=" + postdatajson1 + "&reqReport=true";                            
                             Root root = new Root();
-                            string strTef = string.Empty;
+                            string postResult = string.Empty;
                             try
                             {                              
-                                strTef = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                              
-                                root = JsonConvert.DeserializeObject<Root>(strTef);
+                                postResult = HttpGet2("http://203.0.113.10:8082/api/http/SendSmsMessage", postdatajson);                              
+                                root = JsonConvert.DeserializeObject<Root>(postResult);
                                 action.Set("batchId", root.batchId);
                                 action.Set("code", root.code);
                             }
                             catch (Exception ex)
                             {
                                 // An empty or non-JSON reply is logged as code 400.
-                                root = Root.Parse(strTef);
+                                root = Root.Parse(postResult);
                                 if (root == null)
                                 {
                                     action.Set("batchId", "");

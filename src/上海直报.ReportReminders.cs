@@ -90,12 +90,12 @@ namespace CompanyServer
                         // The inner join drops schools whose CommunityName has no matching
                         // CommunityCode, so those schools are never reminded.
                         string sql = "   select   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\n             dbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\n             a000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\n              CASE   WHEN datediff(SECOND,a003.CreateDate,'" + nowts + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\n             from  report_school  a000   inner join report_community \r\n            on report_community.CommunityCode=a000.CommunityName\r\n            left join  (\r\n            select max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\n            select  OkCode,SchoolCode,CreateDate from (select   \r\n            COUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + nowtss + "'   \r\n            and WuRenLeiXing='无人缺课'  group by SchoolCode\r\n            union all \r\n            select   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\n             where AbsenceDate='" + nowtss + "'    group by SchoolCode\r\n            union all \r\n            select    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\n             where SuspnDate='" + nowtss + "'  and IsClasses='停课'  group by SchoolCode\r\n             union all \r\n            select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\n            where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + nowtss + "'  group by SchoolCode) a002\r\n            )s001 group by SchoolCode \r\n                          ) a003  on  a003.SchoolCode=a000.SchoolCode " + wherestr;
-                        string WHERESTRING = string.Empty;
+                        string schooltypewhere = string.Empty;
                         if (!string.IsNullOrEmpty(schooltypenamex))
                         {
                             // "A,B" becomes SchoolTypeName in('A','B'). An empty schooltypenamex
                             // applies no school-type filter.
-                            WHERESTRING = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                            schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                         }
 
                         string message2 = message;
@@ -103,7 +103,7 @@ namespace CompanyServer
                         // The status query becomes the source table so the Select below can filter
                         // on its computed ReportStatus and on SchoolTypeName.
                         mAction.ResetTable(sql);
-                        MDataTable mdt = mAction.Select("reportstatus='未报'" + WHERESTRING);
+                        MDataTable mdt = mAction.Select("reportstatus='未报'" + schooltypewhere);
                         string guid = Guid.NewGuid().ToString();
                         string schoolcodes = string.Empty;
                         string schoolphones = string.Empty;
@@ -299,16 +299,16 @@ namespace CompanyServer
                             wherestr = " where a000.SchoolCode in(select schoolcode from report_student where (" + gradestr + ")  group by schoolcode)";
                         }
                         string sql = "   select   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\n             dbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\n             a000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\n              CASE   WHEN datediff(SECOND,a003.CreateDate,'" + nowts + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\n             from  report_school  a000   inner join report_community \r\n            on report_community.CommunityCode=a000.CommunityName\r\n            left join  (\r\n            select max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\n            select  OkCode,SchoolCode,CreateDate from (select   \r\n            COUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + nowtss + "'   \r\n            and WuRenLeiXing='无人缺课'  group by SchoolCode\r\n            union all \r\n            select   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\n             where AbsenceDate='" + nowtss + "'    group by SchoolCode\r\n            union all \r\n            select    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\n             where SuspnDate='" + nowtss + "'  and IsClasses='停课'  group by SchoolCode\r\n             union all \r\n            select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\n            where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + nowtss + "'  group by SchoolCode) a002  \r\n            )s001 group by SchoolCode \r\n            ) a003  on  a003.SchoolCode=a000.SchoolCode " + wherestr;
-                        string WHERESTRING = string.Empty;
+                        string schooltypewhere = string.Empty;
                         if (!string.IsNullOrEmpty(schooltypenamex))
                         {
-                            WHERESTRING = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                            schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                         }
 
                         string message2 = message;
 
                         mAction.ResetTable(sql);
-                        MDataTable mdt = mAction.Select("reportstatus='未报'" + WHERESTRING);
+                        MDataTable mdt = mAction.Select("reportstatus='未报'" + schooltypewhere);
                         string guid = Guid.NewGuid().ToString();
                         string schoolcodes = string.Empty;
                         string schoolphones = string.Empty;
@@ -483,14 +483,14 @@ namespace CompanyServer
                             wherestr = " where a000.SchoolCode in(select schoolcode from report_student where (" + gradestr + ")  group by schoolcode)";
                         }
                         string sql = "   select   a000.SchoolCode,a000.CountyName,a000.CommunityName, a000.isDirectly, \r\n             dbo.report_community.CommunityName as CommunityNames,a000.SchoolName,a000.SchoolTypeName,a000.Contacts,a000.ContactsPhone,\r\n             a000.SchoolNumber,a003.OkCode,a003.CreateDate, CASE ISNULL(a003.OkCode,0) when 0 THEN '未报'  ELSE  \r\n              CASE   WHEN datediff(SECOND,a003.CreateDate,'" + nowts + "')>=0 THEN '已报' ELSE '未及时报告' END  END   as  ReportStatus \r\n             from  report_school  a000   inner join report_community \r\n            on report_community.CommunityCode=a000.CommunityName\r\n            left join  (\r\n            select max(OkCode)OkCode,SchoolCode,Min(CreateDate)CreateDate from(\r\n            select  OkCode,SchoolCode,CreateDate from (select   \r\n            COUNT(NoAbsenceId) as OkCode,SchoolCode,min(CreateDate) as CreateDate from  report_noabsence a001   where TianBiaoDate='" + nowtss + "'   \r\n            and WuRenLeiXing='无人缺课'  group by SchoolCode\r\n            union all \r\n            select   COUNT(AbsenceCode) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_student_absence \r\n             where AbsenceDate='" + nowtss + "'    group by SchoolCode\r\n            union all \r\n            select    COUNT(SuspensionId) as OkCode,SchoolCode,min(CreateDate) as CreateDate  from  report_suspension \r\n             where SuspnDate='" + nowtss + "'  and IsClasses='停课'  group by SchoolCode\r\n             union all \r\n            select    COUNT(EmergencyId)  as OkCode ,SchoolCode,min(CreateDate) as CreateDate  from  report_emergency  \r\n            where  CONVERT(varchar(10), report_emergency.CreateDate, 20)='" + nowtss + "'  group by SchoolCode) a002\r\n            )s001 group by SchoolCode \r\n                          ) a003  on  a003.SchoolCode=a000.SchoolCode " + wherestr;
-                        string WHERESTRING = string.Empty;
+                        string schooltypewhere = string.Empty;
                         if (!string.IsNullOrEmpty(schooltypenamex))
                         {
-                            WHERESTRING = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
+                            schooltypewhere = " and SchoolTypeName in('" + schooltypenamex.Replace("'", "''").Replace(",", "','") + "')";
                         }
 
                         mAction.ResetTable(sql);
-                        MDataTable mdt = mAction.Select("reportstatus='未报'" + WHERESTRING);
+                        MDataTable mdt = mAction.Select("reportstatus='未报'" + schooltypewhere);
                         string guid = Guid.NewGuid().ToString();
                         string schoolcodes = string.Empty;
                         string schoolphones = string.Empty;
