@@ -278,7 +278,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                         // for this run are undone, and the failure text is kept in msgInfo.
                         sysAccount.RollBack();
                         msgInfo.RetValue = ex.ToString();
-                        msgInfo.RetStatus = 400;
+                        msgInfo.RetStatus = ResultType.Error;
                     }
                     finally
                     {
@@ -582,7 +582,7 @@ left join (select SchoolCode  from Report_Suspension where SuspnDate='" + date1 
                     {
                         sysAccount.RollBack();
                         msgInfo.RetValue = ex.ToString();
-                        msgInfo.RetStatus = 400;
+                        msgInfo.RetStatus = ResultType.Error;
                     }
                     finally
                     {

@@ -454,14 +454,14 @@ namespace CompanyServer
                 {
                     // The result is kept only in retMsg, which this method does not return.
                     // Callers see no status.
-                    retMsg.RetStatus = 400;
+                    retMsg.RetStatus = ResultType.Error;
                     retMsg.RetValue = "发送内容为空";
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.WriteLog("定时短信发送失败:" + ex.Message, logpath);
-                retMsg.RetStatus = 400;
+                retMsg.RetStatus = ResultType.Error;
                 retMsg.RetValue = ex.Message;
             }
         }
@@ -477,14 +477,14 @@ namespace CompanyServer
             string sendmessage = dataRow.Get<string>("sendmessage", "");
             if (string.IsNullOrEmpty(sendmessage))
             {
-                exeInfo.RetStatus = 400;
+                exeInfo.RetStatus = ResultType.Error;
                 exeInfo.RetValue = "发送内容不能为空";
                 return exeInfo;
             }
             string sendphone = dataRow.Get<string>("sendphone", "");
             if (string.IsNullOrEmpty(sendphone))
             {
-                exeInfo.RetStatus = 400;
+                exeInfo.RetStatus = ResultType.Error;
                 exeInfo.RetValue = "发送号码不能为空";
                 return exeInfo;
             }
@@ -502,7 +502,7 @@ namespace CompanyServer
                     if (!tAction.Insert())
                     {
                         tAction.RollBack();
-                        exeInfo.RetStatus = 400;
+                        exeInfo.RetStatus = ResultType.Error;
                         exeInfo.RetValue = "发送失败";
                         return exeInfo;
                     }
@@ -512,7 +512,7 @@ namespace CompanyServer
                 catch (Exception ex)
                 {
                     tAction.RollBack();
-                    exeInfo.RetStatus = 400;
+                    exeInfo.RetStatus = ResultType.Error;
                     exeInfo.RetValue = ex.Message;
                 }
                 finally

@@ -230,7 +230,7 @@ namespace CompanyServer
                     // no failure.
                     action.RollBack();
                     retData.RetValue = ex.ToString();
-                    retData.RetStatus = 400;
+                    retData.RetStatus = ResultType.Error;
                 }
                 finally
                 {
@@ -475,7 +475,7 @@ namespace CompanyServer
                 {
                     action.RollBack();
                     retData.RetValue = ex.ToString();
-                    retData.RetStatus = 400;
+                    retData.RetStatus = ResultType.Error;
                 }
                 finally
                 {
@@ -652,7 +652,7 @@ namespace CompanyServer
                 {
                     action.RollBack();
                     retData.RetValue = ex.ToString();
-                    retData.RetStatus = 400;
+                    retData.RetStatus = ResultType.Error;
                 }
                 finally
                 {

@@ -245,7 +245,7 @@ namespace CompanyServer
                         // daily guard allows another run the same day.
                         mAction.RollBack();
                         eModel.RetValue = ex.ToString();
-                        eModel.RetStatus = 400;
+                        eModel.RetStatus = ResultType.Error;
                     }
                     finally
                     {
@@ -430,7 +430,7 @@ namespace CompanyServer
                         // the same day can retry.
                         mAction.RollBack();
                         eModel.RetValue = ex.ToString();
-                        eModel.RetStatus = 400;
+                        eModel.RetStatus = ResultType.Error;
                     }
                     finally
                     {
@@ -611,7 +611,7 @@ namespace CompanyServer
                         // later run.
                         mAction.RollBack();
                         eModel.RetValue = ex.ToString();
-                        eModel.RetStatus = 400;
+                        eModel.RetStatus = ResultType.Error;
                     }
                     finally
                     {
