@@ -36,7 +36,7 @@ namespace CompanyServer
             var counties = reports.Concat(signIns).Select(o => o.Get<string>("CountyName", "")).Distinct().OrderBy(o => o).ToList();
             Func<MDataRow, bool> kindergarten = o => o.Get<string>("SchoolTypeName", "") == "幼儿园" || o.Get<string>("SchoolTypeName", "") == "托育点";
             Func<MDataRow, bool> unreported = o => o.Get<string>("ReportStatus", "") == "未报";
-            Func<MDataRow, bool> unchecked_ = o => o.Get<string>("isSiginStr", "") == "未午检打卡";
+            Func<MDataRow, bool> notCheckedIn = o => o.Get<string>("isSiginStr", "") == "未午检打卡";
             Func<List<MDataRow>, string, IEnumerable<MDataRow>> inCounty = (rows, county) => rows.Where(o => o.Get<string>("CountyName", "") == county);
             MDataTable table;
             switch (typeindex)
@@ -52,7 +52,7 @@ namespace CompanyServer
                     AddRow(table, "全市共" + reports.Count + "所学校，已报" + reports.Count(o => !unreported(o)) + "所，未报" + reports.Count(unreported) + "所。");
                     if (typeindex == 5)
                     {
-                        AddRow(table, "全市午检打卡" + signIns.Count(o => !unchecked_(o)) + "所，未打卡" + signIns.Count(unchecked_) + "所。");
+                        AddRow(table, "全市午检打卡" + signIns.Count(o => !notCheckedIn(o)) + "所，未打卡" + signIns.Count(notCheckedIn) + "所。");
                     }
                     return table;
                 case 12:
@@ -62,7 +62,7 @@ namespace CompanyServer
                     foreach (string county in counties)
                     {
                         var schools = inCounty(reports, county).Where(unreported).ToList();
-                        var signs = inCounty(signIns, county).Where(unchecked_).ToList();
+                        var signs = inCounty(signIns, county).Where(notCheckedIn).ToList();
                         AddRow(table, county, schools.Count(o => !kindergarten(o)), schools.Count(kindergarten), signs.Count(o => !kindergarten(o)), signs.Count(kindergarten),
                             inCounty(signIns, county).Select(o => o.Get<string>("CityName", "")).FirstOrDefault(), county, county);
                     }
@@ -72,7 +72,7 @@ namespace CompanyServer
                     foreach (string county in counties)
                     {
                         var signs = inCounty(signIns, county).ToList();
-                        AddRow(table, county, signs.Count, signs.Count(o => !unchecked_(o)), signs.Count(unchecked_));
+                        AddRow(table, county, signs.Count, signs.Count(o => !notCheckedIn(o)), signs.Count(notCheckedIn));
                     }
                     return table;
                 case 9:

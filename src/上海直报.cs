@@ -543,14 +543,14 @@ namespace CompanyServer
                         List<string> phones = new List<string>();
                         foreach (MDataRow row in dt.Rows)
                         {
-                            string XQ = row.Get<string>("区", "");
+                            string area = row.Get<string>("区", "");
                             if (Convert.ToInt32(row.Get<string>("未报中小学", "0")) > 0)
                             {
-                                phones.Add(XQ + "中小学");
+                                phones.Add(area + "中小学");
                             }
                             if (Convert.ToInt32(row.Get<string>("未报幼儿园", "0")) > 0)
                             {
-                                phones.Add(XQ + "托幼");
+                                phones.Add(area + "托幼");
                             }
                         }
                         if (phones != null && phones.Count > 0)
