@@ -74,12 +74,12 @@ namespace CompanyServer
                             string messageCode = Guid.NewGuid().ToString();
                             action.ResetTable("report_school");
                             string whereSql = " schoolcode ='" + dataRow.Get<string>("SchoolCode", "").Replace("'", "''") + "'";
-                            MDataTable communityDataTable = action.Select(whereSql) ?? new MDataTable();
+                            MDataTable schoolDataTable = action.Select(whereSql) ?? new MDataTable();
                             // Only the first matching report_school row is used. A seedling whose
                             // school has no row is passed over, and stays unsent.
-                            if (communityDataTable.Rows.Count == 0) continue;
-                            string schoolTypeName = communityDataTable.Rows[0].Get<string>("SchoolTypeName", "");
-                            string countyName = communityDataTable.Rows[0].Get<string>("CountyName", "");
+                            if (schoolDataTable.Rows.Count == 0) continue;
+                            string schoolTypeName = schoolDataTable.Rows[0].Get<string>("SchoolTypeName", "");
+                            string countyName = schoolDataTable.Rows[0].Get<string>("CountyName", "");
                             string sendPhone = string.Empty;
                             MDataTable communityLeaderDataTable = new MDataTable();
                             // County officials are added only for claims containing 市级, 区级 or 发热,
@@ -140,21 +140,21 @@ namespace CompanyServer
                             action.ResetTable("Report_QPhoneMessage_detail");
                             action.Set("MessageDetailCode", Guid.NewGuid().ToString());
                             action.Set("MessageCode", messageCode);
-                            action.Set("SendCommunityCode", communityDataTable.Rows[0].Get<string>("CommunityName", ""));
-                            action.Set("SendCityName", communityDataTable.Rows[0].Get<string>("CityName", ""));
-                            action.Set("SendCountyName", communityDataTable.Rows[0].Get<string>("CountyName", ""));
-                            action.Set("SchoolCode", communityDataTable.Rows[0].Get<string>("SchoolCode", ""));
+                            action.Set("SendCommunityCode", schoolDataTable.Rows[0].Get<string>("CommunityName", ""));
+                            action.Set("SendCityName", schoolDataTable.Rows[0].Get<string>("CityName", ""));
+                            action.Set("SendCountyName", schoolDataTable.Rows[0].Get<string>("CountyName", ""));
+                            action.Set("SchoolCode", schoolDataTable.Rows[0].Get<string>("SchoolCode", ""));
                             action.Set("SeedlingCode", dataRow.Get<string>("SeedlingCode", ""));
                             // PhoneNumber stores only LContactsPhone, even when it fails the
                             // check; the full recipient list goes to QPhoneNumber.
-                            action.Set("PhoneNumber", communityDataTable.Rows[0].Get<string>("LContactsPhone", ""));
-                            if (CheckPhoneIsAble(communityDataTable.Rows[0].Get<string>("LContactsPhone", "")))
+                            action.Set("PhoneNumber", schoolDataTable.Rows[0].Get<string>("LContactsPhone", ""));
+                            if (CheckPhoneIsAble(schoolDataTable.Rows[0].Get<string>("LContactsPhone", "")))
                             {
-                                curphone = curphone + communityDataTable.Rows[0].Get<string>("LContactsPhone", "") + ",";
+                                curphone = curphone + schoolDataTable.Rows[0].Get<string>("LContactsPhone", "") + ",";
                             }
-                            if (CheckPhoneIsAble(communityDataTable.Rows[0].Get<string>("ContactsPhone", "")))
+                            if (CheckPhoneIsAble(schoolDataTable.Rows[0].Get<string>("ContactsPhone", "")))
                             {
-                                curphone = curphone + communityDataTable.Rows[0].Get<string>("ContactsPhone", "") + ",";
+                                curphone = curphone + schoolDataTable.Rows[0].Get<string>("ContactsPhone", "") + ",";
                             }
                             if (!string.IsNullOrEmpty(curphone))
                             {
